@@ -38,15 +38,15 @@ namespace BoplArsenal
 
         internal static Sprite ForExpansion(ExpansionKind kind, Sprite reference)
         {
-            // Kinds from Boulder on come from a 2x2 sheet, numbered from its top-left corner.
-            if (kind >= ExpansionKind.Boulder)
+            // Kinds from Cake on come from a 2x2 sheet, numbered from its top-left corner.
+            if (kind >= ExpansionKind.Cake)
             {
                 // The offset of 100 keeps these keys apart from the sheet cells 0..15.
                 int key = 100 + (int)kind;
                 Sprite cached;
                 if (icons.TryGetValue(key, out cached)) return cached;
                 if (newPowers == null) newPowers = Plugin.LoadTexture("new-power-icons.png");
-                int power = (int)kind - (int)ExpansionKind.Boulder;
+                int power = (int)kind - (int)ExpansionKind.Cake;
                 int width = newPowers.width / 2;
                 int height = newPowers.height / 2;
                 Texture2D texture = new Texture2D(width, height, TextureFormat.RGBA32, false);

@@ -480,7 +480,7 @@ namespace BoplArsenal {
                     Change(Phase.Recover);
                 }
             } else {
-                AbilityAirControl.Step(physics, body, simDeltaTime);
+                AbilityAirControl.Step(physics, body, simDeltaTime, false);
                 body.up = traversalUp;
                 GetComponent<IPhysicsCollider>().UpdatePhysicsPositions();
                 visual.sharedMaterial = info.playerMaterial;
@@ -539,7 +539,7 @@ namespace BoplArsenal {
                 BalloonAttachment.Create(slime, player.Id, player.Scale);
                 return;
             }
-            if (Kind == ExpansionKind.Fire) { Swing(); return; }
+            if (Kind == ExpansionKind.Baseball) { Swing(); return; }
             if (Kind == ExpansionKind.Golf) {
                 AbilityAudio.Play("bat-swing", .4f, 1.2f);
                 ExpansionVfx.Emit(Kind, body.position + aim * (Fix)2L,

@@ -169,10 +169,10 @@ namespace BoplArsenal
             }
             // First throws if no ability carries a ShootScaleChange with a positive multiplier.
             // Its collision mask is reused for gravity rays.
-            ShootScaleChange scale = list.sprites.Where(x => x.associatedGameObject != null)
+            ShootScaleChange scaleShot = list.sprites.Where(x => x.associatedGameObject != null)
                 .Select(x => x.associatedGameObject.GetComponent<ShootScaleChange>())
                 .First(x => x != null && x.ScaleChangerPrefab != null && x.ScaleChangerPrefab.multiplier > Fix.Zero);
-            GravityRayMask = scale.collisionMask;
+            GravityRayMask = scaleShot.collisionMask;
             // These lookups assume each named ability is already in the list. A missing name gives
             // a negative index here.
             MagnetGun magnet = list.sprites[list.IndexOf("Magnet gun")].associatedGameObject.GetComponent<MagnetGun>();

@@ -9,5 +9,5 @@ namespace BoplArsenal
     /// <summary>
     /// Order matters wherever a kind is used as an index or stored as a number.
     /// </summary>
-    public enum ExpansionKind { Baseball, Golf, Swap, Mine, Fan, Ice, Molotov, Life, Balloon, Traverse, Chameleon }
+    public enum ExpansionKind { Baseball, Golf, Swap, Mine, Fan, Ice, Molotov, Life, Balloon, Traverse, Chameleon, Glue, Cake, Roulette, GravityFlip, ZeroGravity }
 }

@@ -3,7 +3,6 @@ using HarmonyLib;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using Vec2 = global::Vec2;
 
 namespace BoplArsenal
 {

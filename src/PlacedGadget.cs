@@ -75,7 +75,7 @@ public sealed class PlacedGadget : MonoUpdatable
 		{
 			Vec2 surface, normal; FirePoint(index, out surface, out normal);
 			Vec2 flame = surface + normal * new Fix(0.66) * scale + fireWind * new Fix(0.5) * scale;
-			if (Vec2.Distance(at, flame) <= new Fix(0.82) * scale + radius && ExpansionActors.ClearPath(flame, at)) return true;
+			if (Vec2.Distance(at, flame) <= new Fix(0.82) * scale + radius && ExpansionActors.ClearPath(flame, at, null)) return true;
 		}
 		return false;
 	}
@@ -316,10 +316,10 @@ public sealed class PlacedGadget : MonoUpdatable
 			if (smoke != null && !smoke.IsDestroyed && smoke.gameObject.activeInHierarchy)
 			{
 				DPhysicsCircle shape = smoke.GetComponent<DPhysicsCircle>(); FixTransform transform = smoke.GetComponent<FixTransform>();
-				if (shape.enabled && ExpansionMath.InFan(transform.position - Center, direction, scale) && ExpansionActors.ClearPath(Center, transform.position))
+				if (shape.enabled && ExpansionMath.InFan(transform.position - Center, direction, scale) && ExpansionActors.ClearPath(Center, transform.position, null))
 				{
 					Vec2 target = transform.position + direction * (Fix)14 * strength * delta;
-					if (ExpansionActors.ClearPath(transform.position, target)) { transform.position = target; shape.UpdatePhysicsPositions(); }
+					if (ExpansionActors.ClearPath(transform.position, target, null)) { transform.position = target; shape.UpdatePhysicsPositions(); }
 				}
 			}
 			StickyRoundedRectangle rounded = body == null ? null : body.GetComponent<StickyRoundedRectangle>();
@@ -346,7 +346,7 @@ public sealed class PlacedGadget : MonoUpdatable
 				// Projectiles have their velocity replaced, not added to.
 				body.velocity = direction * (Fix)120 * strength;
 			}
-			if (player != null && ExpansionMath.InFan(player.position - Center, direction, scale) && ExpansionActors.ClearPath(Center, player.position))
+			if (player != null && ExpansionMath.InFan(player.position - Center, direction, scale) && ExpansionActors.ClearPath(Center, player.position, null))
 			{
 				// Players gain at most 16 × strength per second, and only while their speed along
 				// the fan is below 10 × strength.

@@ -378,4 +378,21 @@ namespace BoplArsenal
     [HarmonyPatch(typeof(SlimeController), "UpdateSim")]
     internal static class FrozenPlayerControls
     { private static bool Prefix(SlimeController __instance) { LivingStatus status = __instance.GetComponent<LivingStatus>(); return status == null || !status.PlayerFrozen; } }
+    [HarmonyPatch(typeof(PlayerBody), "UpdateSim")]
+    internal static class FrozenPlayerMomentum
+    {
+        static void Postfix(PlayerBody __instance, Fix __0)
+        {
+            LivingStatus status = __instance.GetComponent<LivingStatus>();
+            if (status == null || !status.PlayerFrozen) return;
+            SlimeController slime = __instance.GetComponent<SlimeController>();
+            // Returns without scaling when this player's time is stopped. Otherwise the factor
+            // would compound on ticks where no damping was applied.
+            if (GameTime.FixedDeltaTime(slime.playerNumber, __0) <= Fix.Zero) return;
+            // Each tick multiplies external velocity by 0.999/0.95, about 1.0516. This undoes a
+            // 0.95 per-tick damping that the base update is taken to apply, so the net decay
+            // becomes 0.999 and a frozen player keeps almost all of its momentum.
+            __instance.externalVelocity *= (Fix)0.999m / (Fix)0.95m;
+        }
+    }
 }
