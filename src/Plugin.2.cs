@@ -327,6 +327,7 @@ namespace BoplArsenal
                 if (oldSize > 0 && __instance.selectionCircle != null)
                     __instance.selectionCircle.localScale *= layout.EntrySize / oldSize;
                 Log.LogInfo("Ability grid fitted: " + ___grid.Length + " entries, " + __instance.columns + " columns, " + layout.Rows + " rows.");
+                AbilityPager.Install(__instance, ___grid);
             }
         }
 

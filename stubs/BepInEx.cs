@@ -71,6 +71,12 @@ namespace BepInEx.Bootstrap
                 ManagerObject = new GameObject("BepInEx_Manager");
                 UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
             }
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+            {
+                // A plug-in's own dependencies sit beside it in the plugins folder.
+                string candidate = Path.Combine(Paths.PluginPath, new AssemblyName(e.Name).Name + ".dll");
+                return File.Exists(candidate) ? Assembly.LoadFrom(candidate) : null;
+            };
             Assembly assembly = Assembly.LoadFrom(dllPath);
             var loaded = new List<BaseUnityPlugin>();
             foreach (Type type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null))

@@ -454,7 +454,7 @@ public class ShootScaleChange : RayGun
         IPhysicsCollider target = hit && hit.pp.fixTrans != null ? hit.pp.fixTrans.GetComponent<IPhysicsCollider>() : null;
         if (target != null && ScaleChangerPrefab != null) target.Scale *= ScaleChangerPrefab.multiplier;
     }
-    public void spawnRayCastEffect(Vector2 start, Vector2 direction, float distance, bool hitSomething, bool isFirstRay) => Rays.Add((start, direction, distance));
+    public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool hitSomething, bool isFirstRay) => Rays.Add((start, dir, dist));
 }
 
 /// <summary>The duplicator ray: copies what it hits.</summary>
@@ -469,7 +469,7 @@ public class ShootDuplicator : RayGun
         hasFired = true;
         if (hit && hit.pp.fixTrans != null) DuplicateObject(hit.pp.fixTrans.gameObject);
     }
-    public void spawnRayCastEffect(Vector2 start, Vector2 direction, float distance, bool hitSomething, bool isFirstRay) => Rays.Add((start, direction, distance));
+    public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool hitSomething, bool isFirstRay) => Rays.Add((start, dir, dist));
 
     /// <summary>Places a copy of the object beside it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -494,7 +494,7 @@ public class ShootQuantum : RayGun
         Cast(firepointFIX, directionFIX, alreadyHitWater);
         hasFired = true;
     }
-    public void spawnRayCastEffect(Vector2 start, Vector2 direction, float distance, bool hitSomething, Vec2 normal, bool isFirstRay) => Rays.Add((start, direction, distance));
+    public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool hitSomething, Vec2 normal, bool isFirstRay) => Rays.Add((start, dir, dist));
 }
 
 /// <summary>The "throw" ability: lifts the platform under the caster and throws it as a boulder.</summary>

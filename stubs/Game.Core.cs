@@ -95,7 +95,7 @@ public class Updater : MonoBehaviour
 public static class GameTime
 {
     public static Fix FixedTimeStep => Updater.standardFixedDeltaTime;
-    /// <summary>The time scale of players caught in a time stop: zero while it lasts.</summary>
+    /// <summary>How fast the players' world runs: one, less in slow motion.</summary>
     public static Fix PlayerTimeScale = Fix.One;
     static Fix stopRemaining;
     static readonly HashSet<int> protectedPlayers = new HashSet<int>();
@@ -104,7 +104,6 @@ public static class GameTime
     public static void StopTime(Fix duration, int caster)
     {
         stopRemaining = duration; protectedPlayers.Clear(); protectedPlayers.Add(caster);
-        PlayerTimeScale = Fix.Zero;
     }
     /// <summary>The step a player's own clock moves: none while time is stopped, unless the player is protected.</summary>
     public static Fix FixedDeltaTime(int playerId, Fix deltaTime)
@@ -117,7 +116,7 @@ public static class GameTime
         stopRemaining -= deltaTime;
         if (stopRemaining <= Fix.Zero) Reset();
     }
-    internal static void Reset() { stopRemaining = Fix.Zero; protectedPlayers.Clear(); PlayerTimeScale = Fix.One; }
+    internal static void Reset() { stopRemaining = Fix.Zero; protectedPlayers.Clear(); }
 }
 
 /// <summary>The fixed-point position and rotation of an object, mirrored onto its Unity transform.</summary>

@@ -432,9 +432,9 @@ public class DetPhysics : MonoBehaviour
     public void DestroyRoundedRect(PhysicsParent physicsParent) => roundedRects.Remove(physicsParent.instanceId);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RemoveCircleFromComposite(int id, CompositeBody body) => DetachFromComposite(circles, body.circleIds, id, body);
+    public void RemoveCircleFromComposite(int id, CompositeBody b) => DetachFromComposite(circles, b.circleIds, id, b);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RemoveBoxFromComposite(int id, CompositeBody body) => DetachFromComposite(boxes, body.boxIds, id, body);
+    public void RemoveBoxFromComposite(int id, CompositeBody b) => DetachFromComposite(boxes, b.boxIds, id, b);
     void DetachFromComposite<T>(ColliderList<T> list, List<int> ids, int id, CompositeBody body) where T : struct
     {
         ids.Remove(id);
@@ -568,8 +568,8 @@ public interface IPhysicsCollider
     PhysicsParent GetPhysicsParent();
     bool IsComposite();
     void UpdatePhysicsPositions();
-    void SetRelativePositionOfChildBody(Vec2 relativePosition, Vec2 compositeOrigin);
-    void SetRelativeOrientationOfChildBody(Fix relativeOrientation);
+    void SetRelativePositionOfChildBody(Vec2 relativePos, Vec2 relativeRightVector);
+    void SetRelativeOrientationOfChildBody(Fix rotation);
     /// <summary>Whether the solver separates this collider from others (a trigger only reports).</summary>
     bool IsSolid { get; }
     List<ICollisionCallback> Callbacks { get; }
@@ -596,7 +596,7 @@ public abstract class DPhysicsShape : MonoUpdatable, IPhysicsCollider
     protected void Awake() { Updater.RegisterUpdatable(this); }
     public override void Init() { if (!manuallyCallInit) Initialize(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Initialize()
+    public virtual void Initialize()
     {
         if (initHasBeenCalled || DetPhysics.Get() == null) return;
         int id = DetPhysics.Get().Register(this);
@@ -654,24 +654,30 @@ public abstract class DPhysicsShape : MonoUpdatable, IPhysicsCollider
     }
     public void UpdateLayer() { if (initHasBeenCalled) UpdateShape(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetRelativePositionOfChildBody(Vec2 relativePosition, Vec2 compositeOrigin)
+    /// <summary>Places a composite member: its offset and its right vector, both in the composite's frame.</summary>
+    public virtual void SetRelativePositionOfChildBody(Vec2 relativePos, Vec2 relativeRightVector)
     {
-        Ref().relativePos = relativePosition;
+        Ref().relativePos = relativePos;
+        Ref().relativeOrientation = Fix.Atan2(relativeRightVector.y, relativeRightVector.x);
         CompositeBody parent = Ref().compositeParent;
-        if (parent != null) position = parent.position + Vec2.ComplexMul(new Vec2(parent.combinedBody.orientation), relativePosition);
+        if (parent != null) position = parent.position + Vec2.ComplexMul(new Vec2(parent.combinedBody.orientation), relativePos);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetRelativeOrientationOfChildBody(Fix relativeOrientation)
+    public virtual void SetRelativeOrientationOfChildBody(Fix rotation)
     {
-        Ref().relativeOrientation = relativeOrientation;
+        Ref().relativeOrientation = rotation;
         CompositeBody parent = Ref().compositeParent;
-        if (parent != null) rotation = parent.combinedBody.orientation + relativeOrientation;
+        if (parent != null) this.rotation = parent.combinedBody.orientation + rotation;
     }
 }
 
 public class DPhysicsCircle : DPhysicsShape
 {
     public Fix radius = Fix.One;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void SetRelativePositionOfChildBody(Vec2 relativePos, Vec2 relativeRightVector) => base.SetRelativePositionOfChildBody(relativePos, relativeRightVector);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void SetRelativeOrientationOfChildBody(Fix rotation) => base.SetRelativeOrientationOfChildBody(rotation);
     public override Shape shape => Shape.Circle;
     protected override int Index() => DetPhysics.Get().circles.ColliderIndex(pp.instanceId);
     protected override ref PhysicsBody BodyRef(int i) => ref DetPhysics.Get().circles.physicsBodies[i];
@@ -686,6 +692,12 @@ public class DPhysicsCircle : DPhysicsShape
 
 public class DPhysicsBox : DPhysicsShape
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Initialize() => base.Initialize();
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void SetRelativePositionOfChildBody(Vec2 relativePos, Vec2 relativeRightVector) => base.SetRelativePositionOfChildBody(relativePos, relativeRightVector);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void SetRelativeOrientationOfChildBody(Fix rotation) => base.SetRelativeOrientationOfChildBody(rotation);
     [SerializeField] Vec2 extents = new Vec2(Fix.One / 2, Fix.One / 2);
     public override Shape shape => Shape.Box;
     public Box physicsBox => initHasBeenCalled && Index() >= 0 ? DetPhysics.Get().boxes.colliders[Index()] : new Box { center = position, extents = CalcExtents(), right = right };

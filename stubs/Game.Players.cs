@@ -436,12 +436,13 @@ public class PlayerBody : MonoUpdatable
 }
 
 /// <summary>What kills a slime, and the kill itself.</summary>
-public class PlayerCollision : MonoUpdatable, ICollisionCallback
+public class PlayerCollision : MonoUpdatable, ICollisionCallback, IPlayerIdHolder
 {
     void Awake() { Updater.RegisterUpdatable(this); }
     public override void Init() { GetComponent<DPhysicsShape>()?.RegisterCollisionCallback(this); }
     public override void UpdateSim(Fix simDeltaTime) { }
-    public int GetPlayerId() => GetComponent<SlimeController>()?.playerNumber ?? GetComponent<IPlayerIdHolder>()?.GetPlayerId() ?? -1;
+    public int GetPlayerId() => GetComponent<SlimeController>()?.playerNumber ?? -1;
+    public void SetPlayerId(int id) { SlimeController slime = GetComponent<SlimeController>(); if (slime != null) slime.playerNumber = id; }
     public void OnCollide(CollisionInformation collision) => KillPlayerOnCollision(collision);
 
     /// <summary>Explosions and deadly abilities of other players kill; returns whether this one did.</summary>

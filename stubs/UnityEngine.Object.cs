@@ -166,9 +166,11 @@ namespace UnityEngine
 
         public static GameObject Find(string name) => live.OfType<GameObject>().FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name);
 
+        internal bool destroying;
         internal override void DestroyNow()
         {
-            if (destroyed) return;
+            if (destroyed || destroying) return;
+            destroying = true;
             if (activeInHierarchy) Lifecycle.ActivationChanged(this, false, true);
             foreach (Transform child in transformComponent.children.ToArray()) child.gameObject.DestroyNow();
             foreach (Component c in components.ToArray()) c.DestroyNow();
@@ -205,7 +207,7 @@ namespace UnityEngine
         {
             if (destroyed) return;
             BeforeDestroy();
-            if (this is Transform && owner != null && !owner.destroyed) { owner.DestroyNow(); return; }
+            if (this is Transform && owner != null && !owner.destroyed && !owner.destroying) { owner.DestroyNow(); return; }
             if (Lifecycle.IsAwake(this) && owner != null && owner.activeInHierarchy && this is Behaviour b && b.enabled) Lifecycle.Send(this, "OnDisable");
             if (Lifecycle.IsAwake(this)) Lifecycle.Send(this, "OnDestroy");
             owner?.components.Remove(this);

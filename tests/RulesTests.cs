@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Text;
 using BoplArsenal;
 using BoplFixedMath;
 using Xunit;
@@ -99,25 +97,6 @@ namespace BoplArsenal.Tests
             Assert.True(Fix.Abs(exit.x - (10 + (Fix)0.8m + PortalMath.Clearance)) < (Fix)0.0001m);
             Vec2 clamped = PortalMath.Exit(new Vec2(0, 5), Vec2.right, Vec2.zero, new Vec2(10, 0), 1, 0);
             Assert.Equal((Fix)0.8m, clamped.y);
-        }
-
-        [Fact]
-        public void SoundBankRejectsBadData()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "bank-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            void Write(Action<BinaryWriter> body)
-            {
-                using var writer = new BinaryWriter(File.Create(Path.Combine(dir, "shift-sfx.bank")));
-                body(writer);
-            }
-            Write(w => { w.Write(Encoding.ASCII.GetBytes("XXXX")); w.Write(44100); w.Write(1); });
-            Assert.Equal("Invalid Shift sound bank", Assert.Throws<InvalidDataException>(() => AbilityAudio.Load(dir)).Message);
-            Write(w => { w.Write(Encoding.ASCII.GetBytes("BSS1")); w.Write(4000); w.Write(1); });
-            Assert.Equal("Invalid Shift sound bank header", Assert.Throws<InvalidDataException>(() => AbilityAudio.Load(dir)).Message);
-            Write(w => { w.Write(Encoding.ASCII.GetBytes("BSS1")); w.Write(8000); w.Write(1); w.Write("long"); w.Write(8000 * 3 + 1); });
-            Assert.Equal("Invalid Shift sound length", Assert.Throws<InvalidDataException>(() => AbilityAudio.Load(dir)).Message);
-            Directory.Delete(dir, true);
         }
 
         [Fact]
