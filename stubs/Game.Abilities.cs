@@ -131,17 +131,17 @@ public class PlatformTransform : MonoUpdatable, IAbilityComponent
     {
         if (state == State.Leaving) return;
         timePassed += GameTime.FixedDeltaTime(info.playerId, simDeltaTime);
-        if (timePassed >= exitTime) beginEjection();
+        if (timePassed < exitTime) return;
+        state = State.Leaving;
+        GetComponent<SpriteAnimator>().beginAnimThenDoAction(animData.GetAnimation("ToExit"), beginEjection);
     }
 
-    /// <summary>The slime leaves the platform from its top and the platform goes away.</summary>
+    /// <summary>The slime pops out on top of its platform, which stays in the level.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     void beginEjection()
     {
-        if (state == State.Leaving) return;
-        state = State.Leaving;
-        Vec2 at = StickyRect != null ? StickyRect.PositionFromLocalPlayerPos(Fix.Zero, info.radius) : info.position;
-        if (StickyRect != null) Updater.DestroyFix(StickyRect.gameObject);
+        if (StickyRect == null) return;
+        Vec2 at = StickyRect.GetClosestPoint(StickyRect.GetGroundBody().position + Vec2.up * (Fix)100L) + Vec2.up * info.radius;
         StickyRect = null;
         ExitAbility(new AbilityExitInfo { position = at, radius = info.radius });
     }

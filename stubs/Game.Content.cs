@@ -275,6 +275,51 @@ public static class GameContent
         Spawn(PlatformPrefab("Ground", new Vec2((Fix)14L, (Fix)2L), Fix.One, Fix.Zero), new Vec2(Fix.Zero, (Fix)(-5L)));
         Spawn(PlatformPrefab("Left platform", new Vec2((Fix)3L, (Fix)0.5m), (Fix)0.5m, Fix.Zero), new Vec2((Fix)(-9L), (Fix)4L));
         Spawn(PlatformPrefab("Right platform", new Vec2((Fix)3L, (Fix)0.5m), (Fix)0.5m, Fix.Zero), new Vec2((Fix)9L, (Fix)4L));
+        GameSessionHandler.SpawnPlayers();
+    }
+
+    /// <summary>A player's slime: body, movement, collision, its ability instances and their ready indicators.</summary>
+    public static SlimeController SpawnSlime(GameSessionHandler.Seat seat)
+    {
+        var go = new GameObject("Player " + seat.id);
+        go.SetActive(false);
+        go.layer = LayerMask.NameToLayer("Player");
+        go.AddComponent<FixTransform>();
+        SpriteRenderer sprite = go.AddComponent<SpriteRenderer>();
+        sprite.sprite = Blank("Slime"); sprite.sortingOrder = 10;
+        sprite.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
+        sprite.sharedMaterial.SetColor("_ShadowColor", seat.shadowColor);
+        SlimeController slime = go.AddComponent<SlimeController>();
+        slime.playerNumber = seat.id; slime.HierarchyNumber = 10 + seat.id * 10;
+        slime.animData = Animations("Slime", "idle");
+        go.AddComponent<PlayerPhysics>().HierarchyNumber = slime.HierarchyNumber + 1;
+        go.AddComponent<PlayerBody>().HierarchyNumber = slime.HierarchyNumber + 2;
+        DPhysicsCircle circle = go.AddComponent<DPhysicsCircle>();
+        circle.radius = (Fix)0.5m; circle.isTrigger = true; circle.HierarchyNumber = slime.HierarchyNumber + 3;
+        go.AddComponent<PlayerCollision>().HierarchyNumber = slime.HierarchyNumber + 4;
+        var player = new Player(seat.id, seat.team) { Color = sprite.material, slime = slime };
+        PlayerHandler.Get().AddPlayer(player);
+        go.SetActive(true);
+        go.GetComponent<FixTransform>().position = seat.spawn;
+
+        slime.AbilityReadyIndicators = new AbilityReadyIndicator[seat.abilities.Length];
+        for (int slot = 0; slot < seat.abilities.Length; slot++)
+        {
+            var indicator = new GameObject("Ability ready indicator " + (slot + 1), typeof(SpriteRenderer), typeof(AbilityReadyIndicator), typeof(FollowTransform));
+            indicator.GetComponent<SpriteRenderer>().sortingOrder = 20;
+            FollowTransform follow = indicator.GetComponent<FollowTransform>();
+            follow.Leader = go.transform; follow.offset = new Vector3(slot - (seat.abilities.Length - 1) / 2f, 1.2f, 0);
+            slime.AbilityReadyIndicators[slot] = indicator.GetComponent<AbilityReadyIndicator>();
+        }
+        for (int slot = 0; slot < seat.abilities.Length; slot++)
+        {
+            NamedSprite choice = seat.abilities[slot];
+            GameObject instance = FixTransform.InstantiateFixed(choice.associatedGameObject, seat.spawn);
+            instance.SetActive(false);
+            typeof(SlimeController).GetField("nextAbiltityToChangeOnPickup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(slime, slot);
+            slime.AddAbility(instance.GetComponent<AbilityMonoBehaviour>(), choice.sprite, choice.associatedGameObject);
+        }
+        return slime;
     }
     static void Spawn(GameObject prefab, Vec2 at) { FixTransform.InstantiateFixed(prefab, at); Object.DestroyImmediate(prefab); }
 }

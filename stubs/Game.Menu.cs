@@ -196,8 +196,19 @@ public static class NetworkTools
 
 public class GameSessionHandler : MonoBehaviour
 {
+    /// <summary>A seat in the lobby: who plays, on which team, in which colour, with which abilities.</summary>
+    public struct Seat { public int id, team; public Color shadowColor; public Vec2 spawn; public NamedSprite[] abilities; }
+    /// <summary>The lobby that character select fills before a match.</summary>
+    public static readonly List<Seat> lobby = new List<Seat>();
+
+    /// <summary>Puts every seat of the lobby into the level as a slime holding its abilities.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void SpawnPlayers() { GameSession.inMenus = false; }
+    public static void SpawnPlayers()
+    {
+        GameSession.inMenus = false;
+        PlayerHandler.Get().Clear();
+        foreach (Seat seat in lobby) GameContent.SpawnSlime(seat);
+    }
 }
 
 /// <summary>The game's "Random" ability: draws another ability from the list.</summary>

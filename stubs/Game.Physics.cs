@@ -317,7 +317,7 @@ public class DetPhysics : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SyncAllPhysicsObjectsToFixTransformPosition()
     {
-        for (int i = 0; i < circles.Count; i++) { FixTransform t = circles.physicsParents[i].fixTrans; if (t != null && !circles.physicsBodies[i].IsComposite()) circles.colliders[i].center = t.position; }
+        for (int i = 0; i < circles.Count; i++) { FixTransform t = circles.physicsParents[i].fixTrans; if (t != null && !circles.physicsBodies[i].IsComposite()) { circles.colliders[i].center = t.position; circles.physicsBodies[i].orientation = t.rotation; } }
         for (int i = 0; i < boxes.Count; i++) { FixTransform t = boxes.physicsParents[i].fixTrans; if (t != null && !boxes.physicsBodies[i].IsComposite()) { boxes.colliders[i].center = t.position; boxes.colliders[i].SetRotation(t.rotation); boxes.physicsBodies[i].orientation = t.rotation; } }
         for (int i = 0; i < roundedRects.Count; i++) { FixTransform t = roundedRects.physicsParents[i].fixTrans; if (t != null && !roundedRects.physicsBodies[i].IsComposite()) { roundedRects.colliders[i].box.center = t.position; roundedRects.colliders[i].SetRotation(t.rotation); roundedRects.physicsBodies[i].orientation = t.rotation; } }
     }

@@ -303,9 +303,8 @@ public class PlayerPhysics : MonoUpdatable
         {
             Fix slip = attachedGround.platformType == PlatformType.Ice ? IcePlatformSlipperyness01 : PlatformSlipperyness01;
             groundedSpeed = groundedSpeed * slip + inputVector.x * Speed * (Fix.One - slip);
-            localPlatformPos += groundedSpeed * dt;
             Fix around = attachedGround.Circumference();
-            if (around > Fix.Zero) localPlatformPos = (localPlatformPos % around + around) % around;
+            if (around > Fix.Zero) localPlatformPos = ((localPlatformPos + groundedSpeed * dt / around) % Fix.One + Fix.One) % Fix.One;
             AlignToGround();
             return;
         }
@@ -530,8 +529,8 @@ public interface IPlatformAttachable
 }
 
 /// <summary>
-/// A platform players stick to. Positions on it are measured along its surface ("local player
-/// position"): from the right end of the top edge, counter-clockwise around the rounded rectangle.
+/// A platform players stick to. Positions on it ("local player positions") are fractions of the
+/// way around its surface, from 0 at the right end of the top edge, counter-clockwise, to 1.
 /// </summary>
 public class StickyRoundedRectangle : MonoUpdatable
 {
@@ -555,7 +554,12 @@ public class StickyRoundedRectangle : MonoUpdatable
     public Vec2 GetClosestPoint(Vec2 point) { Closest(point, out Vec2 at, out _, out _); return at; }
     public Vec2 currentNormal(Vec2 point) { Closest(point, out _, out Vec2 normal, out _); return normal; }
     public Vec2 currentNormal(PlayerBody body) => currentNormal(body.position);
-    public Fix LocalPlayerPosFromPos(Vec2 point, Fix offset) { Closest(point, out _, out _, out Fix s); return s; }
+    public Fix LocalPlayerPosFromPos(Vec2 point, Fix offset)
+    {
+        Closest(point, out _, out _, out Fix s);
+        Fix around = Circumference();
+        return around > Fix.Zero ? s / around : Fix.Zero;
+    }
 
     /// <summary>The surface point nearest to p, its outward normal and its position along the surface.</summary>
     void Closest(Vec2 p, out Vec2 at, out Vec2 normal, out Fix s)
@@ -600,7 +604,7 @@ public class StickyRoundedRectangle : MonoUpdatable
     public Vec2 PositionFromLocalPlayerPos(Fix localPos, Fix offset)
     {
         Fix around = Circumference();
-        Fix s = around > Fix.Zero ? (localPos % around + around) % around : Fix.Zero;
+        Fix s = ((localPos % Fix.One + Fix.One) % Fix.One) * around;
         Vec2 c, n;
         Fix[] pieces = { (Fix)2L * Ex, QuarterArc, (Fix)2L * Ey, QuarterArc, (Fix)2L * Ex, QuarterArc, (Fix)2L * Ey, QuarterArc };
         int piece = 0;

@@ -463,7 +463,7 @@ namespace UnityEngine
             Type type = value.GetType();
             if (type.IsPrimitive || type.IsEnum) return value;
             if (!type.IsDefined(typeof(SerializableAttribute), false)) return value;
-            object clone = type.IsValueType ? value : Activator.CreateInstance(type, true);
+            object clone = type.IsValueType ? value : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
             for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (!f.IsNotSerialized) f.SetValue(clone, CopyValue(f.GetValue(value), map));
