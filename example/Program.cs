@@ -30,13 +30,13 @@ public static class ExampleHost
     }
 
     /// <summary>Character select picks from "AbilityIcons" by name; the level then spawns the lobby.</summary>
-    public static void StartMatch(string ability)
+    public static void StartMatch(string ability, string opponentAbility = "Magnet gun")
     {
         NamedSpriteList icons = GameContent.AbilityIcons;
         NamedSprite Pick(string name) => icons.sprites[icons.IndexOf(name)];
         GameSessionHandler.lobby.Clear();
         GameSessionHandler.lobby.Add(new GameSessionHandler.Seat { id = 1, team = 1, shadowColor = new Color(0.9f, 0.2f, 0.2f), spawn = new Vec2((Fix)(-2L), Fix.Zero), abilities = new[] { Pick(ability) } });
-        GameSessionHandler.lobby.Add(new GameSessionHandler.Seat { id = 2, team = 2, shadowColor = new Color(0.2f, 0.4f, 0.9f), spawn = new Vec2((Fix)2L, Fix.Zero), abilities = new[] { Pick("Magnet gun") } });
+        GameSessionHandler.lobby.Add(new GameSessionHandler.Seat { id = 2, team = 2, shadowColor = new Color(0.2f, 0.4f, 0.9f), spawn = new Vec2((Fix)2L, Fix.Zero), abilities = new[] { Pick(opponentAbility) } });
         SceneManager.LoadScene(GameContent.LevelScene);
     }
 

@@ -148,16 +148,31 @@ public class PlatformTransform : MonoUpdatable, IAbilityComponent
     public void ExitAbility(AbilityExitInfo exitInfo) => ability.ExitAbility(exitInfo);
 }
 
-/// <summary>The "Magnet gun": pulls the aimed-at object toward the caster.</summary>
-public class MagnetGun : MonoUpdatable, IAbilityComponent
+/// <summary>A game ability that lasts while its button is held and hands the slime back where it is when released.</summary>
+public abstract class HeldAbility : MonoUpdatable, IAbilityComponent
 {
-    Ability ability;
-    void Awake() { Updater.RegisterUpdatable(this); ability = GetComponent<Ability>(); }
+    protected Ability ability;
+    protected PlayerInfo cast;
+    protected void Awake() { Updater.RegisterUpdatable(this); ability = GetComponent<Ability>(); }
     public override void Init() { }
     public void OnScaleChanged(Fix scaleMultiplier) { }
-    public void OnEnterAbility() { AudioManager.Get()?.Play("magnetEnter"); }
-    public override void UpdateSim(Fix simDeltaTime) { }
-    public void ExitAbility(AbilityExitInfo exitInfo) => ability.ExitAbility(exitInfo);
+    public virtual void OnEnterAbility() { cast = ability.GetPlayerInfo(); }
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        Player player = PlayerHandler.Get().GetPlayer(cast.playerId);
+        if (player == null || player.AbilityButtonIsDown(cast.AbilityButtonUsedIndex012)) return;
+        Released();
+        ExitAbility(new AbilityExitInfo { position = GetComponent<FixTransform>().position, radius = cast.radius, isFacingRight = cast.isFacingRight });
+    }
+    /// <summary>What the ability does as its button comes up.</summary>
+    protected virtual void Released() { }
+    public virtual void ExitAbility(AbilityExitInfo exitInfo) => ability.ExitAbility(exitInfo);
+}
+
+/// <summary>The "Magnet gun": the caster aims a magnet while the button is held.</summary>
+public class MagnetGun : HeldAbility
+{
+    public override void OnEnterAbility() { base.OnEnterAbility(); AudioManager.Get()?.Play("magnetEnter"); }
 }
 
 public class BowTransform : MonoUpdatable
@@ -168,52 +183,57 @@ public class BowTransform : MonoUpdatable
     public override void UpdateSim(Fix simDeltaTime) { }
 }
 
-/// <summary>The "Grenade" throw: holds an item and throws it with the charged force.</summary>
-public class ThrowItem2 : MonoUpdatable, IAbilityComponent
+/// <summary>The "Grenade" throw: charges while held and throws its item along the aim on release.</summary>
+public class ThrowItem2 : HeldAbility
 {
     public AnimationData animData;
     public BoplBody ItemPrefab;
     public Fix ThrowForceGainSpeed = (Fix)2L, minThrowForce = (Fix)10L, maxThrowForce = (Fix)60L;
     public Fix minIndicatorSize = (Fix)0.5m, maxIndicatorSize = (Fix)1.5m;
-    Ability ability;
-    void Awake() { Updater.RegisterUpdatable(this); ability = GetComponent<Ability>(); }
-    public override void Init() { }
-    public void OnScaleChanged(Fix scaleMultiplier) { }
-    public void OnEnterAbility() { }
-    public override void UpdateSim(Fix simDeltaTime) { }
-    public void ExitAbility(AbilityExitInfo exitInfo) => ability.ExitAbility(exitInfo);
+    Fix held;
+    public override void OnEnterAbility() { base.OnEnterAbility(); held = Fix.Zero; }
+    public override void UpdateSim(Fix simDeltaTime) { held += simDeltaTime; base.UpdateSim(simDeltaTime); }
+    protected override void Released()
+    {
+        Player player = PlayerHandler.Get().GetPlayer(cast.playerId);
+        Fix force = Fix.Lerp(minThrowForce, maxThrowForce, Fix.Clamp01(held * ThrowForceGainSpeed));
+        BoplBody item = FixTransform.InstantiateFixed(ItemPrefab, GetComponent<FixTransform>().position + Vec2.up);
+        item.StartVelocity = Vec2.NormalizedSafe(player.AimVector()) * force / Fix.Max(ItemPrefab.StartingMass, (Fix)0.01m);
+        Grenade grenade = item.GetComponent<Grenade>();
+        if (grenade != null) grenade.hasBeenThrown = true;
+        AudioManager.Get()?.Play("throwSmallItem");
+    }
 }
 
-/// <summary>The "Push" ability: steers a platform.</summary>
-public class ControlPlatform : MonoUpdatable
+/// <summary>The "Push" ability: steers the platform it was cast on while held.</summary>
+public class ControlPlatform : HeldAbility
 {
     [SerializeField] AnimationData animData;
-    void Awake() { Updater.RegisterUpdatable(this); }
-    public override void Init() { }
-    public override void UpdateSim(Fix simDeltaTime) { }
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        Player player = PlayerHandler.Get().GetPlayer(cast.playerId);
+        BoplBody platform = cast.currentlyAttachedGround != null ? cast.currentlyAttachedGround.GetGroundBody() : null;
+        if (player != null && platform != null && platform.HasBeenInitialized) platform.velocity = player.InputVector() * (Fix)10L;
+        base.UpdateSim(simDeltaTime);
+    }
 }
 
 public struct PlatformColors { public PlatformType type; public Color light, medium, dark; }
 
-/// <summary>The "Drill": digs through platforms.</summary>
-public class Drill : MonoUpdatable, IAbilityComponent
+/// <summary>The "Drill": digs through platforms while held.</summary>
+public class Drill : HeldAbility
 {
     public Fix drillstr = (Fix)30L, minUndergroundSpeed = (Fix)15L;
     public PlatformColors[] platformDependentColors = new PlatformColors[0];
     [SerializeField] SpriteRenderer slimeTrail_dark, slimeTrail_medium, slimeTrail_light;
     [SerializeField] bool isUnderground;
     [SerializeField] StickyRoundedRectangle currentPlatform;
-    [SerializeField] Ability ability;
     [SerializeField] PlayerBody body;
     [SerializeField] PlayerInfo playerInfo;
     [SerializeField] Fix gravityStr = (Fix)1L, strongGravity = (Fix)2L;
-    void Awake() { Updater.RegisterUpdatable(this); ability = GetComponent<Ability>(); body = GetComponent<PlayerBody>(); }
-    public override void Init() { }
-    public void OnScaleChanged(Fix scaleMultiplier) { }
-    public void OnEnterAbility() { playerInfo = ability.GetPlayerInfo(); }
+    public override void OnEnterAbility() { base.OnEnterAbility(); playerInfo = cast; body = GetComponent<PlayerBody>(); currentPlatform = cast.currentlyAttachedGround; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void UpdateSim(Fix SimDeltaTime) { }
-    public void ExitAbility(AbilityExitInfo exitInfo) => ability.ExitAbility(exitInfo);
+    public override void UpdateSim(Fix SimDeltaTime) { base.UpdateSim(SimDeltaTime); }
 }
 
 /// <summary>The "Engine" pickup places a RocketEngine on a platform.</summary>
@@ -245,20 +265,19 @@ public class RocketEngine : MonoUpdatable, IPlatformAttachable
 }
 
 /// <summary>The "Spike" ability plants a SpikeAttack in the ground under the caster.</summary>
-public class Spike : MonoUpdatable, IAbilityComponent
+public class Spike : HeldAbility
 {
     public SpikeAttack spikePrefab;
     [SerializeField] SpikeAttack currentSpike;
-    [SerializeField] Ability ability;
     [SerializeField] PlayerPhysics playerPhysics;
-    void Awake() { Updater.RegisterUpdatable(this); ability = GetComponent<Ability>(); playerPhysics = GetComponent<PlayerPhysics>(); }
-    public override void Init() { }
-    public void OnScaleChanged(Fix scaleMultiplier) { }
-    public void OnEnterAbility() { CastSpike(); }
-    public override void UpdateSim(Fix simDeltaTime) { }
+    public override void OnEnterAbility() { base.OnEnterAbility(); playerPhysics = GetComponent<PlayerPhysics>(); CastSpike(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void CastSpike() { }
-    public void ExitAbility(AbilityExitInfo exitInfo) => ability.ExitAbility(exitInfo);
+    void CastSpike()
+    {
+        if (spikePrefab == null || cast.currentlyAttachedGround == null) return;
+        currentSpike = FixTransform.InstantiateFixed(spikePrefab, cast.position);
+        currentSpike.Initialize(cast.position, cast.currentlyAttachedGround);
+    }
 }
 
 public class SpikeAttack : MonoUpdatable, ICollisionCallback, IPlatformAttachable
@@ -497,26 +516,21 @@ public class ShootQuantum : RayGun
     public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool hitSomething, Vec2 normal, bool isFirstRay) => Rays.Add((start, dir, dist));
 }
 
-/// <summary>The "throw" ability: lifts the platform under the caster and throws it as a boulder.</summary>
-public class MachoThrow2 : MonoUpdatable, IAbilityComponent
+/// <summary>The "throw" ability: lifts the platform under the caster while held.</summary>
+public class MachoThrow2 : HeldAbility
 {
     public Fix maxDistToPickupAttachable = (Fix)3L;
     [SerializeField] SpriteRenderer boulderDummy;
-    Ability ability;
-    void Awake() { Updater.RegisterUpdatable(this); ability = GetComponent<Ability>(); }
-    public override void Init() { }
-    public void OnScaleChanged(Fix scaleMultiplier) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnEnterAbility()
+    public override void OnEnterAbility()
     {
-        PlayerInfo info = ability.GetPlayerInfo();
-        if (info.currentlyAttachedGround != null) pickUpNearbyAttachables(info.currentlyAttachedGround);
+        base.OnEnterAbility();
+        if (cast.currentlyAttachedGround != null) pickUpNearbyAttachables(cast.currentlyAttachedGround);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void pickUpNearbyAttachables(StickyRoundedRectangle srr) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void attachPickupedAttachableToBoulder(StickyRoundedRectangle boulderSrr) { }
-    public override void UpdateSim(Fix simDeltaTime) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ExitAbility(AbilityExitInfo exitInfo) => ability.ExitAbility(exitInfo);
+    public override void ExitAbility(AbilityExitInfo exitInfo) => base.ExitAbility(exitInfo);
 }

@@ -139,7 +139,9 @@ public static class GameContent
         list.sprites.Add(new NamedSprite("Grenade", Blank("Grenade icon"), grenade, false));
 
         GameObject push = MovingAbility("Push", typeof(ControlPlatform), hierarchy++);
-        SetPrivate(push.GetComponent<ControlPlatform>(), "animData", Animations("Push", "idle", "push"));
+        AnimationData pushAnimations = Animations("Push", "idle", "push");
+        pushAnimations.Add("groundPositions", Frames("Push groundPositions", 8, 4));
+        SetPrivate(push.GetComponent<ControlPlatform>(), "animData", pushAnimations);
         list.sprites.Add(new NamedSprite("Push", Blank("Push icon"), push, false));
 
         GameObject drill = MovingAbility("Drill", typeof(Drill), hierarchy++);

@@ -14,7 +14,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 [Serializable]
-public class NamedSprite
+public struct NamedSprite
 {
     public string name;
     public Sprite sprite;

@@ -304,7 +304,8 @@ public class PlayerPhysics : MonoUpdatable
             Fix slip = attachedGround.platformType == PlatformType.Ice ? IcePlatformSlipperyness01 : PlatformSlipperyness01;
             groundedSpeed = groundedSpeed * slip + inputVector.x * Speed * (Fix.One - slip);
             Fix around = attachedGround.Circumference();
-            if (around > Fix.Zero) localPlatformPos = ((localPlatformPos + groundedSpeed * dt / around) % Fix.One + Fix.One) % Fix.One;
+            // A positive speed runs clockwise: rightward on top of a platform.
+            if (around > Fix.Zero) localPlatformPos = ((localPlatformPos - groundedSpeed * dt / around) % Fix.One + Fix.One) % Fix.One;
             AlignToGround();
             return;
         }
@@ -624,8 +625,8 @@ public class StickyRoundedRectangle : MonoUpdatable
         return shape.box.ToWorld(c + n * (R + offset));
     }
 
-    /// <summary>The way along the surface at the body, counter-clockwise.</summary>
-    public Vec2 forwardsDirection(PlayerBody body) => Vec2.MulByI(currentNormal(body.position));
+    /// <summary>The way a positive ground speed runs along the surface at the body: clockwise.</summary>
+    public Vec2 forwardsDirection(PlayerBody body) => -Vec2.MulByI(currentNormal(body.position));
 }
 
 /// <summary>Moves a platform back toward its home pose.</summary>

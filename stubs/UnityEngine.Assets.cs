@@ -217,11 +217,21 @@ namespace UnityEngine
         bool isEnabled = true;
         public bool enabled { get => isEnabled; set => isEnabled = value; }
         Material shared;
-        public Material sharedMaterial { get => shared; set => shared = value; }
+        static Material defaultSprite;
+        /// <summary>As Unity: a sprite renderer starts with the default sprite material.</summary>
+        public Material sharedMaterial
+        {
+            get
+            {
+                if (shared == null && this is SpriteRenderer) shared = defaultSprite != null ? defaultSprite : defaultSprite = new Material(Shader.Find("Sprites/Default")) { name = "Sprites-Default" };
+                return shared;
+            }
+            set => shared = value;
+        }
         /// <summary>As Unity: the first read makes an instance of the shared material that this renderer alone uses.</summary>
         public Material material
         {
-            get { if (shared != null && !ownsMaterial) { shared = (Material)shared.CloneAsset(); ownsMaterial = true; } return shared; }
+            get { Material source = sharedMaterial; if (source != null && !ownsMaterial) { shared = (Material)source.CloneAsset(); ownsMaterial = true; } return shared; }
             set { shared = value; ownsMaterial = false; }
         }
         bool ownsMaterial;
