@@ -187,6 +187,9 @@ public static class SceneBounds
     public static Fix Camera_YMin = (Fix)(-26L);
     public static bool IsInSceneBounds(Vec2 position)
         => position.x >= BlastZone_XMin && position.x <= BlastZone_XMax && position.y <= BlastZone_YMax && position.y >= Camera_YMin;
+    /// <summary>Whether something at the position has left the level: into the water, or past a blast zone.</summary>
+    public static bool OutOfLevel(Vec2 position)
+        => (!Constants.isSpaceLevel && position.y < WaterHeight) || position.x < BlastZone_XMin || position.x > BlastZone_XMax || position.y > BlastZone_YMax;
 }
 
 public static class GameLobby

@@ -771,6 +771,8 @@ public class BoplBody : MonoUpdatable
     {
         if (!HasBeenInitialized) return;
         ref PhysicsBody b = ref Shape.Body;
+        // Loose bodies that leave the level are gone.
+        if (b.inverseMass > Fix.Zero && SceneBounds.OutOfLevel(position)) { Updater.DestroyFix(gameObject); return; }
         b.gravityScale = gravityScale; b.airDrag = airFriction01; b.rotationalDrag = rotationalDrag01;
         Fix scale = Shape.Scale;
         if (scale != prevScale && b.inverseMass > Fix.Zero && prevScale > Fix.Zero)

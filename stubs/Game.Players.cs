@@ -440,7 +440,12 @@ public class PlayerCollision : MonoUpdatable, ICollisionCallback, IPlayerIdHolde
 {
     void Awake() { Updater.RegisterUpdatable(this); }
     public override void Init() { GetComponent<DPhysicsShape>()?.RegisterCollisionCallback(this); }
-    public override void UpdateSim(Fix simDeltaTime) { }
+    /// <summary>A slime that falls into the water or leaves past a blast zone dies.</summary>
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        PlayerBody body = GetComponent<PlayerBody>();
+        if (body != null && SceneBounds.OutOfLevel(body.position)) killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID);
+    }
     public int GetPlayerId() => GetComponent<SlimeController>()?.playerNumber ?? -1;
     public void SetPlayerId(int id) { SlimeController slime = GetComponent<SlimeController>(); if (slime != null) slime.playerNumber = id; }
     public void OnCollide(CollisionInformation collision) => KillPlayerOnCollision(collision);
