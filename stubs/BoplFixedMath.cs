@@ -21,8 +21,6 @@ namespace BoplFixedMath
 
         Fix(long raw, bool isRaw) { m_rawValue = raw; }
         public Fix(double value) { m_rawValue = FromDouble(value); }
-        public static Fix FromRaw(long raw) => new Fix(raw, true);
-        public long RawValue => m_rawValue;
 
         static long FromDouble(double value) => (long)Math.Round(value * OneRaw);
 
@@ -86,7 +84,6 @@ namespace BoplFixedMath
             return sum;
         }
         public static Fix Cos(Fix a) => Sin(a + PiOver2);
-        public static Fix Tan(Fix a) => Sin(a) / Cos(a);
 
         public static Fix Atan(Fix z)
         {

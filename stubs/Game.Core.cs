@@ -56,7 +56,6 @@ public class Updater : MonoBehaviour
         seed = seed * 1664525u + 1013904223u;
         return min + (int)((seed >> 8) % (uint)(max - min));
     }
-    public static void SetSeed(uint value) { seed = value; }
 
     /// <summary>One simulation step: UpdateSim, then LateUpdateSim, on active updatables in HierarchyNumber order, then physics.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

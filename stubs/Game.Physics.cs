@@ -40,7 +40,6 @@ namespace PhysicsEngine
             Vec2 l = box.ToLocal(p);
             return box.ToWorld(new Vec2(Fix.Clamp(l.x, -box.extents.x, box.extents.x), Fix.Clamp(l.y, -box.extents.y, box.extents.y)));
         }
-        public static bool InsideBox(Box box, Vec2 p) { Vec2 l = box.ToLocal(p); return Fix.Abs(l.x) <= box.extents.x && Fix.Abs(l.y) <= box.extents.y; }
         public static Fix DistanceToRoundedRect(RoundedRect rr, Vec2 p) => Vec2.Distance(ClosestOnBox(rr.box, p), p) - rr.radius;
 
         /// <summary>Ray against circle: entry and exit distances.</summary>
@@ -797,7 +796,6 @@ public class BoplBody : MonoUpdatable
     public Fix InverseMass { get => Shape.inverseMass; set => Shape.inverseMass = value; }
     public Fix Scale => Shape == null ? Fix.One : Shape.Scale;
     public bool IsBeingHeld() => held;
-    public void Hold() { held = true; }
     public void Drop() { held = false; }
     public void AddForce(Vec2 force, ForceMode2D mode)
     {

@@ -7,22 +7,17 @@ namespace TMPro
 {
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Midline = 4610, Capline = 8706 }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
 
     public class TMP_FontAsset : ScriptableObject { public Material material; }
-    public class TMP_Text : MaskableGraphic
+    public class TMP_Text : Graphic
     {
         public virtual string text { get; set; } = "";
         public TMP_FontAsset font;
         public Material fontSharedMaterial;
         public float fontSize = 36, fontSizeMin = 18, fontSizeMax = 72;
-        public bool enableAutoSizing, enableWordWrapping = true, richText = true;
+        public bool enableAutoSizing, enableWordWrapping = true;
         public FontStyles fontStyle;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
-        public TextOverflowModes overflowMode;
-        public float characterSpacing, lineSpacing;
-        public void SetText(string value) { text = value; }
-        public void ForceMeshUpdate() { }
     }
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text { public int sortingOrder; }

@@ -10,19 +10,13 @@ namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public enum LineAlignment { View, TransformZ }
 
     public class Texture : Object
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
         public FilterMode filterMode;
-        public TextureWrapMode wrapMode;
     }
 
     public sealed class Texture2D : Texture
@@ -85,10 +79,8 @@ namespace UnityEngine
             for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
         }
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int width, int height) { this.width = width; this.height = height; pixels = new Color32[width * height]; return true; }
         internal void Load(int width, int height, Color32[] rows) { this.width = width; this.height = height; pixels = rows; }
         internal override Object CloneAsset() { var copy = (Texture2D)base.CloneAsset(); copy.pixels = (Color32[])pixels.Clone(); return copy; }
     }
@@ -118,7 +110,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         /// <summary>The pivot in pixels from the rect's bottom-left corner, as Unity reports it.</summary>
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
@@ -156,7 +147,6 @@ namespace UnityEngine
             if (!shaders.TryGetValue(name, out Shader shader) || shader == null) { shader = new Shader { name = name }; DontDestroyOnLoad(shader); shaders[name] = shader; }
             return shader;
         }
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -171,15 +161,8 @@ namespace UnityEngine
         public bool HasProperty(string name) => properties.ContainsKey(name);
         public void SetColor(string name, Color value) => properties[name] = value;
         public Color GetColor(string name) => properties.TryGetValue(name, out object v) ? (Color)v : (name == "_Color" ? Color.white : Color.clear);
-        public void SetFloat(string name, float value) => properties[name] = value;
-        public float GetFloat(string name) => properties.TryGetValue(name, out object v) ? (float)v : 0f;
-        public void SetInt(string name, int value) => properties[name] = (float)value;
         public void SetTexture(string name, Texture value) => properties[name] = value;
         public Texture GetTexture(string name) => properties.TryGetValue(name, out object v) ? (Texture)v : null;
-        public void SetVector(string name, Vector4 value) => properties[name] = value;
-        public void EnableKeyword(string keyword) => properties["keyword:" + keyword] = true;
-        public void DisableKeyword(string keyword) => properties.Remove("keyword:" + keyword);
-        public void CopyPropertiesFromMaterial(Material other) { foreach (var p in other.properties) properties[p.Key] = p.Value; }
         internal override Object CloneAsset() { var copy = new Material(this); copy.name = name + " (Instance)"; return copy; }
     }
 
@@ -192,11 +175,8 @@ namespace UnityEngine
         public Color32[] colors32 = new Color32[0];
         public Bounds bounds;
         public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; uv = new Vector2[0]; colors = new Color[0]; colors32 = new Color32[0]; }
-        public void SetVertices(List<Vector3> values) => vertices = values.ToArray();
         public void SetTriangles(List<int> values, int submesh) => triangles = values.ToArray();
         public void SetTriangles(int[] values, int submesh) => triangles = (int[])values.Clone();
-        public void SetUVs(int channel, List<Vector2> values) => uv = values.ToArray();
-        public void SetColors(List<Color> values) => colors = values.ToArray();
         public void MarkDynamic() { }
         public void RecalculateBounds()
         {
@@ -235,11 +215,8 @@ namespace UnityEngine
             set { shared = value; ownsMaterial = false; }
         }
         bool ownsMaterial;
-        public Material[] sharedMaterials { get => shared == null ? new Material[0] : new[] { shared }; set => shared = value.Length > 0 ? value[0] : null; }
         public int sortingLayerID;
         public int sortingOrder;
-        public string sortingLayerName { get => SortingLayer.IDToName(sortingLayerID); set => sortingLayerID = SortingLayer.NameToID(value); }
-        public bool isVisible => isEnabled && gameObject.activeInHierarchy;
         public Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
@@ -248,7 +225,6 @@ namespace UnityEngine
         static readonly List<string> layers = new List<string> { "Default" };
         public static int NameToID(string name) { int i = layers.IndexOf(name); if (i < 0) { layers.Add(name); i = layers.Count - 1; } return i; }
         public static string IDToName(int id) => id >= 0 && id < layers.Count ? layers[id] : "";
-        public static int GetLayerValueFromID(int id) => id;
     }
 
     public sealed class SpriteRenderer : Renderer
@@ -256,9 +232,7 @@ namespace UnityEngine
         public Sprite sprite;
         public Color color = Color.white;
         public bool flipX, flipY;
-        public SpriteDrawMode drawMode;
         public Vector2 size;
-        public SpriteMaskInteraction maskInteraction;
         public new Bounds bounds
         {
             get
@@ -280,11 +254,8 @@ namespace UnityEngine
         public float startWidth = 1, endWidth = 1, widthMultiplier = 1;
         public Color startColor = Color.white, endColor = Color.white;
         public int numCapVertices, numCornerVertices;
-        public LineTextureMode textureMode;
-        public LineAlignment alignment;
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
         public void SetPositions(Vector3[] positions) { points = (Vector3[])positions.Clone(); }
     }
 
@@ -321,7 +292,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Write("Warning", message);
         public static void LogError(object message) => Write("Error", message);
         public static void LogException(Exception exception) => Write("Exception", exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0) { }
     }
 
     public static class Application
@@ -330,7 +300,6 @@ namespace UnityEngine
         public static string dataPath = System.IO.Path.Combine(Environment.CurrentDirectory, "Game_Data");
         public static bool isPlaying => true;
         public static string version = "2.5.0";
-        public static int targetFrameRate = 60;
     }
 
     public static class Resources

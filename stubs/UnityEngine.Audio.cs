@@ -33,15 +33,14 @@ namespace UnityEngine
     public sealed class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float volume = 1, pitch = 1, spatialBlend, panStereo;
-        public bool loop, playOnAwake = true, mute;
+        public float volume = 1, pitch = 1, spatialBlend;
+        public bool loop, playOnAwake = true;
         bool playing, paused;
         float startedAt;
         /// <summary>True while playing and not paused; a clip that is not looped ends after its length.</summary>
         public bool isPlaying => playing && !paused && clip != null && (loop || (Time.unscaledTime - startedAt) * Mathf.Abs(pitch) < clip.length);
         public bool isPaused => paused;
         public void Play() { playing = true; paused = false; startedAt = Time.unscaledTime; }
-        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1) { clip = oneShot; Play(); }
         public void Stop() { playing = false; paused = false; }
         public void Pause() { if (playing) paused = true; }
         public void UnPause() { paused = false; }

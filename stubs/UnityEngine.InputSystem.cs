@@ -6,9 +6,7 @@ namespace UnityEngine.InputSystem
     public sealed class KeyControl
     {
         bool pressed, pressedBefore;
-        public bool isPressed => pressed;
         public bool wasPressedThisFrame => pressed && !pressedBefore;
-        public bool wasReleasedThisFrame => !pressed && pressedBefore;
         /// <summary>The host's hand on the key; the state it had is kept as the previous frame's.</summary>
         public void Set(bool down) { pressedBefore = pressed; pressed = down; }
     }
@@ -19,11 +17,8 @@ namespace UnityEngine.InputSystem
         readonly Dictionary<string, KeyControl> keys = new Dictionary<string, KeyControl>();
         KeyControl Key(string name) { if (!keys.TryGetValue(name, out KeyControl k)) keys[name] = k = new KeyControl(); return k; }
         public KeyControl f8Key => Key("f8");
-        public KeyControl escapeKey => Key("escape");
         public KeyControl leftArrowKey => Key("leftArrow");
         public KeyControl rightArrowKey => Key("rightArrow");
-        public KeyControl qKey => Key("q");
-        public KeyControl eKey => Key("e");
         public KeyControl this[string name] => Key(name);
     }
 }

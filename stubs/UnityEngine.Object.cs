@@ -28,7 +28,6 @@ namespace UnityEngine
         public Object() { live.Add(this); }
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public int GetInstanceID() => instanceId;
         public override string ToString() => name + " (" + GetType().Name + ")";
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => instanceId;
@@ -242,11 +241,8 @@ namespace UnityEngine
             coroutine.Step();
             return coroutine;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() { foreach (Coroutine c in EngineLoop.coroutines) if (ReferenceEquals(c.owner, this)) c.done = true; }
         public void Invoke(string methodName, float time) => StartCoroutine(Delayed(methodName, time));
         IEnumerator Delayed(string methodName, float time) { yield return new WaitForSeconds(time); Lifecycle.Send(this, methodName); }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }

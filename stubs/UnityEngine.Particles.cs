@@ -48,7 +48,6 @@ namespace UnityEngine
     public sealed class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode;
-        public float minParticleSize, maxParticleSize = 0.5f;
     }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -160,9 +159,7 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule { s = settings };
         public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule { s = settings };
 
-        public int particleCount => ages.Count;
         public bool isPlaying => playing;
-        public bool isEmitting => playing && settings.emission;
         public bool isStopped => !playing && ages.Count == 0;
 
         public void Play() => Play(true);

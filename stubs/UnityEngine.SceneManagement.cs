@@ -15,9 +15,6 @@ namespace UnityEngine.SceneManagement
         internal string sceneName;
         public string name => sceneName;
         public bool IsValid() => handle != 0;
-        public bool isLoaded { get { int h = handle; return h != 0 && SceneManager.loaded.Any(s => s.handle == h); } }
-        public int buildIndex => SceneManager.builders.Keys.ToList().IndexOf(sceneName);
-        public GameObject[] GetRootGameObjects() { Scene self = this; return Object.live.OfType<GameObject>().Where(g => !g.destroyed && g.transform.parent == null && g.scene == self).ToArray(); }
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public bool Equals(Scene other) => handle == other.handle;
@@ -41,7 +38,6 @@ namespace UnityEngine.SceneManagement
         public static void RegisterScene(string name, Action<Scene> build) { builders[name] = build; }
 
         public static Scene GetActiveScene() => active;
-        public static int sceneCount => loaded.Count;
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode)
@@ -74,6 +70,5 @@ namespace UnityEngine.SceneManagement
             if (go.transform.parent != null) throw new ArgumentException("Only root GameObjects can be moved to a scene.");
             go.scene = scene;
         }
-        public static bool SetActiveScene(Scene scene) { if (!loaded.Contains(scene)) return false; active = scene; return true; }
     }
 }

@@ -18,16 +18,13 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
         public void SetSiblingIndex(int index) { if (parentTransform == null) return; parentTransform.children.Remove(this); parentTransform.children.Insert(System.Math.Min(index, parentTransform.children.Count), this); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public Transform Find(string name)
         {
             foreach (Transform child in children) if (child.gameObject.name == name) return child;
             return null;
         }
-        public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t.parentTransform) if (t == other) return true; return false; }
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -61,7 +58,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
 
@@ -76,9 +72,7 @@ namespace UnityEngine
             Vector3 unrotated = Quaternion.Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(Divide(unrotated.x, localScale.x), Divide(unrotated.y, localScale.y), Divide(unrotated.z, localScale.z));
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public void Rotate(float x, float y, float z) => localRotation = localRotation * Quaternion.Euler(x, y, z);
-        public void Translate(Vector3 translation) => position += translation;
 
         /// <summary>Moves this transform's hierarchy and local state onto a replacement (AddComponent&lt;RectTransform&gt;).</summary>
         internal void TakeOver(Transform old)
@@ -102,9 +96,6 @@ namespace UnityEngine
             get => new Vector2(localPosition.x - AnchorReference().x, localPosition.y - AnchorReference().y);
             set { Vector2 reference = AnchorReference(); localPosition = new Vector3(value.x + reference.x, value.y + reference.y, localPosition.z); }
         }
-        public Vector3 anchoredPosition3D { get => anchoredPosition; set => anchoredPosition = value; }
-
-        public enum Axis { Horizontal, Vertical }
 
         Rect ParentRect() => parentTransform is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
         /// <summary>Where the anchors put the pivot in the parent's local space, before anchoredPosition.</summary>
@@ -133,12 +124,6 @@ namespace UnityEngine
         {
             get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
             set { Vector2 offsetMin = this.offsetMin; sizeDelta = value - offsetMin; anchoredPosition = offsetMin + Vector2.Scale(sizeDelta, pivot); }
-        }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Rect p = ParentRect();
-            if (axis == Axis.Horizontal) sizeDelta.x = size - p.width * (anchorMax.x - anchorMin.x);
-            else sizeDelta.y = size - p.height * (anchorMax.y - anchorMin.y);
         }
     }
 }

@@ -13,11 +13,7 @@ namespace UnityEngine
     {
         public RenderMode renderMode;
         public int sortingOrder;
-        public bool overrideSorting;
-        public float scaleFactor = 1;
-        public Canvas rootCanvas { get { Canvas found = this; for (Transform t = transform.parent; t != null; t = t.parent) { Canvas c = t.GetComponent<Canvas>(); if (c != null) found = c; } return found; } }
     }
-    public sealed class CanvasGroup : Behaviour { public float alpha = 1; public bool interactable = true, blocksRaycasts = true; }
 }
 
 namespace UnityEngine.Events
@@ -52,13 +48,10 @@ namespace UnityEngine.EventSystems
     public class PointerEventData : BaseEventData { public Vector2 position; }
     public interface IEventSystemHandler { }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public sealed class EventSystem : UIBehaviour
     {
         public static EventSystem current { get; set; }
         GameObject selected;
-        public GameObject currentSelectedGameObject => selected;
         public void SetSelectedGameObject(GameObject selected) { this.selected = selected; }
     }
 }
@@ -74,24 +67,17 @@ namespace UnityEngine.UI
         public bool raycastTarget = true;
         public Material material;
         public RectTransform rectTransform => transform as RectTransform;
-        public virtual void SetAllDirty() { }
     }
-    public class MaskableGraphic : Graphic { public bool maskable = true; }
 
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite;
         public Sprite overrideSprite { get => sprite; set => sprite = value; }
         public Type type;
         public bool preserveAspect;
         public float pixelsPerUnitMultiplier = 1;
-        public float fillAmount = 1;
-        public FillMethod fillMethod;
-        public void SetNativeSize() { if (sprite != null && rectTransform != null) rectTransform.sizeDelta = sprite.rect.size; }
     }
-    public class RawImage : MaskableGraphic { public Texture texture; }
 
     [Serializable]
     public struct ColorBlock
@@ -129,12 +115,9 @@ namespace UnityEngine.UI
     public sealed class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
         public ScaleMode uiScaleMode;
-        public ScreenMatchMode screenMatchMode;
         public Vector2 referenceResolution = new Vector2(800, 600);
         public float matchWidthOrHeight;
     }
     public class GraphicRaycaster : UIBehaviour { }
-    public class LayoutElement : UIBehaviour { public bool ignoreLayout; public float preferredWidth = -1, preferredHeight = -1; }
 }
