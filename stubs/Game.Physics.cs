@@ -245,7 +245,8 @@ public struct BeamBody
 public class DetPhysics : MonoBehaviour
 {
     static DetPhysics current;
-    public static DetPhysics Get() => current;
+    /// <summary>The level's physics; none once its level is gone.</summary>
+    public static DetPhysics Get() => current == null ? null : current;
 
     public ColliderList<Circle> circles = new ColliderList<Circle>();
     public ColliderList<Box> boxes = new ColliderList<Box>();
@@ -678,7 +679,7 @@ public class DPhysicsCircle : DPhysicsShape
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void SetRelativeOrientationOfChildBody(Fix rotation) => base.SetRelativeOrientationOfChildBody(rotation);
     public override Shape shape => Shape.Circle;
-    protected override int Index() => DetPhysics.Get().circles.ColliderIndex(pp.instanceId);
+    protected override int Index() => DetPhysics.Get() == null ? -1 : DetPhysics.Get().circles.ColliderIndex(pp.instanceId);
     protected override ref PhysicsBody BodyRef(int i) => ref DetPhysics.Get().circles.physicsBodies[i];
     protected override Vec2 Center { get => DetPhysics.Get().circles.colliders[Index()].center; set => DetPhysics.Get().circles.colliders[Index()].center = value; }
     protected override void UpdateShape()
@@ -702,7 +703,7 @@ public class DPhysicsBox : DPhysicsShape
     public Box physicsBox => initHasBeenCalled && Index() >= 0 ? DetPhysics.Get().boxes.colliders[Index()] : new Box { center = position, extents = CalcExtents(), right = right };
     public Vec2 CalcExtents() => extents * Scale;
     public void SetExtents(Vec2 halfExtents) { extents = halfExtents; if (initHasBeenCalled) UpdateShape(); }
-    protected override int Index() => DetPhysics.Get().boxes.ColliderIndex(pp.instanceId);
+    protected override int Index() => DetPhysics.Get() == null ? -1 : DetPhysics.Get().boxes.ColliderIndex(pp.instanceId);
     protected override ref PhysicsBody BodyRef(int i) => ref DetPhysics.Get().boxes.physicsBodies[i];
     protected override Vec2 Center { get => DetPhysics.Get().boxes.colliders[Index()].center; set => DetPhysics.Get().boxes.colliders[Index()].center = value; }
     protected override void UpdateShape()
@@ -722,7 +723,7 @@ public class DPhysicsRoundedRect : DPhysicsShape
     public void SetExtents(Vec2 halfExtents) { extents = halfExtents; if (initHasBeenCalled) UpdateShape(); }
     public RoundedRect GetRoundedRect() => initHasBeenCalled && Index() >= 0 ? DetPhysics.Get().roundedRects.colliders[Index()]
         : new RoundedRect { box = new Box { center = position, extents = CalcExtents(), right = right }, radius = radius * Scale, layer = gameObject.layer };
-    protected override int Index() => DetPhysics.Get().roundedRects.ColliderIndex(pp.instanceId);
+    protected override int Index() => DetPhysics.Get() == null ? -1 : DetPhysics.Get().roundedRects.ColliderIndex(pp.instanceId);
     protected override ref PhysicsBody BodyRef(int i) => ref DetPhysics.Get().roundedRects.physicsBodies[i];
     protected override Vec2 Center { get => DetPhysics.Get().roundedRects.colliders[Index()].box.center; set => DetPhysics.Get().roundedRects.colliders[Index()].box.center = value; }
     protected override void UpdateShape()

@@ -20,6 +20,8 @@ namespace BoplArsenal.Tests
     [Collection("host")]
     public class StartTests
     {
+        public StartTests(Host host) { }
+
         static readonly string[] Added =
         {
             "Possession", "Mirror", "Snatch", "Linked Portals", "Grand Slam", "Perfect Parry", "Swap Shot", "Trip Mine",
