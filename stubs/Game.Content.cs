@@ -80,12 +80,11 @@ public static class GameContent
         rr.SetExtents(halfExtents); rr.radius = radius; rr.HierarchyNumber = 1;
         BoplBody body = go.GetComponent<BoplBody>();
         body.HierarchyNumber = 2; body.gravityScale = Fix.Zero;
-        HarmonyFreeMass(body, mass);
+        SetPrivate(body, "mass", mass);
         go.GetComponent<StickyRoundedRectangle>().HierarchyNumber = 3;
         go.GetComponent<AnimateVelocity>().HierarchyNumber = 4;
         return go;
     }
-    static void HarmonyFreeMass(BoplBody body, Fix mass) => typeof(BoplBody).GetField("mass", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(body, mass);
 
     static void SetPrivate(object target, string field, object value)
         => target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).SetValue(target, value);
@@ -108,7 +107,6 @@ public static class GameContent
         list.sprites.Add(new NamedSprite("Platform", Blank("Platform icon", 128, 128, 128), platform, false));
 
         GameObject magnet = MovingAbility("Magnet gun", typeof(MagnetGun), hierarchy++);
-        SetPrivate(magnet.GetComponent<PlayerPhysics>(), "ApplyGravity", true);
         var magnetChild = new GameObject("Magnet beam"); magnetChild.transform.SetParent(magnet.transform, false);
         magnetChild.AddComponent<SpriteRenderer>().sprite = Blank("Magnet beam");
         list.sprites.Add(new NamedSprite("Magnet gun", Blank("Magnet gun icon"), magnet, false));
@@ -318,7 +316,7 @@ public static class GameContent
             NamedSprite choice = seat.abilities[slot];
             GameObject instance = FixTransform.InstantiateFixed(choice.associatedGameObject, seat.spawn);
             instance.SetActive(false);
-            typeof(SlimeController).GetField("nextAbiltityToChangeOnPickup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(slime, slot);
+            SetPrivate(slime, "nextAbiltityToChangeOnPickup", slot);
             slime.AddAbility(instance.GetComponent<AbilityMonoBehaviour>(), choice.sprite, choice.associatedGameObject);
         }
         return slime;
