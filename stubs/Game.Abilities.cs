@@ -33,7 +33,23 @@ public class Projectile : MonoUpdatable
 }
 
 public class Orb : MonoUpdatable { void Awake() { Updater.RegisterUpdatable(this); } public override void Init() { } public override void UpdateSim(Fix simDeltaTime) { } }
-public class DynamicAbilityPickup : MonoUpdatable { void Awake() { Updater.RegisterUpdatable(this); } public override void Init() { } public override void UpdateSim(Fix simDeltaTime) { } }
+/// <summary>An ability lying in the level: the first slime that touches it receives the ability as an additional one.</summary>
+public class DynamicAbilityPickup : MonoUpdatable, ICollisionCallback
+{
+    public NamedSprite ability;
+    void Awake() { Updater.RegisterUpdatable(this); }
+    public override void Init() { GetComponent<DPhysicsShape>()?.RegisterCollisionCallback(this); }
+    public override void UpdateSim(Fix simDeltaTime) { }
+    public void OnCollide(CollisionInformation collision)
+    {
+        SlimeController slime = collision.colliderPP.fixTrans != null ? collision.colliderPP.fixTrans.GetComponent<SlimeController>() : null;
+        if (IsDestroyed || slime == null || ability.associatedGameObject == null) return;
+        GameObject instance = FixTransform.InstantiateFixed(ability.associatedGameObject, slime.GetComponent<PlayerBody>().position);
+        instance.SetActive(false);
+        slime.AddAdditionalAbility(instance.GetComponent<AbilityMonoBehaviour>(), ability.sprite, ability.associatedGameObject);
+        Updater.DestroyFix(gameObject);
+    }
+}
 /// <summary>A thrown grenade: its fuse runs once thrown, then it explodes.</summary>
 public class Grenade : MonoUpdatable
 {
