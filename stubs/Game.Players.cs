@@ -228,7 +228,7 @@ public class SlimeController : MonoUpdatable
         if (exit.isDead) GetComponent<PlayerCollision>().killPlayer(exit.killerId);
     }
 
-    /// <summary>Puts the ability in the slot that pickups change next; a prefab, when given, is what the player keeps between rounds.</summary>
+    /// <summary>Puts the ability in the slot that pickups change next; when its prefab is given, the player's current abilities hold it too.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddAbility(AbilityMonoBehaviour ability, Sprite indicatorSprite, GameObject abilityPrefab)
     {
@@ -243,7 +243,7 @@ public class SlimeController : MonoUpdatable
             if (abilityPrefab != null)
             {
                 while (player.CurrentAbilities.Count <= slot) player.CurrentAbilities.Add(null);
-                player.CurrentAbilities[slot] = abilityPrefab;
+                player.CurrentAbilities[slot] = ability.gameObject;
             }
         }
         abilityCooldownTimers[slot] = (Fix)100000L;
