@@ -48,6 +48,8 @@ namespace BoplArsenal
             // Patches are applied before the first scene callback, so the grid and version patches
             // are already in place when those objects wake.
             new Harmony("local.boplarsenal.possession").PatchAll(typeof(Plugin).Assembly);
+            RandomLobbySettings.Initialize(Config);
+            gameObject.AddComponent<RandomLobbySettings>();
             SceneManager.sceneLoaded += OnSceneLoaded;
             Logger.LogInfo("Bopl Possession " + Version + " loaded. Online validation pending.");
         }

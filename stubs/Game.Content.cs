@@ -1,6 +1,7 @@
 // Stand-in for the game's own content, built when its scenes load: the ability prefabs and the
-// "AbilityIcons" list, the menu scene (Steam manager, audio manager, ability grid, version text,
-// localization table) and a level (platforms, water height, scene bounds, physics). Art is blank.
+// "AbilityIcons" list, the menu scene, character select (Steam manager, audio manager, ability
+// grid, version text, localization table) and a level (platforms, water height, scene bounds,
+// physics). Art is blank.
 using System.Collections.Generic;
 using System.Linq;
 using BoplFixedMath;
@@ -11,7 +12,7 @@ using UnityEngine.UI;
 
 public static class GameContent
 {
-    public const string MenuScene = "MainMenu";
+    public const string MenuScene = "CharacterSelect";
     public const string LevelScene = "Level1";
     static NamedSpriteList abilityIcons;
     static LocalizationTable localization;
@@ -241,6 +242,7 @@ public static class GameContent
         RectTransform box = Ui("Character select box", canvas, new Vector2(600, 1000), typeof(CharacterSelectBox));
         CharacterSelectBox csb = box.GetComponent<CharacterSelectBox>();
         csb.joinColor = Ui("Join color", box, new Vector2(600, 1000), typeof(Image)).gameObject;
+        csb.joinColor.GetComponent<Image>().sprite = Blank("Join color");
         csb.joinBorder = Ui("Join border", box, new Vector2(600, 1000), typeof(Image)).gameObject;
 
         RectTransform gridRect = Ui("Ability grid", box, new Vector2(540, 900));

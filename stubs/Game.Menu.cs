@@ -1,7 +1,8 @@
 // Stand-in for the game's menus and services: the ability list (NamedSpriteList), the ability
 // grid and its entries, the character select box, the version text, Steam's manager (no Steam
-// here: no DLC, no lobby), the audio manager (records what it is asked to play), settings and
-// the localization table, the network start request, and the random ability draw.
+// here: no DLC; the lobby the host joins it to), the audio manager (records what it is asked to
+// play), settings and the localization table, the network start request, and the random ability
+// draw, which a "Random" slot takes at spawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -130,7 +131,7 @@ public class SteamManager : MonoBehaviour
     public NamedSpriteList abilityIcons_demo;
     public DLC dlc = new DLC();
     public Lobby currentLobby;
-    public static bool LocalPlayerIsLobbyOwner => !GameLobby.isOnlineGame;
+    public static bool LocalPlayerIsLobbyOwner => !GameLobby.isOnlineGame || instance != null && instance.currentLobby.IsOwnedBy(Steamworks.SteamClient.SteamId);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake()
@@ -184,6 +185,8 @@ public static class NetworkTools
 {
     /// <summary>The game's start request is 63 bytes: the seed, then one byte per player slot.</summary>
     public const int StartRequestSize = 63;
+    /// <summary>The buffer it is sent in is longer; the game leaves the rest zero.</summary>
+    public const int StartRequestBufferSize = 105;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void EncodeStartRequest(byte[] data, uint seed, byte[] playerSlots)
     {
@@ -201,13 +204,24 @@ public class GameSessionHandler : MonoBehaviour
     /// <summary>The lobby that character select fills before a match.</summary>
     public static readonly List<Seat> lobby = new List<Seat>();
 
-    /// <summary>Puts every seat of the lobby into the level as a slime holding its abilities.</summary>
+    /// <summary>Puts every seat of the lobby into the level as a slime holding its abilities; a "Random"
+    /// slot gets a drawn ability each round, another than the slot before it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SpawnPlayers()
     {
         GameSession.inMenus = false;
         PlayerHandler.Get().Clear();
-        foreach (Seat seat in lobby) GameContent.SpawnSlime(seat);
+        foreach (Seat seat in lobby)
+        {
+            Seat drawn = seat;
+            drawn.abilities = (NamedSprite[])seat.abilities.Clone();
+            for (int slot = 0; slot < drawn.abilities.Length; slot++)
+                if (drawn.abilities[slot].associatedGameObject?.GetComponent<RandomAbility>() != null)
+                    drawn.abilities[slot] = slot == 0
+                        ? RandomAbility.GetRandomAbilityPrefab(SteamManager.instance.abilityIcons, SteamManager.instance.abilityIcons_demo)
+                        : RandomAbility.GetRandomAbilityPrefab(SteamManager.instance.abilityIcons, SteamManager.instance.abilityIcons_demo, drawn.abilities[slot - 1].sprite);
+            GameContent.SpawnSlime(drawn);
+        }
     }
 }
 

@@ -1,4 +1,5 @@
-// Stand-in for the Input System's keyboard: the host sets which keys are held each frame.
+// Stand-in for the Input System's keyboard: one is attached, and the host sets which keys are held
+// each frame.
 using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
@@ -13,7 +14,7 @@ namespace UnityEngine.InputSystem
 
     public sealed class Keyboard
     {
-        public static Keyboard current { get; set; }
+        public static Keyboard current { get; set; } = new Keyboard();
         readonly Dictionary<string, KeyControl> keys = new Dictionary<string, KeyControl>();
         KeyControl Key(string name) { if (!keys.TryGetValue(name, out KeyControl k)) keys[name] = k = new KeyControl(); return k; }
         public KeyControl f8Key => Key("f8");
