@@ -442,8 +442,15 @@ public class Gravity : MonoUpdatable
     [SerializeField] PlayerBody body;
     void Awake() { Updater.RegisterUpdatable(this); body = GetComponent<PlayerBody>(); }
     public override void Init() { }
+    /// <summary>Pulls its player's body down by the level's gravity, on the player's own clock.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void UpdateSim(Fix simDeltaTime) { }
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        IPlayerIdHolder holder = GetComponent<IPlayerIdHolder>();
+        Fix dt = holder == null ? simDeltaTime : GameTime.FixedDeltaTime(holder.GetPlayerId(), simDeltaTime);
+        DetPhysics physics = DetPhysics.Get();
+        if (body != null) body.selfImposedVelocity += new Vec2(Fix.Zero, (physics == null ? (Fix)(-40L) : physics.gravityAccel) * dt * GameTime.PlayerTimeScale);
+    }
 }
 
 /// <summary>What a scale ray leaves on a hit object: its size multiplier.</summary>
@@ -502,22 +509,38 @@ public class ShootDuplicator : RayGun
         RaycastInformation hit = DetPhysics.Get().RaycastToClosestTriple(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask, tripleRaycastRadius);
         Rays.Add(((Vector2)firepointFIX, (Vector2)directionFIX, (float)(hit ? hit.nearDist : maxDistance)));
         hasFired = true;
-        if (hit && hit.pp.fixTrans != null) DuplicateObject(hit.pp.fixTrans.gameObject);
+        if (hit && hit.pp.fixTrans != null) ApplyDuplicationEffect(hit.pp.fixTrans.gameObject, false);
     }
     public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool hitSomething, bool isFirstRay) => Rays.Add((start, dir, dist));
 
-    /// <summary>Places a copy of the object beside it.</summary>
+    /// <summary>A copy of the object where it is, with the live mass and motion of its body; the copy of a platform wakes as a Boulder.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static GameObject DuplicateObject(GameObject obj)
     {
-        FixTransform t = obj.GetComponent<FixTransform>();
-        Vec2 at = t != null ? t.position : Vec2.zero;
-        GameObject copy = FixTransform.InstantiateFixed(obj, at + Vec2.right * (Fix)2L);
-        ApplyDuplicationEffect(copy, false);
+        GameObject copy = UnityEngine.Object.Instantiate(obj);
+        BoplBody source = obj.GetComponent<BoplBody>();
+        if (source != null && source.HasBeenInitialized) copy.GetComponent<BoplBody>().StartFrom(source);
+        if (copy.GetComponent<StickyRoundedRectangle>() != null && copy.GetComponent<Boulder>() == null) copy.AddComponent<Boulder>();
         return copy;
     }
+    /// <summary>Copies what the ray hit: an item into its number of clones (one when forced), set out by its pattern and spacing; anything else once, beside it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void ApplyDuplicationEffect(GameObject obj, bool forceSingleClone) { }
+    public static void ApplyDuplicationEffect(GameObject obj, bool forceSingleClone)
+    {
+        Item item = obj.GetComponent<Item>();
+        int count = item == null || forceSingleClone ? 1 : item.nrOfClonesWhenDuplicated;
+        Fix spacing = item == null ? (Fix)2L : item.duplicate_spacing;
+        DuplicatePattern pattern = item == null ? DuplicatePattern.line : item.duplicatePattern;
+        FixTransform from = obj.GetComponent<FixTransform>();
+        for (int i = 0; i < count; i++)
+        {
+            FixTransform to = DuplicateObject(obj).GetComponent<FixTransform>();
+            Vec2 offset = pattern == DuplicatePattern.Circle ? new Vec2(Fix.PiTimes2 * (Fix)i / (Fix)count) * spacing
+                : pattern == DuplicatePattern.cross ? new Vec2(Fix.PiOver2 * (Fix)i) * spacing
+                : Vec2.right * spacing * (Fix)(i + 1);
+            if (from != null && to != null) to.position = from.position + offset;
+        }
+    }
 }
 
 /// <summary>The quantum ray: its player passes to where it hits.</summary>

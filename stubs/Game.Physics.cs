@@ -796,6 +796,12 @@ public class BoplBody : MonoUpdatable
     public Fix angularVelocity { get => Shape.angularVelocity; set => Shape.angularVelocity = value; }
     public Fix InverseMass { get => Shape.inverseMass; set => Shape.inverseMass = value; }
     public Fix Scale => Shape == null ? Fix.One : Shape.Scale;
+    /// <summary>A copy starts with the live mass and motion of the body it copies.</summary>
+    public void StartFrom(BoplBody source)
+    {
+        mass = source.InverseMass > Fix.Zero ? Fix.One / source.InverseMass : Fix.Zero;
+        StartVelocity = source.velocity; StartAngularVelocity = source.angularVelocity;
+    }
     public bool IsBeingHeld() => held;
     public void Drop() { held = false; }
     public void AddForce(Vec2 force, ForceMode2D mode)

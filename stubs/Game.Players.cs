@@ -279,6 +279,7 @@ public class PlayerPhysics : MonoUpdatable
     public Fix gravity_modifier = Fix.One;
     public Fix groundedSpeed;
     [SerializeField] bool ApplyGravity = true;
+    [SerializeField] Fix maxFallSpeed = (Fix)15L;
     [SerializeField] Fix PlatformSlipperyness01 = (Fix)0.8m;
     [SerializeField] Fix IcePlatformSlipperyness01 = (Fix)0.98m;
     [SerializeField] StickyRoundedRectangle attachedGround;
@@ -310,7 +311,7 @@ public class PlayerPhysics : MonoUpdatable
             return;
         }
         AirealMovement(inputVector.x);
-        AddGravityFactor();
+        if (ApplyGravity) AddGravityFactor();
         VelocityBasedRaycasts(true, dt);
     }
 
@@ -321,14 +322,15 @@ public class PlayerPhysics : MonoUpdatable
         b.selfImposedVelocity = new Vec2(inputHorz * Speed, b.selfImposedVelocity.y);
     }
 
+    /// <summary>A step of gravity on the body's own vertical velocity, which falls no faster than maxFallSpeed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddGravityFactor()
     {
-        if (!ApplyGravity) return;
         PlayerBody b = GetPlayerBody();
         DetPhysics physics = DetPhysics.Get();
         Fix gravity = physics == null ? (Fix)(-40L) : physics.gravityAccel;
-        b.externalVelocity += new Vec2(Fix.Zero, gravity * gravity_modifier * Updater.standardFixedDeltaTime * GameTime.PlayerTimeScale);
+        Fix fall = b.selfImposedVelocity.y + gravity * gravity_modifier * Updater.standardFixedDeltaTime * GameTime.PlayerTimeScale;
+        b.selfImposedVelocity = new Vec2(b.selfImposedVelocity.x, Fix.Max(-maxFallSpeed, fall));
     }
 
     /// <summary>Lands on the first platform that the step's travel meets.</summary>

@@ -1,0 +1,140 @@
+using System.Linq;
+using BoplFixedMath;
+using UnityEngine;
+using Xunit;
+
+namespace BoplArsenal.Tests
+{
+    /// <summary>Gravity Flip and Zero Gravity in the match, and the game's duplicator on the plug-in's objects.</summary>
+    [Collection("host")]
+    public class GravityTests
+    {
+        public GravityTests(Host host) { }
+
+        static Vec2 At(Player player) => player.slime.GetComponent<PlayerBody>().position;
+        static bool Grounded(Player player) => player.slime.GetComponent<PlayerPhysics>().IsGrounded();
+
+        /// <summary>Player 1 holds its ability button for a quarter second and lets go; the ray fires as it is released.</summary>
+        static void Cast()
+        {
+            Player player = ExampleHost.Player(1);
+            player.AbilityButtons[0] = true; ExampleHost.Run(15); player.AbilityButtons[0] = false;
+            ExampleHost.Run(2);
+        }
+
+        static void Shoot(Player player, Vec2 from, Vec2 direction)
+        {
+            bool fired = false;
+            player.slime.abilities[0].GetComponent<ShootDuplicator>().Shoot(from, direction, ref fired, player.Id, false);
+        }
+
+        [Fact]
+        public void GravityFlipLiftsPlayerTwoOntoThePlatformAboveForThreeSeconds()
+        {
+            ExampleHost.StartMatch("Gravity Flip");
+            ExampleHost.Run(60);
+            Player target = ExampleHost.Player(2);
+            target.Input = Vec2.right;
+            while (At(target).x < (Fix)9L) ExampleHost.Run(1);
+            target.Input = Vec2.zero;
+            ExampleHost.Run(20);
+            Cast();
+            GravityStatus status = GravityStatus.Player(2);
+            Assert.True(status != null && status.Inverted);
+            ExampleHost.Run(60);
+            Assert.True(Grounded(target) && At(target).y > (Fix)2L, "player 2 fell up onto the underside of the right platform");
+            Assert.NotNull(Object.FindObjectOfType<GravityAura>());
+            ExampleHost.Run(ExampleHost.Ticks(ExpansionMath.GravityDuration) - 60);
+            Assert.Null(GravityStatus.Player(2));
+            Assert.Null(Object.FindObjectOfType<GravityAura>());
+            Assert.True(target.IsAlive);
+        }
+
+        [Fact]
+        public void ZeroGravityFloatsPlayerTwoOnItsMomentumThenLetsItFall()
+        {
+            ExampleHost.StartMatch("Zero Gravity");
+            ExampleHost.Run(60);
+            Player target = ExampleHost.Player(2), caster = ExampleHost.Player(1);
+            target.Input = new Vec2((Fix)0.3m, Fix.Zero);
+            caster.AbilityButtons[0] = true; ExampleHost.Run(15); caster.AbilityButtons[0] = false;
+            target.Input = Vec2.zero;
+            ExampleHost.Run(2);
+            Assert.False(GravityStatus.Player(2).Inverted);
+            Vec2 start = At(target);
+            ExampleHost.Run(60);
+            Vec2 middle = At(target);
+            ExampleHost.Run(60);
+            Assert.False(Grounded(target));
+            Assert.Equal(start.y, At(target).y);
+            Assert.True(middle.x - start.x > (Fix)1L, "the slide carries on in the air");
+            Assert.True(Fix.Abs(At(target).x - middle.x - (middle.x - start.x)) < (Fix)0.01m, "without drag");
+            ExampleHost.Run(ExampleHost.Ticks(ExpansionMath.GravityDuration) - 120);
+            Assert.Null(GravityStatus.Player(2));
+            ExampleHost.Run(30);
+            Assert.True(Grounded(target) && target.IsAlive, "gravity is back and player 2 lands");
+        }
+
+        [Fact]
+        public void ZeroGravityFreesAPlatformThatGlidesHomeAndTheDuplicatorCopiesItsStatus()
+        {
+            ExampleHost.StartMatch("Zero Gravity", "Duplicator");
+            ExampleHost.Run(60);
+            StickyRoundedRectangle platform = Updater.updatables.OfType<StickyRoundedRectangle>().First(x => x.name.StartsWith("Left platform"));
+            BoplBody body = platform.GetGroundBody();
+            Vec2 home = body.position;
+            // A flip of a body that has no gravity of its own is ignored.
+            GravityStatus.Apply(platform.gameObject, true, ExpansionMath.GravityDuration);
+            Assert.Null(platform.GetComponent<GravityStatus>());
+
+            ExampleHost.Player(1).Aim = new Vec2((Fix)(-7L), (Fix)5.5m);
+            Cast();
+            Assert.NotNull(platform.GetComponent<GravityStatus>());
+            Assert.Equal(Fix.One, body.gravityScale);
+            Assert.Equal(Fix.One, body.GetComponent<IPhysicsCollider>().GetBody().gravityScale);
+            Assert.False(platform.GetComponent<AnimateVelocity>().enabled);
+            body.velocity = new Vec2(Fix.Zero, (Fix)2L);
+            ExampleHost.Run(30);
+            Assert.True(body.position.y > home.y + (Fix)0.5m);
+
+            Shoot(ExampleHost.Player(2), home + new Vec2(Fix.Zero, (Fix)8L), Vec2.down);
+            ExampleHost.Run(2);
+            Boulder copy = Updater.updatables.OfType<Boulder>().Single();
+            Assert.NotNull(copy.GetComponent<StickyRoundedRectangle>());
+            Assert.Equal(Fix.One, copy.GetComponent<BoplBody>().gravityScale);
+            Assert.Equal(platform.GetComponent<GravityStatus>().Progress, copy.GetComponent<GravityStatus>().Progress);
+
+            ExampleHost.Run(ExampleHost.Ticks(ExpansionMath.GravityDuration) - 30);
+            Assert.NotEqual(home, body.position);
+            ExampleHost.Run(ExampleHost.Ticks(Fix.One));
+            Assert.Equal(home, body.position);
+            Assert.Null(platform.GetComponent<GravityStatus>());
+            Assert.Equal(Fix.Zero, body.gravityScale);
+            Assert.True(platform.GetComponent<AnimateVelocity>().enabled);
+        }
+
+        [Fact]
+        public void TheDuplicatorCopiesAPlacedMineIntoThreeArmedOnesOrOneWhenForced()
+        {
+            ExampleHost.StartMatch("Trip Mine", "Duplicator");
+            ExampleHost.Run(60);
+            Player owner = ExampleHost.Player(1), other = ExampleHost.Player(2);
+            owner.AbilityButtons[0] = true; ExampleHost.Run(2); owner.AbilityButtons[0] = false;
+            owner.Input = Vec2.left; ExampleHost.Run(60); owner.Input = Vec2.zero;
+            PlacedGadget mine = Updater.updatables.OfType<PlacedGadget>().Single();
+            ExampleHost.Run(60);
+            Shoot(other, mine.Center + new Vec2(Fix.Zero, (Fix)5L), Vec2.down);
+            PlacedGadget[] mines = Updater.updatables.OfType<PlacedGadget>().ToArray();
+            Assert.Equal(4, mines.Length);
+            Assert.All(mines, x => Assert.Equal(ExpansionKind.Mine, x.Kind));
+            Fix[] offsets = mines.Where(x => x != mine).Select(x => x.Center.x - mine.Center.x).OrderBy(x => x).ToArray();
+            Assert.All(new[] { -(Fix)2.4m, (Fix)2.4m, (Fix)4.8m }.Zip(offsets), x => Assert.True(Fix.Abs(x.First - x.Second) < (Fix)0.01m));
+            // The copies are as old as the armed mine: the one beside player 2 goes off at once.
+            ExampleHost.Run(20);
+            Assert.False(other.IsAlive);
+            int left = Updater.updatables.OfType<PlacedGadget>().Count();
+            ShootDuplicator.ApplyDuplicationEffect(mine.gameObject, true);
+            Assert.Equal(left + 1, Updater.updatables.OfType<PlacedGadget>().Count());
+        }
+    }
+}
