@@ -22,12 +22,6 @@ namespace BoplArsenal.Tests
             ExampleHost.Run(2);
         }
 
-        static void Shoot(Player player, Vec2 from, Vec2 direction)
-        {
-            bool fired = false;
-            player.slime.abilities[0].GetComponent<ShootDuplicator>().Shoot(from, direction, ref fired, player.Id, false);
-        }
-
         [Fact]
         public void GravityFlipLiftsPlayerTwoOntoThePlatformAboveForThreeSeconds()
         {
@@ -53,7 +47,7 @@ namespace BoplArsenal.Tests
         [Fact]
         public void ZeroGravityFloatsPlayerTwoOnItsMomentumThenLetsItFall()
         {
-            ExampleHost.StartMatch("Zero Gravity");
+            ExampleHost.StartMatch("Zero Gravity", "Duplicator");
             ExampleHost.Run(60);
             Player target = ExampleHost.Player(2), caster = ExampleHost.Player(1);
             target.Input = new Vec2((Fix)0.3m, Fix.Zero);
@@ -69,7 +63,12 @@ namespace BoplArsenal.Tests
             Assert.Equal(start.y, At(target).y);
             Assert.True(middle.x - start.x > (Fix)1L, "the slide carries on in the air");
             Assert.True(Fix.Abs(At(target).x - middle.x - (middle.x - start.x)) < (Fix)0.01m, "without drag");
-            ExampleHost.Run(ExampleHost.Ticks(ExpansionMath.GravityDuration) - 120);
+            // The duplicator's clone of player 2 floats as long as player 2 does.
+            DuplicatorTests.Shoot(target, At(target) + new Vec2(Fix.Zero, (Fix)2L), Vec2.down);
+            ExampleHost.Run(1);
+            SlimeController clone = Updater.updatables.OfType<SlimeController>().Single(x => x.playerNumber == 2 && x != target.slime);
+            Assert.Equal(GravityStatus.Player(2).Progress, clone.GetComponent<GravityStatus>().Progress);
+            ExampleHost.Run(ExampleHost.Ticks(ExpansionMath.GravityDuration) - 121);
             Assert.Null(GravityStatus.Player(2));
             ExampleHost.Run(30);
             Assert.True(Grounded(target) && target.IsAlive, "gravity is back and player 2 lands");
@@ -97,7 +96,7 @@ namespace BoplArsenal.Tests
             ExampleHost.Run(30);
             Assert.True(body.position.y > home.y + (Fix)0.5m);
 
-            Shoot(ExampleHost.Player(2), home + new Vec2(Fix.Zero, (Fix)8L), Vec2.down);
+            DuplicatorTests.Shoot(ExampleHost.Player(2), home + new Vec2(Fix.Zero, (Fix)8L), Vec2.down);
             ExampleHost.Run(2);
             Boulder copy = Updater.updatables.OfType<Boulder>().Single();
             Assert.NotNull(copy.GetComponent<StickyRoundedRectangle>());
@@ -111,30 +110,6 @@ namespace BoplArsenal.Tests
             Assert.Null(platform.GetComponent<GravityStatus>());
             Assert.Equal(Fix.Zero, body.gravityScale);
             Assert.True(platform.GetComponent<AnimateVelocity>().enabled);
-        }
-
-        [Fact]
-        public void TheDuplicatorCopiesAPlacedMineIntoThreeArmedOnesOrOneWhenForced()
-        {
-            ExampleHost.StartMatch("Trip Mine", "Duplicator");
-            ExampleHost.Run(60);
-            Player owner = ExampleHost.Player(1), other = ExampleHost.Player(2);
-            owner.AbilityButtons[0] = true; ExampleHost.Run(2); owner.AbilityButtons[0] = false;
-            owner.Input = Vec2.left; ExampleHost.Run(60); owner.Input = Vec2.zero;
-            PlacedGadget mine = Updater.updatables.OfType<PlacedGadget>().Single();
-            ExampleHost.Run(60);
-            Shoot(other, mine.Center + new Vec2(Fix.Zero, (Fix)5L), Vec2.down);
-            PlacedGadget[] mines = Updater.updatables.OfType<PlacedGadget>().ToArray();
-            Assert.Equal(4, mines.Length);
-            Assert.All(mines, x => Assert.Equal(ExpansionKind.Mine, x.Kind));
-            Fix[] offsets = mines.Where(x => x != mine).Select(x => x.Center.x - mine.Center.x).OrderBy(x => x).ToArray();
-            Assert.All(new[] { -(Fix)2.4m, (Fix)2.4m, (Fix)4.8m }.Zip(offsets), x => Assert.True(Fix.Abs(x.First - x.Second) < (Fix)0.01m));
-            // The copies are as old as the armed mine: the one beside player 2 goes off at once.
-            ExampleHost.Run(20);
-            Assert.False(other.IsAlive);
-            int left = Updater.updatables.OfType<PlacedGadget>().Count();
-            ShootDuplicator.ApplyDuplicationEffect(mine.gameObject, true);
-            Assert.Equal(left + 1, Updater.updatables.OfType<PlacedGadget>().Count());
         }
     }
 }
