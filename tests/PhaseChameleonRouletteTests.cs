@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BoplFixedMath;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace BoplArsenal.Tests
@@ -66,20 +67,29 @@ namespace BoplArsenal.Tests
         [Fact]
         public void ChameleonWearsTheOpponentsLookAndAbilityForSevenSeconds()
         {
-            Player player = Cast("Chameleon"), target = ExampleHost.Player(2);
+            // Player 1 holds Chameleon and the Bow; player 2 only the Magnet gun.
+            NamedSprite bow = GameContent.AbilityIcons.sprites[GameContent.AbilityIcons.IndexOf("Bow")];
+            ExampleHost.StartMatch("Chameleon");
+            GameSessionHandler.Seat seat = GameSessionHandler.lobby[0];
+            seat.abilities = new[] { seat.abilities[0], bow };
+            GameSessionHandler.lobby[0] = seat;
+            SceneManager.LoadScene(GameContent.LevelScene);
+            ExampleHost.Run(60);
+            Player player = ExampleHost.Player(1), target = ExampleHost.Player(2);
             SlimeController slime = player.slime;
-            AbilityMonoBehaviour own = slime.abilities[0];
+            AbilityMonoBehaviour own = slime.abilities[0], second = slime.abilities[1];
             Material colour = player.Color, look = slime.GetPlayerSprite().sharedMaterial;
+            player.AbilityButtons[0] = true; ExampleHost.Run(2); player.AbilityButtons[0] = false;
             ExampleHost.Run(ExampleHost.Ticks((Fix)0.45m));
             AbilityMonoBehaviour copy = slime.abilities[0];
             Assert.Equal(target.slime.abilities[0].name, copy.name);
             Assert.NotSame(target.slime.abilities[0], copy);
             Assert.True(AbilityTheft.Timer(slime, 0) >= copy.GetCooldown(), "the copy is ready");
+            Assert.IsType<EmptyAbility>(slime.abilities[1]);
             Assert.Same(target.Color, player.Color);
             Assert.Equal(target.Color.GetColor("_ShadowColor"), slime.GetPlayerSprite().sharedMaterial.GetColor("_ShadowColor"));
             // A pickup while disguised changes no slot the player keeps.
             List<GameObject> kept = player.CurrentAbilities.ToList();
-            NamedSprite bow = GameContent.AbilityIcons.sprites[GameContent.AbilityIcons.IndexOf("Bow")];
             GameObject pickup = FixTransform.InstantiateFixed(bow.associatedGameObject, Vec2.zero);
             pickup.SetActive(false);
             AbilityMonoBehaviour picked = pickup.GetComponent<AbilityMonoBehaviour>();
@@ -87,7 +97,9 @@ namespace BoplArsenal.Tests
             Assert.Equal(kept, player.CurrentAbilities);
             ExampleHost.Run(ExampleHost.Ticks((Fix)7L));
             Assert.Same(own, slime.abilities[0]);
+            Assert.Same(second, slime.abilities[1]);
             Assert.True(AbilityTheft.Timer(slime, 0) < (Fix)0.1m, "the cast slot starts its full cooldown");
+            Assert.True(AbilityTheft.Timer(slime, 1) > (Fix)100007L, "the other slot kept its time");
             Assert.Same(colour, player.Color);
             Assert.Same(look, slime.GetPlayerSprite().sharedMaterial);
             Assert.True(copy.IsDestroyed && picked.IsDestroyed);
