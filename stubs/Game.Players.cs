@@ -310,7 +310,7 @@ public class PlayerPhysics : MonoUpdatable
             return;
         }
         AirealMovement(inputVector.x);
-        AddGravityFactor();
+        if (ApplyGravity) AddGravityFactor();
         VelocityBasedRaycasts(true, dt);
     }
 
@@ -324,11 +324,10 @@ public class PlayerPhysics : MonoUpdatable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddGravityFactor()
     {
-        if (!ApplyGravity) return;
         PlayerBody b = GetPlayerBody();
         DetPhysics physics = DetPhysics.Get();
         Fix gravity = physics == null ? (Fix)(-40L) : physics.gravityAccel;
-        b.externalVelocity += new Vec2(Fix.Zero, gravity * gravity_modifier * Updater.standardFixedDeltaTime * GameTime.PlayerTimeScale);
+        b.selfImposedVelocity += new Vec2(Fix.Zero, gravity * gravity_modifier * Updater.standardFixedDeltaTime * GameTime.PlayerTimeScale);
     }
 
     /// <summary>Lands on the first platform that the step's travel meets.</summary>
