@@ -295,7 +295,7 @@ public static class GameContent
         go.AddComponent<PlayerPhysics>().HierarchyNumber = slime.HierarchyNumber + 1;
         go.AddComponent<PlayerBody>().HierarchyNumber = slime.HierarchyNumber + 2;
         DPhysicsCircle circle = go.AddComponent<DPhysicsCircle>();
-        circle.radius = (Fix)0.5m; circle.isTrigger = true; circle.HierarchyNumber = slime.HierarchyNumber + 3;
+        circle.radius = (Fix)0.9m; circle.isTrigger = true; circle.HierarchyNumber = slime.HierarchyNumber + 3;
         go.AddComponent<PlayerCollision>().HierarchyNumber = slime.HierarchyNumber + 4;
         var player = new Player(seat.id, seat.team) { Color = sprite.material, slime = slime };
         PlayerHandler.Get().AddPlayer(player);

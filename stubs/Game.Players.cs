@@ -273,7 +273,7 @@ public class SlimeController : MonoUpdatable
 /// <summary>Movement of a slime or of an ability that moves like one.</summary>
 public class PlayerPhysics : MonoUpdatable
 {
-    public Fix radius = (Fix)0.5m;
+    public Fix radius = (Fix)0.9m;
     public Fix Speed = (Fix)18L;
     public Fix jumpStrength = (Fix)30L;
     public Fix gravity_modifier = Fix.One;
