@@ -175,12 +175,19 @@ public class MagnetGun : HeldAbility
     public override void OnEnterAbility() { base.OnEnterAbility(); AudioManager.Get()?.Play("magnetEnter"); }
 }
 
-public class BowTransform : MonoUpdatable
+/// <summary>The "Bow": aims while held and looses an arrow along the aim on release.</summary>
+public class BowTransform : HeldAbility
 {
     public Fix maxSlowMoSpeed = (Fix)5L;
-    void Awake() { Updater.RegisterUpdatable(this); }
-    public override void Init() { }
-    public override void UpdateSim(Fix simDeltaTime) { }
+    public BoplBody ArrowPrefab;
+    public Fix arrowSpeed = (Fix)40L;
+    protected override void Released()
+    {
+        Vec2 aim = Vec2.NormalizedSafe(PlayerHandler.Get().GetPlayer(cast.playerId).AimVector());
+        BoplBody arrow = FixTransform.InstantiateFixed(ArrowPrefab, GetComponent<FixTransform>().position + aim * (Fix)1.5m);
+        arrow.StartVelocity = aim * arrowSpeed;
+        arrow.GetComponent<Projectile>().PlayerOwnerId = cast.playerId;
+    }
 }
 
 /// <summary>The "Grenade" throw: charges while held and throws its item along the aim on release.</summary>

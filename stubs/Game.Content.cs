@@ -122,7 +122,11 @@ public static class GameContent
         mine.GetComponent<Mine>().Explosion = explosion.GetComponent<Explosion>();
         list.sprites.Add(new NamedSprite("Mine", Blank("Mine icon"), mine, false));
 
+        GameObject arrow = Prefab("Arrow", typeof(DPhysicsCircle), typeof(BoplBody), typeof(Projectile), typeof(Arrow));
+        arrow.layer = LayerMask.NameToLayer("Projectile");
+        arrow.GetComponent<DPhysicsCircle>().radius = (Fix)0.2m;
         GameObject bow = Prefab("Bow", typeof(Ability), typeof(BowTransform));
+        bow.GetComponent<BowTransform>().ArrowPrefab = arrow.GetComponent<BoplBody>();
         list.sprites.Add(new NamedSprite("Bow", Blank("Bow icon"), bow, false));
 
         GameObject grenadeItem = Prefab("Grenade item", typeof(DPhysicsCircle), typeof(BoplBody), typeof(Item), typeof(Grenade));
