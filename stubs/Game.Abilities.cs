@@ -166,7 +166,12 @@ public abstract class HeldAbility : MonoUpdatable, IAbilityComponent
     }
     /// <summary>What the ability does as its button comes up.</summary>
     protected virtual void Released() { }
-    public virtual void ExitAbility(AbilityExitInfo exitInfo) => ability.ExitAbility(exitInfo);
+    /// <summary>Whoever ends it, the slime comes back where the ability is.</summary>
+    public virtual void ExitAbility(AbilityExitInfo exitInfo)
+    {
+        exitInfo.position = GetComponent<FixTransform>().position; exitInfo.radius = cast.radius; exitInfo.isFacingRight = cast.isFacingRight;
+        ability.ExitAbility(exitInfo);
+    }
 }
 
 /// <summary>The "Magnet gun": the caster aims a magnet while the button is held.</summary>
