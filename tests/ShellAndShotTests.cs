@@ -83,8 +83,11 @@ namespace BoplArsenal.Tests
         public void GrandSlamSendsTheNearestEnemyFlyingAlongTheAim()
         {
             Match("Grand Slam");
+            Two.AbilityButtons[0] = true;
             Cast();
             PlayerBody struck = Body(Two);
+            Assert.True(Two.slime.gameObject.activeSelf, "put back in its body");
+            Assert.True(Near((Fix)2L, struck.position.x));
             Assert.False(Two.slime.GetComponent<PlayerPhysics>().IsGrounded());
             Assert.True(struck.externalVelocity.x > (Fix)70L, "struck at 85 along the aim");
             ExampleHost.Run(60);
@@ -100,6 +103,21 @@ namespace BoplArsenal.Tests
             Vec2 home = ground.HomePosition;
             Cast();
             Assert.True(ground.HomePosition.x > home.x && ground.HomePosition.y == home.y, "the platform is pushed along the aim");
+        }
+
+        [Fact]
+        public void GrandSlamStrikesABallOffItsRope()
+        {
+            Match("Grand Slam");
+            BoplBody ball = Loose(new Vec2(Fix.Zero, (Fix)(-1L)), Vec2.zero, typeof(Ability));
+            ball.GetComponent<Ability>().SetPlayerId(2);
+            BounceBall bounce = ball.gameObject.AddComponent<BounceBall>();
+            bounce.topAttachment = new GameObject("Rope end").AddComponent<RopeAttachment>();
+            bounce.topAttachment.ropeBody = new GameObject("Rope").AddComponent<RopeBody>();
+            Cast();
+            Assert.Null(bounce.topAttachment.ropeBody);
+            Assert.True(ball.velocity.x > (Fix)80L && ball.velocity.y > Fix.Zero, "it flies along the aim at 85");
+            Assert.True(Two.slime.GetComponent<PlayerPhysics>().IsGrounded(), "the ball was nearer than its player");
         }
 
         [Fact]
@@ -171,9 +189,12 @@ namespace BoplArsenal.Tests
         public void IceShotFreezesAPlayerForASecondAndAHalf()
         {
             Match("Ice Shot");
+            Two.AbilityButtons[0] = true;
             Cast();
             ExampleHost.Run(1);
+            Two.AbilityButtons[0] = false;
             LivingStatus ice = Two.slime.GetComponent<LivingStatus>();
+            Assert.True(Two.slime.gameObject.activeSelf, "put back in its body");
             Assert.True(ice.PlayerFrozen);
             var slip = HarmonyLib.AccessTools.Field(typeof(PlayerPhysics), "PlatformSlipperyness01");
             Assert.Equal((Fix)0.999m, slip.GetValue(Two.slime.GetComponent<PlayerPhysics>()));
@@ -209,7 +230,7 @@ namespace BoplArsenal.Tests
         }
 
         [Fact]
-        public void OverlappingFreezesKeepTheLongestAndThawRestoresTheMotion()
+        public void OverlappingFreezesKeepTheLongestAndFireMeltsThem()
         {
             Match("Ice Shot");
             BoplBody grenade = Loose(new Vec2(Fix.Zero, (Fix)8L), new Vec2((Fix)3L, Fix.Zero), typeof(Grenade));
@@ -221,11 +242,13 @@ namespace BoplArsenal.Tests
             Assert.Equal(Vec2.zero, grenade.velocity);
             Assert.Equal(Fix.Zero, grenade.InverseMass);
             Assert.False(grenade.GetComponent<Grenade>().enabled);
-            ExampleHost.Run(ExampleHost.Ticks((Fix)3L));
+            Assert.True(ice.Melt());
             Assert.Equal(Fix.Zero, ice.FreezeRemaining);
             Assert.Equal((Fix)3L, grenade.velocity.x);
             Assert.Equal(Fix.One, grenade.InverseMass);
             Assert.True(grenade.GetComponent<Grenade>().enabled);
+            Assert.True(ice.FireProtected);
+            Assert.False(ice.Melt());
         }
 
         [Fact]
@@ -255,8 +278,8 @@ namespace BoplArsenal.Tests
             Assert.True(life.LifeRemaining > (Fix)7L);
             SpriteRenderer eyes = platform.GetComponentsInChildren<SpriteRenderer>().Single(x => x.name == "Shift living eyes");
             Assert.Same(One.Color, eyes.sharedMaterial);
-            Assert.NotNull(eyes.sprite);
-            Assert.True(Near((Fix)10L, Vec2.Magnitude(body.velocity)), "it wanders at 10");
+            Assert.Contains(eyes.sprite, ExpansionCatalog.Faces.GetAnimation("WidthLoop").Select(x => x.sprite));
+            Assert.True(Near(ExpansionMath.LifeDirection(life.HierarchyNumber, 0) * (Fix)10L, body.velocity), "it wanders its own way at 10");
             Assert.False(platform.GetComponent<AnimateVelocity>().enabled);
             ExampleHost.Run(60);
             Assert.True(Vec2.Distance(home, body.position) > (Fix)3L, "it wanders off");
