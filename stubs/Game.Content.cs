@@ -123,7 +123,11 @@ public static class GameContent
         mine.GetComponent<Mine>().Explosion = explosion.GetComponent<Explosion>();
         list.sprites.Add(new NamedSprite("Mine", Blank("Mine icon"), mine, false));
 
+        GameObject arrow = Prefab("Arrow", typeof(DPhysicsCircle), typeof(BoplBody), typeof(Projectile), typeof(Arrow));
+        arrow.layer = LayerMask.NameToLayer("Projectile");
+        arrow.GetComponent<DPhysicsCircle>().radius = (Fix)0.2m;
         GameObject bow = Prefab("Bow", typeof(Ability), typeof(BowTransform));
+        bow.GetComponent<BowTransform>().ArrowPrefab = arrow.GetComponent<BoplBody>();
         list.sprites.Add(new NamedSprite("Bow", Blank("Bow icon"), bow, false));
 
         GameObject grenadeItem = Prefab("Grenade item", typeof(DPhysicsCircle), typeof(BoplBody), typeof(Item), typeof(Grenade));
@@ -297,7 +301,7 @@ public static class GameContent
         go.AddComponent<PlayerPhysics>().HierarchyNumber = slime.HierarchyNumber + 1;
         go.AddComponent<PlayerBody>().HierarchyNumber = slime.HierarchyNumber + 2;
         DPhysicsCircle circle = go.AddComponent<DPhysicsCircle>();
-        circle.radius = (Fix)0.5m; circle.isTrigger = true; circle.HierarchyNumber = slime.HierarchyNumber + 3;
+        circle.radius = (Fix)0.9m; circle.isTrigger = true; circle.HierarchyNumber = slime.HierarchyNumber + 3;
         go.AddComponent<PlayerCollision>().HierarchyNumber = slime.HierarchyNumber + 4;
         var player = new Player(seat.id, seat.team) { Color = sprite.material, slime = slime };
         PlayerHandler.Get().AddPlayer(player);

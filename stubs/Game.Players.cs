@@ -273,7 +273,7 @@ public class SlimeController : MonoUpdatable
 /// <summary>Movement of a slime or of an ability that moves like one.</summary>
 public class PlayerPhysics : MonoUpdatable
 {
-    public Fix radius = (Fix)0.5m;
+    public Fix radius = (Fix)0.9m;
     public Fix Speed = (Fix)18L;
     public Fix jumpStrength = (Fix)30L;
     public Fix gravity_modifier = Fix.One;
@@ -310,7 +310,7 @@ public class PlayerPhysics : MonoUpdatable
             return;
         }
         AirealMovement(inputVector.x);
-        AddGravityFactor();
+        if (ApplyGravity) AddGravityFactor();
         VelocityBasedRaycasts(true, dt);
     }
 
@@ -324,11 +324,10 @@ public class PlayerPhysics : MonoUpdatable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddGravityFactor()
     {
-        if (!ApplyGravity) return;
         PlayerBody b = GetPlayerBody();
         DetPhysics physics = DetPhysics.Get();
         Fix gravity = physics == null ? (Fix)(-40L) : physics.gravityAccel;
-        b.externalVelocity += new Vec2(Fix.Zero, gravity * gravity_modifier * Updater.standardFixedDeltaTime * GameTime.PlayerTimeScale);
+        b.selfImposedVelocity += new Vec2(Fix.Zero, gravity * gravity_modifier * Updater.standardFixedDeltaTime * GameTime.PlayerTimeScale);
     }
 
     /// <summary>Lands on the first platform that the step's travel meets.</summary>
