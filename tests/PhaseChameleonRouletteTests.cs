@@ -40,7 +40,7 @@ namespace BoplArsenal.Tests
             Assert.All(Enumerable.Range(0, 3), i => Assert.True(Part(cast, "Native drill trail " + i).enabled));
             for (int i = 0; i < 60 && !player.slime.gameObject.activeSelf; i++) ExampleHost.Run(1);
             Assert.True(player.IsAlive);
-            Assert.True(Vec2.Distance(At(player), new Vec2((Fix)(-2L), (Fix)(-8.8m))) < (Fix)0.01m, "radius 0.5 + 0.3 below the underside");
+            Assert.True(Vec2.Distance(At(player), new Vec2((Fix)(-2L), (Fix)(-9.2m))) < (Fix)0.01m, "radius 0.9 + 0.3 below the underside");
             Assert.True(At(player).y > SceneBounds.WaterHeight + (Fix)0.5m);
             Assert.Equal(new[] { "drill_underground_enter", "drill_underground_exit" },
                 AudioManager.Get().Played.Skip(heard).Where(x => x.StartsWith("drill")));
