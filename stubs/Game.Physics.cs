@@ -284,9 +284,10 @@ public class DetPhysics : MonoBehaviour
         {
             if (composite.IsDestroyed) { composites.Remove(composite); continue; }
             ref PhysicsBody b = ref composite.combinedBody;
-            if (b.inverseMass > Fix.Zero) b.velocity += new Vec2(Fix.Zero, gravityAccel * b.gravityScale) * deltaTime;
+            if (b.inverseMass > Fix.Zero) b.velocity = (b.velocity + new Vec2(Fix.Zero, gravityAccel * b.gravityScale) * deltaTime) * b.airDrag;
             composite.position += b.velocity * deltaTime;
             b.orientation += b.angularVelocity * deltaTime;
+            b.angularVelocity *= b.rotationalDrag;
             SynCompositeToFixTransAndRelativeValues(composite);
         }
         Collide();
@@ -355,8 +356,17 @@ public class DetPhysics : MonoBehaviour
         if (e.kind == 1) return ref boxes.physicsBodies[e.index];
         return ref roundedRects.physicsBodies[e.index];
     }
+    /// <summary>The body that answers a collision: a composite's member answers with the whole composite.</summary>
+    ref PhysicsBody SolidOf(Entry e)
+    {
+        ref PhysicsBody b = ref BodyOf(e);
+        if (b.IsComposite()) return ref b.compositeParent.combinedBody;
+        return ref b;
+    }
     void Move(Entry e, Vec2 by)
     {
+        CompositeBody parent = BodyOf(e).compositeParent;
+        if (parent != null) { parent.position += by; SynCompositeToFixTransAndRelativeValues(parent); return; }
         if (e.kind == 0) circles.colliders[e.index].center += by;
         else if (e.kind == 1) boxes.colliders[e.index].center += by;
         else roundedRects.colliders[e.index].box.center += by;
@@ -370,11 +380,11 @@ public class DetPhysics : MonoBehaviour
             for (int j = i + 1; j < all.Length; j++)
             {
                 Entry a = all[i], b = all[j];
-                if (a.pp.instanceId == b.pp.instanceId) continue;
+                if (a.pp.instanceId == b.pp.instanceId || BodyOf(a).SameCompositeAs(BodyOf(b))) continue;
                 if (!Geometry.Overlap(a.box, a.radius, b.box, b.radius, out Vec2 normal, out Fix depth)) continue;
                 if (!PrepareCollisionCallBacks(a.pp, b.pp)) continue;
-                ref PhysicsBody ba = ref BodyOf(a);
-                ref PhysicsBody bb = ref BodyOf(b);
+                ref PhysicsBody ba = ref SolidOf(a);
+                ref PhysicsBody bb = ref SolidOf(b);
                 Fix total = ba.inverseMass + bb.inverseMass;
                 if (total > Fix.Zero && a.owner.IsSolid && b.owner.IsSolid)
                 {
@@ -719,6 +729,7 @@ public class DPhysicsRoundedRect : DPhysicsShape
     public Fix radius = (Fix)0.5m;
     [SerializeField] Vec2 extents = new Vec2(Fix.One, Fix.One / 2);
     public override Shape shape => Shape.RoundedRect;
+    public override void OnDestroyUpdatable() { if (initHasBeenCalled) DetPhysics.Get()?.DestroyRoundedRect(pp); }
     public Vec2 CalcExtents() => extents * Scale;
     public void SetExtents(Vec2 halfExtents) { extents = halfExtents; if (initHasBeenCalled) UpdateShape(); }
     public RoundedRect GetRoundedRect() => initHasBeenCalled && Index() >= 0 ? DetPhysics.Get().roundedRects.colliders[Index()]
