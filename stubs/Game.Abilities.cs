@@ -375,10 +375,11 @@ public class BounceBall : MonoUpdatable
     public void AttachRope(RopeBody rope, RopeAttachment attachment) { if (attachment != null) attachment.ropeBody = rope; }
 }
 
-/// <summary>The drawn part of a beam.</summary>
+/// <summary>The drawn and deadly part of a beam: a box along it (a trigger) that kills the players it touches.</summary>
 public class BeamObject : MonoUpdatable
 {
     public int beamId;
+    public int PlayerOwnerId;
     public Fix baseWidth01 = (Fix)0.5m;
     public Fix extraLength = (Fix)0.5m;
     public Vec2 basePosition, direction;
@@ -386,21 +387,44 @@ public class BeamObject : MonoUpdatable
     void Awake() { Updater.RegisterUpdatable(this); }
     public override void Init() { }
     public override void UpdateSim(Fix simDeltaTime) { }
+    /// <summary>Lays the beam from its base along its direction: its length is the distance plus the extra end length.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetDimensions(int beamId, Vec2 basePos, Vec2 direction, Fix distance, Fix width)
     {
         this.beamId = beamId; basePosition = basePos; this.direction = direction; length = distance + extraLength; this.width = width;
+        FixTransform t = GetComponent<FixTransform>();
+        t.position = basePos + direction * (length / 2); t.right = direction;
+        GetComponent<DPhysicsBox>().SetExtents(new Vec2(length / 2, width * baseWidth01));
     }
 }
 
-/// <summary>The beam ability: its aim turns toward the stick at a speed that follows a curve.</summary>
-public class Beam : MonoUpdatable
+/// <summary>
+/// The beam ability: while held it fires a beam from the caster, one beam body a tick that the
+/// physics casts to what it meets; its aim turns toward the stick by a step a tick that follows a curve.
+/// </summary>
+public class Beam : HeldAbility
 {
-    public Fix angularAimSpeed = (Fix)3L;
+    public Fix angularAimSpeed = (Fix)0.05m;
     public AnimationCurveFixed angularAimSpeedAnim01 = new AnimationCurveFixed(new Vec2(Fix.Zero, Fix.One));
-    void Awake() { Updater.RegisterUpdatable(this); }
-    public override void Init() { }
-    public override void UpdateSim(Fix simDeltaTime) { }
+    Vec2 aim;
+    Fix timePassed;
+    int beamId;
+    public override void OnEnterAbility()
+    {
+        base.OnEnterAbility();
+        aim = Vec2.NormalizedSafe(PlayerHandler.Get().GetPlayer(cast.playerId).AimVector());
+        timePassed = Fix.Zero; beamId = DetPhysics.NewId();
+    }
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        Player player = PlayerHandler.Get().GetPlayer(cast.playerId);
+        if (player == null) return;
+        if (Vec2.Magnitude(player.AimVector()) > Constants.DEADZONE)
+            aim = Vec2.ApproachNormalizedVector(aim, Vec2.NormalizedSafe(player.AimVector()), angularAimSpeed * angularAimSpeedAnim01.Evaluate(timePassed));
+        DetPhysics.Get().AddBeamBody(new BeamBody { id = beamId, ownerId = cast.playerId, position = GetComponent<FixTransform>().position, direction = aim, scale = player.Scale, timePassed = timePassed });
+        timePassed += simDeltaTime;
+        base.UpdateSim(simDeltaTime);
+    }
 }
 
 public class QuantumTunnel : MonoUpdatable
@@ -442,22 +466,23 @@ public class ScaleChanger : MonoUpdatable
 /// <summary>A gun that fires a ray from a fire point.</summary>
 public interface IGun { void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater); }
 
-public abstract class RayGun : MonoUpdatable, IGun
+/// <summary>A gun the caster aims while its button is held; it fires one ray along the aim as the button comes up.</summary>
+public abstract class RayGun : HeldAbility, IGun
 {
     [SerializeField] protected Fix maxDistance = (Fix)60L;
     public LayerMask collisionMask = ~0;
     [SerializeField] protected LayerMask collisionMaskNoWater = ~0;
     public readonly List<(Vector2 from, Vector2 direction, float distance)> Rays = new List<(Vector2, Vector2, float)>();
-    void Awake() { Updater.RegisterUpdatable(this); }
-    public override void Init() { }
-    public override void UpdateSim(Fix simDeltaTime) { }
-    /// <summary>Casts the ray and draws it to what it meets; returns that hit.</summary>
-    protected RaycastInformation Cast(Vec2 firepointFIX, Vec2 directionFIX, bool alreadyHitWater)
+    protected override void Released()
     {
-        RaycastInformation hit = DetPhysics.Get().RaycastToClosest(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask);
-        Rays.Add(((Vector2)firepointFIX, (Vector2)directionFIX, (float)(hit ? hit.nearDist : maxDistance)));
-        return hit;
+        bool hasFired = false;
+        Shoot(GetComponent<FixTransform>().position, Vec2.NormalizedSafe(PlayerHandler.Get().GetPlayer(cast.playerId).AimVector()), ref hasFired, cast.playerId, false);
     }
+    /// <summary>Casts the ray: what it meets first within reach.</summary>
+    protected RaycastInformation Cast(Vec2 firepointFIX, Vec2 directionFIX, bool alreadyHitWater)
+        => DetPhysics.Get().RaycastToClosest(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask);
+    /// <summary>How far a ray with this hit is drawn.</summary>
+    protected float Reach(RaycastInformation hit) => (float)(hit ? hit.nearDist : maxDistance);
     public abstract void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater);
 }
 
@@ -469,25 +494,29 @@ public class ShootScaleChange : RayGun
     public override void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater)
     {
         RaycastInformation hit = Cast(firepointFIX, directionFIX, alreadyHitWater);
+        spawnRayCastEffect((Vector2)firepointFIX, (Vector2)directionFIX, Reach(hit), hit, !hasFired);
         hasFired = true;
         IPhysicsCollider target = hit && hit.pp.fixTrans != null ? hit.pp.fixTrans.GetComponent<IPhysicsCollider>() : null;
         if (target != null && ScaleChangerPrefab != null) target.Scale *= ScaleChangerPrefab.multiplier;
     }
+    /// <summary>Draws a ray.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool hitSomething, bool isFirstRay) => Rays.Add((start, dir, dist));
 }
 
 /// <summary>The duplicator ray: copies what it hits.</summary>
 public class ShootDuplicator : RayGun
 {
-    public Fix tripleRaycastRadius = (Fix)0.5m;
+    public Fix tripleRaycastRadius = (Fix)0.25m;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater)
     {
         RaycastInformation hit = DetPhysics.Get().RaycastToClosestTriple(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask, tripleRaycastRadius);
-        Rays.Add(((Vector2)firepointFIX, (Vector2)directionFIX, (float)(hit ? hit.nearDist : maxDistance)));
+        spawnRayCastEffect((Vector2)firepointFIX, (Vector2)directionFIX, Reach(hit), hit, !hasFired);
         hasFired = true;
         if (hit && hit.pp.fixTrans != null) DuplicateObject(hit.pp.fixTrans.gameObject);
     }
+    /// <summary>Draws a ray.</summary>
     public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool hitSomething, bool isFirstRay) => Rays.Add((start, dir, dist));
 
     /// <summary>Places a copy of the object beside it.</summary>
@@ -504,15 +533,18 @@ public class ShootDuplicator : RayGun
     public static void ApplyDuplicationEffect(GameObject obj, bool forceSingleClone) { }
 }
 
-/// <summary>The quantum ray: its player passes to where it hits.</summary>
+/// <summary>The quantum ray: its player passes to where it hits, and leaves the gun there.</summary>
 public class ShootQuantum : RayGun
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater)
     {
-        Cast(firepointFIX, directionFIX, alreadyHitWater);
+        RaycastInformation hit = Cast(firepointFIX, directionFIX, alreadyHitWater);
+        spawnRayCastEffect((Vector2)firepointFIX, (Vector2)directionFIX, Reach(hit), hit, -directionFIX, !hasFired);
         hasFired = true;
+        if (hit) GetComponent<FixTransform>().position = hit.nearPos - directionFIX * cast.radius;
     }
+    /// <summary>Draws a ray.</summary>
     public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool hitSomething, Vec2 normal, bool isFirstRay) => Rays.Add((start, dir, dist));
 }
 

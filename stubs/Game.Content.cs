@@ -15,6 +15,7 @@ public static class GameContent
     public const string LevelScene = "Level1";
     static NamedSpriteList abilityIcons;
     static LocalizationTable localization;
+    static BeamObject beamObject;
     static readonly Dictionary<string, Sprite> sprites = new Dictionary<string, Sprite>();
 
     public static NamedSpriteList AbilityIcons => abilityIcons;
@@ -106,7 +107,8 @@ public static class GameContent
         transform.platformPrefab = PlatformPrefab("Transformed platform", new Vec2((Fix)2L, (Fix)0.5m), (Fix)0.5m, Fix.Zero);
         list.sprites.Add(new NamedSprite("Platform", Blank("Platform icon", 128, 128, 128), platform, false));
 
-        GameObject magnet = MovingAbility("Magnet gun", typeof(MagnetGun), hierarchy++);
+        GameObject magnet = MovingAbility("Magnet gun", typeof(MagnetGun), hierarchy);
+        magnet.AddComponent<PlayerCollision>().HierarchyNumber = hierarchy++;
         var magnetChild = new GameObject("Magnet beam"); magnetChild.transform.SetParent(magnet.transform, false);
         magnetChild.AddComponent<SpriteRenderer>().sprite = Blank("Magnet beam");
         list.sprites.Add(new NamedSprite("Magnet gun", Blank("Magnet gun icon"), magnet, false));
@@ -163,6 +165,9 @@ public static class GameContent
         list.sprites.Add(new NamedSprite("Engine", Blank("Engine icon"), placeEngine, false));
 
         GameObject beam = Prefab("Beam", typeof(Ability), typeof(Beam));
+        beamObject = Prefab("Beam object", typeof(DPhysicsBox), typeof(BeamObject)).GetComponent<BeamObject>();
+        beamObject.gameObject.layer = LayerMask.NameToLayer("weapon");
+        beamObject.GetComponent<DPhysicsBox>().isTrigger = true;
         list.sprites.Add(new NamedSprite("Beam", Blank("Beam icon"), beam, false));
 
         GameObject scaleChanger = Prefab("Grow effect", typeof(ScaleChanger));
@@ -268,7 +273,7 @@ public static class GameContent
         GameSession.inMenus = false;
         Updater.PreLevelLoad();
         Updater.ReInit();
-        new GameObject("Physics").AddComponent<DetPhysics>();
+        new GameObject("Physics").AddComponent<DetPhysics>().beamObjectPrefab = beamObject;
         new GameObject("Updater").AddComponent<Updater>();
         Constants.isSpaceLevel = false;
         SceneBounds.WaterHeight = (Fix)(-11L);

@@ -236,7 +236,7 @@ public class CompositeBody
 
 public struct BeamBody
 {
-    public int id;
+    public int id, ownerId;
     public Vec2 position, direction;
     public Fix distance, scale, timePassed;
     public StickyRoundedRectangle ground;
@@ -261,11 +261,13 @@ public class DetPhysics : MonoBehaviour
     public Fix beamWidth = (Fix)1L;
     public AnimationCurveFixed beamWidthAnim = new AnimationCurveFixed(new Vec2(Fix.Zero, Fix.One));
     [SerializeField] int beamsThisFrame;
-    [SerializeField] LayerMask beamHitMask = ~0;
+    // Beams pass through the weapon layer: explosions and the beam objects themselves.
+    [SerializeField] LayerMask beamHitMask = ~LayerMask.GetMask("weapon");
     [SerializeField] Fix maxBeamDistance = (Fix)100L;
     [SerializeField] bool[] beamIsReflected = new bool[64];
     [SerializeField] Fix[] beamReflectionDistance = new Fix[64];
     [SerializeField] FixTransform[] beamRaycastHitRRs = new FixTransform[64];
+    readonly List<BeamObject> beamObjects = new List<BeamObject>();
     /// <summary>Bodies integrated this step; Simulate resets it first.</summary>
     [SerializeField] int bbCount;
 
@@ -520,11 +522,20 @@ public class DetPhysics : MonoBehaviour
         beamBodies[beamsThisFrame] = body;
         return beamsThisFrame++;
     }
-    /// <summary>Casts every beam body of this frame against the beam hit mask and then clears the list.</summary>
+    /// <summary>Casts every beam body of this frame against the beam hit mask, lays a beam object along each (the rest of the pool goes inactive) and then clears the list.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateBeams()
     {
         for (int i = 0; i < beamsThisFrame; i++) RaycastBeam(i);
+        for (int i = 0; i < Math.Max(beamsThisFrame, beamObjects.Count); i++)
+        {
+            if (i == beamObjects.Count) beamObjects.Add(FixTransform.InstantiateFixed(beamObjectPrefab, beamBodies[i].position));
+            beamObjects[i].gameObject.SetActive(i < beamsThisFrame);
+            if (i >= beamsThisFrame) continue;
+            BeamBody body = beamBodies[i];
+            beamObjects[i].PlayerOwnerId = body.ownerId;
+            beamObjects[i].SetDimensions(body.id, body.position, body.direction, body.distance, beamWidth * body.scale * beamWidthAnim.Evaluate(body.timePassed));
+        }
         beamsThisFrame = 0;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -446,11 +446,12 @@ public class PlayerCollision : MonoUpdatable, ICollisionCallback, IPlayerIdHolde
         PlayerBody body = GetComponent<PlayerBody>();
         if (body != null && SceneBounds.OutOfLevel(body.position)) killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID);
     }
-    public int GetPlayerId() => GetComponent<SlimeController>()?.playerNumber ?? -1;
+    /// <summary>The slime's player, or on an ability's body the player who cast it.</summary>
+    public int GetPlayerId() => GetComponent<SlimeController>()?.playerNumber ?? GetComponent<Ability>()?.GetPlayerId() ?? -1;
     public void SetPlayerId(int id) { SlimeController slime = GetComponent<SlimeController>(); if (slime != null) slime.playerNumber = id; }
     public void OnCollide(CollisionInformation collision) => KillPlayerOnCollision(collision);
 
-    /// <summary>Explosions and deadly abilities of other players kill; returns whether this one did.</summary>
+    /// <summary>Explosions, and beams and deadly abilities of other players kill; returns whether this one did.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool KillPlayerOnCollision(CollisionInformation collision)
     {
@@ -458,8 +459,10 @@ public class PlayerCollision : MonoUpdatable, ICollisionCallback, IPlayerIdHolde
         if (other == null) return false;
         Explosion explosion = other.GetComponent<Explosion>();
         Ability ability = other.GetComponent<Ability>();
+        BeamObject beam = other.GetComponent<BeamObject>();
         int killer;
         if (explosion != null) killer = explosion.PlayerOwnerId;
+        else if (beam != null && beam.PlayerOwnerId != GetPlayerId()) killer = beam.PlayerOwnerId;
         else if (ability != null && ability.KillPlayersOnContact && ability.GetPlayerId() != GetPlayerId()) killer = ability.GetPlayerId();
         else return false;
         killPlayer(killer);
