@@ -151,6 +151,7 @@ namespace BoplArsenal.Tests
             StickyRoundedRectangle ground = ExampleHost.Player(1).slime.GetComponent<PlayerPhysics>().getAttachedGround();
             for (int i = 0; i < 120 && blob.Ground == null; i++) ExampleHost.Run(1);
             Assert.Same(ground, blob.Ground);
+            ExampleHost.Run(6);
             Assert.True(GlueHold.Held(item));
         }
 

@@ -38,10 +38,12 @@ namespace BoplArsenal.Tests
             Assert.False(cast.GetComponent<IPhysicsCollider>().enabled || cast.GetComponent<PlayerPhysics>().enabled);
             Assert.True(cast.GetComponent<PlayerBody>().position.y < (Fix)(-3L));
             Assert.All(Enumerable.Range(0, 3), i => Assert.True(Part(cast, "Native drill trail " + i).enabled));
+            for (int i = 0; i < 60 && cast.Traversing; i++) ExampleHost.Run(1);
+            Vec2 exit = cast.GetComponent<PlayerBody>().position;
+            Assert.True(Vec2.Distance(exit, new Vec2((Fix)(-2L), (Fix)(-9.2m))) < (Fix)0.01m, "radius 0.9 + 0.3 below the underside");
+            Assert.True(exit.y > SceneBounds.WaterHeight + (Fix)0.9m);
             for (int i = 0; i < 60 && !player.slime.gameObject.activeSelf; i++) ExampleHost.Run(1);
             Assert.True(player.IsAlive);
-            Assert.True(Vec2.Distance(At(player), new Vec2((Fix)(-2L), (Fix)(-9.2m))) < (Fix)0.01m, "radius 0.9 + 0.3 below the underside");
-            Assert.True(At(player).y > SceneBounds.WaterHeight + (Fix)0.5m);
             Assert.Equal(new[] { "drill_underground_enter", "drill_underground_exit" },
                 AudioManager.Get().Played.Skip(heard).Where(x => x.StartsWith("drill")));
         }
