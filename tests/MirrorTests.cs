@@ -59,13 +59,14 @@ namespace BoplArsenal.Tests
         {
             MirrorAbility mirror = CastMirror("Beam", Vec2.up);
             Player caster = ExampleHost.Player(2);
-            caster.Aim = Vec2.left;
+            Vec2 toMirror = Vec2.NormalizedSafe(mirror.Center - At(caster));
+            caster.Aim = toMirror;
             caster.AbilityButtons[0] = true;
             ExampleHost.Run(30);
             ExampleHost.Player(1).Aim = new Vec2(-Fix.One, Fix.One);
             ExampleHost.Run(10);
             Assert.True(ExampleHost.Player(1).IsAlive);
-            BeamObject incoming = Beams().Single(x => x.direction == Vec2.left);
+            BeamObject incoming = Beams().Single(x => Vec2.Distance(x.direction, toMirror) < (Fix)0.01m);
             Assert.Equal(2, incoming.PlayerOwnerId);
             Assert.True(incoming.length < Vec2.Distance(incoming.basePosition, mirror.Center), "the beam ends at the mirror");
             BeamObject outgoing = Beams().Single(x => x.direction == mirror.AimDirection);
@@ -83,7 +84,7 @@ namespace BoplArsenal.Tests
             ExampleHost.Run(ExampleHost.Ticks((Fix)3L));
             Assert.True(mirror.Broken);
             Player caster = ExampleHost.Player(2);
-            caster.Aim = Vec2.left;
+            caster.Aim = Vec2.NormalizedSafe(mirror.Center - At(caster));
             caster.AbilityButtons[0] = true;
             ExampleHost.Run(3);
             Assert.False(ExampleHost.Player(1).IsAlive);
