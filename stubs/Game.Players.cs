@@ -305,7 +305,7 @@ public class PlayerPhysics : MonoUpdatable
             groundedSpeed = groundedSpeed * slip + inputVector.x * Speed * (Fix.One - slip);
             Fix around = attachedGround.Circumference();
             // A positive speed runs clockwise: rightward on top of a platform.
-            if (around > Fix.Zero) localPlatformPos = ((localPlatformPos - groundedSpeed * dt / around) % Fix.One + Fix.One) % Fix.One;
+            if (around > Fix.Zero) localPlatformPos = ((localPlatformPos + groundedSpeed * dt / around) % Fix.One + Fix.One) % Fix.One;
             AlignToGround();
             return;
         }
@@ -536,7 +536,7 @@ public interface IPlatformAttachable
 
 /// <summary>
 /// A platform players stick to. Positions on it ("local player positions") are fractions of the
-/// way around its surface, from 0 at the right end of the top edge, counter-clockwise, to 1.
+/// way around its surface, from 0 at the right end of the top edge, clockwise, to 1.
 /// </summary>
 public class StickyRoundedRectangle : MonoUpdatable
 {
@@ -564,7 +564,7 @@ public class StickyRoundedRectangle : MonoUpdatable
     {
         Closest(point, out _, out _, out Fix s);
         Fix around = Circumference();
-        return around > Fix.Zero ? s / around : Fix.Zero;
+        return around > Fix.Zero ? (Fix.One - s / around) % Fix.One : Fix.Zero;
     }
 
     /// <summary>The surface point nearest to p, its outward normal and its position along the surface.</summary>
@@ -610,7 +610,7 @@ public class StickyRoundedRectangle : MonoUpdatable
     public Vec2 PositionFromLocalPlayerPos(Fix localPos, Fix offset)
     {
         Fix around = Circumference();
-        Fix s = ((localPos % Fix.One + Fix.One) % Fix.One) * around;
+        Fix s = ((Fix.One - localPos % Fix.One) % Fix.One) * around;
         Vec2 c, n;
         Fix[] pieces = { (Fix)2L * Ex, QuarterArc, (Fix)2L * Ey, QuarterArc, (Fix)2L * Ex, QuarterArc, (Fix)2L * Ey, QuarterArc };
         int piece = 0;
