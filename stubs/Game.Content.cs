@@ -297,6 +297,7 @@ public static class GameContent
         DPhysicsCircle circle = go.AddComponent<DPhysicsCircle>();
         circle.radius = (Fix)0.5m; circle.isTrigger = true; circle.HierarchyNumber = slime.HierarchyNumber + 3;
         go.AddComponent<PlayerCollision>().HierarchyNumber = slime.HierarchyNumber + 4;
+        go.AddComponent<SlimeTrailHandler>();
         var player = new Player(seat.id, seat.team) { Color = sprite.material, slime = slime };
         PlayerHandler.Get().AddPlayer(player);
         go.SetActive(true);

@@ -516,12 +516,23 @@ public static class Invisibility
     }
 }
 
+/// <summary>Leaves a trail of slime blobs on the ground where its slime goes: the oldest blob moves to the newest spot.</summary>
 public class SlimeTrailHandler : MonoBehaviour
 {
     [SerializeField] PlayerPhysics playerPhysics;
     [SerializeField] List<GameObject> slimeTrailBlobs = new List<GameObject>();
+    int next;
+    void Awake() { playerPhysics = GetComponent<PlayerPhysics>(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Update() { }
+    void Update()
+    {
+        if (playerPhysics == null || !playerPhysics.IsGrounded()) return;
+        StickyRoundedRectangle ground = playerPhysics.getAttachedGround();
+        if (slimeTrailBlobs.Count < 8) slimeTrailBlobs.Add(new GameObject("Slime trail blob", typeof(SpriteRenderer)));
+        GameObject blob = slimeTrailBlobs[next++ % slimeTrailBlobs.Count];
+        blob.transform.position = ground.PositionFromLocalPlayerPos(playerPhysics.LocalPlatformPos, Fix.Zero);
+        blob.SetActive(true);
+    }
 }
 
 public enum PlatformType { SOLID, Ice, Air, slime }
