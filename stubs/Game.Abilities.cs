@@ -236,77 +236,136 @@ public class Drill : HeldAbility
     public override void UpdateSim(Fix SimDeltaTime) { base.UpdateSim(SimDeltaTime); }
 }
 
-/// <summary>The "Engine" pickup places a RocketEngine on a platform.</summary>
-public class PlaceRocketEngine : MonoUpdatable
+/// <summary>The "Engine": plants a rocket engine on the platform under the caster.</summary>
+public class PlaceRocketEngine : HeldAbility
 {
     [SerializeField] GameObject plantablePrefab;
-    void Awake() { Updater.RegisterUpdatable(this); }
-    public override void Init() { }
-    public override void UpdateSim(Fix simDeltaTime) { }
+    public override void OnEnterAbility()
+    {
+        base.OnEnterAbility();
+        if (plantablePrefab == null || cast.currentlyAttachedGround == null) return;
+        FixTransform.InstantiateFixed(plantablePrefab, cast.position).GetComponent<RocketEngine>().AttachToPlatform(cast.currentlyAttachedGround, cast.groundedLocalPosition);
+    }
 }
 
+/// <summary>A rocket engine planted on a platform: it pushes the platform away from the side it sits on.</summary>
 public class RocketEngine : MonoUpdatable, IPlatformAttachable
 {
     public LayerMask smokeOnlyLayerMask;
+    public Fix thrust = (Fix)20L;
     [SerializeField] DPhysicsBox hitbox;
     [SerializeField] StickyRoundedRectangle srr;
     public Fix LocalPlatformPosition { get; set; }
     public Fix SurfaceOffset => (Fix)0.5m;
     void Awake() { Updater.RegisterUpdatable(this); hitbox = GetComponent<DPhysicsBox>(); }
     public override void Init() { }
+    public void AttachToPlatform(StickyRoundedRectangle platform, Fix localPosition) { srr = platform; LocalPlatformPosition = localPosition; RepositionOnParent(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void UpdateSim(Fix simDeltaTime) { RepositionOnParent(); }
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        RepositionOnParent();
+        BoplBody platform = srr == null ? null : srr.GetGroundBody();
+        if (platform != null && platform.HasBeenInitialized) platform.velocity -= srr.currentNormal(hitbox.position) * thrust * simDeltaTime;
+    }
+    /// <summary>Stands on the surface at its position, its up along the surface normal.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RepositionOnParent()
     {
         if (srr == null || hitbox == null) return;
-        hitbox.position = srr.PositionFromLocalPlayerPos(LocalPlatformPosition, SurfaceOffset);
+        srr.UpdateBounds();
+        Vec2 at = srr.PositionFromLocalPlayerPos(LocalPlatformPosition, SurfaceOffset);
+        hitbox.right = -Vec2.MulByI(srr.currentNormal(at));
+        hitbox.position = at;
     }
 }
 
-/// <summary>The "Spike" ability plants a SpikeAttack in the ground under the caster.</summary>
+/// <summary>The "Spike" ability: while held, its spike juts out of the far side of the platform under the caster.</summary>
 public class Spike : HeldAbility
 {
     public SpikeAttack spikePrefab;
     [SerializeField] SpikeAttack currentSpike;
     [SerializeField] PlayerPhysics playerPhysics;
-    public override void OnEnterAbility() { base.OnEnterAbility(); playerPhysics = GetComponent<PlayerPhysics>(); CastSpike(); }
+    bool spiked;
+    public override void OnEnterAbility()
+    {
+        base.OnEnterAbility();
+        playerPhysics = GetComponent<PlayerPhysics>();
+        playerPhysics.SyncPhysicsTo(cast);
+        spiked = false;
+        if (currentSpike == null && spikePrefab != null) currentSpike = FixTransform.InstantiateFixed(spikePrefab, cast.position);
+    }
+    /// <summary>The spike juts out once the level has taken in its body, and sinks back on release.</summary>
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        BoplBody body = currentSpike == null ? null : currentSpike.GetComponent<BoplBody>();
+        if (!spiked && (body == null || body.HasBeenInitialized)) { spiked = true; CastSpike(); }
+        base.UpdateSim(simDeltaTime);
+    }
+    protected override void Released() { if (currentSpike != null) currentSpike.Retract(); }
+    /// <summary>Moves the spike to where the caster's platform ends below the caster, or makes a new one.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     void CastSpike()
     {
-        if (spikePrefab == null || cast.currentlyAttachedGround == null) return;
-        currentSpike = FixTransform.InstantiateFixed(spikePrefab, cast.position);
-        currentSpike.Initialize(cast.position, cast.currentlyAttachedGround);
+        StickyRoundedRectangle ground = playerPhysics.getAttachedGround();
+        if (spikePrefab == null || ground == null) return;
+        if (currentSpike == null) currentSpike = FixTransform.InstantiateFixed(spikePrefab, cast.position);
+        ground.UpdateBounds();
+        Vec2 up = ground.currentNormal(cast.position);
+        Fix near = Fix.Zero, far = Fix.Zero;
+        Raycast.RayCastRoundedRect(cast.position, -up, ground.rr.GetRoundedRect(), ref near, ref far);
+        currentSpike.GetComponent<FixTransform>().up = up;
+        currentSpike.Initialize(cast.position - up * far, ground);
     }
 }
 
+/// <summary>A spike standing out of a platform, pointing away from it; a player it pierces dies.</summary>
 public class SpikeAttack : MonoUpdatable, ICollisionCallback, IPlatformAttachable
 {
     [SerializeField] DPhysicsBox hitbox;
     [SerializeField] StickyRoundedRectangle attachedGround;
+    bool retracted;
     public Fix LocalPlatformPosition { get; set; }
     public Fix SurfaceOffset => Fix.Zero;
-    void Awake() { Updater.RegisterUpdatable(this); hitbox = GetComponent<DPhysicsBox>(); }
+    void Awake() { Updater.RegisterUpdatable(this); hitbox = GetComponent<DPhysicsBox>(); hitbox.RegisterCollisionCallback(this); }
     public override void Init() { }
     public DPhysicsBox GetHitbox() => hitbox;
+    /// <summary>Stands the spike out of the platform at the surface point.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Initialize(Vec2 surfacePosition, StickyRoundedRectangle attachedGround)
     {
         this.attachedGround = attachedGround;
+        attachedGround.UpdateBounds();
         LocalPlatformPosition = attachedGround.LocalPlayerPosFromPos(surfacePosition, Fix.Zero);
+        retracted = false;
+        UpdatePosition();
     }
+    public void Retract() { retracted = true; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UpdateSim(Fix simDeltaTime) { UpdatePosition(); }
+    /// <summary>Out where it stands, or sunk back into its platform and switched off.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void UpdatePosition() { RepositionOnParent(); }
+    void UpdatePosition()
+    {
+        hitbox.enabled = GetComponent<SpriteRenderer>().enabled = !retracted && attachedGround != null;
+        if (hitbox.enabled) RepositionOnParent();
+    }
+    /// <summary>Its base on the surface, its up into the platform.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RepositionOnParent()
     {
         if (attachedGround == null || hitbox == null) return;
-        hitbox.position = attachedGround.PositionFromLocalPlayerPos(LocalPlatformPosition, SurfaceOffset);
+        attachedGround.UpdateBounds();
+        Vec2 surface = attachedGround.PositionFromLocalPlayerPos(LocalPlatformPosition, SurfaceOffset);
+        Vec2 normal = attachedGround.currentNormal(surface);
+        hitbox.right = Vec2.MulByI(normal);
+        hitbox.position = surface + normal * hitbox.CalcExtents().y;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCollide(CollisionInformation collision) { }
+    public void OnCollide(CollisionInformation collision)
+    {
+        PlayerCollision player = collision.colliderPP.fixTrans == null ? null : collision.colliderPP.fixTrans.GetComponent<PlayerCollision>();
+        if (player != null) player.killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID);
+    }
 }
 
 /// <summary>A node of the lightning ability, planted on a platform.</summary>

@@ -157,9 +157,10 @@ public static class GameContent
         flame.AddComponent<SpriteRenderer>().sprite = Blank("Flame");
         var smoke = new GameObject("Smoke"); smoke.transform.SetParent(engine.transform, false);
         smoke.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Sprites/Default"));
-        GameObject placeEngine = Prefab("Engine", typeof(Ability));
-        var planter = new GameObject("Planter"); planter.transform.SetParent(placeEngine.transform, false);
-        SetPrivate(planter.AddComponent<PlaceRocketEngine>(), "plantablePrefab", engine);
+        engine.GetComponent<RocketEngine>().HierarchyNumber = 5;
+        GameObject placeEngine = Prefab("Engine", typeof(Ability), typeof(PlaceRocketEngine));
+        placeEngine.GetComponent<Ability>().OnlyCastableOnGround = true;
+        SetPrivate(placeEngine.GetComponent<PlaceRocketEngine>(), "plantablePrefab", engine);
         list.sprites.Add(new NamedSprite("Engine", Blank("Engine icon"), placeEngine, false));
 
         GameObject beam = Prefab("Beam", typeof(Ability), typeof(Beam));
@@ -179,7 +180,16 @@ public static class GameContent
         list.sprites.Add(new NamedSprite("Duplicator", Blank("Duplicator icon"), Prefab("Duplicator", typeof(Ability), typeof(ShootDuplicator)), false));
         list.sprites.Add(new NamedSprite("Blink gun", Blank("Blink icon"), Prefab("Blink gun", typeof(Ability), typeof(ShootQuantum)), false));
         list.sprites.Add(new NamedSprite("Rock", Blank("Rock icon"), MovingAbility("Rock", typeof(MachoThrow2), hierarchy++), false));
-        list.sprites.Add(new NamedSprite("Spike", Blank("Spike icon"), MovingAbility("Spike", typeof(Spike), hierarchy++), false));
+        GameObject spikeAttack = Prefab("Spike attack", typeof(SpriteRenderer), typeof(DPhysicsBox), typeof(BoplBody), typeof(SpikeAttack));
+        spikeAttack.layer = LayerMask.NameToLayer("LethalTerrain");
+        spikeAttack.GetComponent<SpriteRenderer>().sprite = Blank("Spike");
+        spikeAttack.GetComponent<DPhysicsBox>().SetExtents(new Vec2((Fix)0.4m, (Fix)1.5m));
+        SetPrivate(spikeAttack.GetComponent<BoplBody>(), "mass", Fix.Zero);
+        spikeAttack.GetComponent<SpikeAttack>().HierarchyNumber = 5;
+        GameObject spike = MovingAbility("Spike", typeof(Spike), hierarchy++);
+        spike.GetComponent<Spike>().spikePrefab = spikeAttack.GetComponent<SpikeAttack>();
+        spike.GetComponent<Ability>().OnlyCastableOnGround = true;
+        list.sprites.Add(new NamedSprite("Spike", Blank("Spike icon"), spike, false));
 
         Blank("AbilitySelector_Components_0");
         Blank("IceBlock");
