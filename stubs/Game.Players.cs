@@ -305,7 +305,7 @@ public class PlayerPhysics : MonoUpdatable
             groundedSpeed = groundedSpeed * slip + inputVector.x * Speed * (Fix.One - slip);
             Fix around = attachedGround.Circumference();
             // A positive speed runs clockwise: rightward on top of a platform.
-            if (around > Fix.Zero) localPlatformPos = ((localPlatformPos - groundedSpeed * dt / around) % Fix.One + Fix.One) % Fix.One;
+            if (around > Fix.Zero) localPlatformPos = ((localPlatformPos + groundedSpeed * dt / around) % Fix.One + Fix.One) % Fix.One;
             AlignToGround();
             return;
         }
@@ -518,12 +518,23 @@ public static class Invisibility
     }
 }
 
+/// <summary>Leaves a trail of slime blobs on the ground where its slime goes: the oldest blob moves to the newest spot.</summary>
 public class SlimeTrailHandler : MonoBehaviour
 {
     [SerializeField] PlayerPhysics playerPhysics;
     [SerializeField] List<GameObject> slimeTrailBlobs = new List<GameObject>();
+    int next;
+    void Awake() { playerPhysics = GetComponent<PlayerPhysics>(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Update() { }
+    void Update()
+    {
+        if (playerPhysics == null || !playerPhysics.IsGrounded()) return;
+        StickyRoundedRectangle ground = playerPhysics.getAttachedGround();
+        if (slimeTrailBlobs.Count < 8) slimeTrailBlobs.Add(new GameObject("Slime trail blob", typeof(SpriteRenderer)));
+        GameObject blob = slimeTrailBlobs[next++ % slimeTrailBlobs.Count];
+        blob.transform.position = ground.PositionFromLocalPlayerPos(playerPhysics.LocalPlatformPos, Fix.Zero);
+        blob.SetActive(true);
+    }
 }
 
 public enum PlatformType { SOLID, Ice, Air, slime }
@@ -538,7 +549,7 @@ public interface IPlatformAttachable
 
 /// <summary>
 /// A platform players stick to. Positions on it ("local player positions") are fractions of the
-/// way around its surface, from 0 at the right end of the top edge, counter-clockwise, to 1.
+/// way around its surface, from 0 at the right end of the top edge, clockwise, to 1.
 /// </summary>
 public class StickyRoundedRectangle : MonoUpdatable
 {
@@ -566,7 +577,7 @@ public class StickyRoundedRectangle : MonoUpdatable
     {
         Closest(point, out _, out _, out Fix s);
         Fix around = Circumference();
-        return around > Fix.Zero ? s / around : Fix.Zero;
+        return around > Fix.Zero ? (Fix.One - s / around) % Fix.One : Fix.Zero;
     }
 
     /// <summary>The surface point nearest to p, its outward normal and its position along the surface.</summary>
@@ -612,7 +623,7 @@ public class StickyRoundedRectangle : MonoUpdatable
     public Vec2 PositionFromLocalPlayerPos(Fix localPos, Fix offset)
     {
         Fix around = Circumference();
-        Fix s = ((localPos % Fix.One + Fix.One) % Fix.One) * around;
+        Fix s = ((Fix.One - localPos % Fix.One) % Fix.One) * around;
         Vec2 c, n;
         Fix[] pieces = { (Fix)2L * Ex, QuarterArc, (Fix)2L * Ey, QuarterArc, (Fix)2L * Ex, QuarterArc, (Fix)2L * Ey, QuarterArc };
         int piece = 0;
