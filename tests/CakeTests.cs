@@ -77,7 +77,7 @@ namespace BoplArsenal.Tests
             ExampleHost.Run(5);
             Assert.Null(Object.FindObjectOfType<CakeProjectile>());
             StickyRoundedRectangle ground = Platform("Ground");
-            Assert.True(CakeSurface.Covers(ground, At(target), Fix.Zero), "the ground is frosted under player 2");
+            Assert.True(CakeSurface.Covers(ground, At(target), target.slime.GetComponent<PlayerPhysics>().radius), "the ground is frosted under player 2");
             Assert.False(CakeSurface.Covers(ground, new Vec2(10, -2), Fix.Zero));
             Vec2 before = At(target);
             target.Input = Vec2.left;
@@ -171,7 +171,7 @@ namespace BoplArsenal.Tests
             target.slime.GetComponent<PlayerCollision>().killPlayer(1);
             Assert.False(CakeSurface.Covers(ground, new Vec2(2, -2), Fix.Zero), "cleaned within 4 of the death");
             Assert.True(CakeSurface.Covers(ground, new Vec2(-4, -2), Fix.Zero));
-            new GameObject("Beam").AddComponent<BeamObject>().SetDimensions(0, new Vec2(-4, 5), Vec2.down, (Fix)10L, (Fix)0.5m);
+            new GameObject("Beam", typeof(FixTransform), typeof(DPhysicsBox)).AddComponent<BeamObject>().SetDimensions(0, new Vec2(-4, 5), Vec2.down, (Fix)10L, (Fix)0.5m);
             Assert.False(CakeSurface.Covers(ground, new Vec2(-4, -2), Fix.Zero), "a beam burns it off");
             Assert.True(CakeSurface.Covers(ground, new Vec2(8, -2), Fix.Zero));
             Fix water = SceneBounds.WaterHeight;
