@@ -182,7 +182,12 @@ public abstract class HeldAbility : MonoUpdatable, IAbilityComponent
     }
     /// <summary>What the ability does as its button comes up.</summary>
     protected virtual void Released() { }
-    public virtual void ExitAbility(AbilityExitInfo exitInfo) => ability.ExitAbility(exitInfo);
+    /// <summary>Whoever ends it, the slime comes back where the ability is.</summary>
+    public virtual void ExitAbility(AbilityExitInfo exitInfo)
+    {
+        exitInfo.position = GetComponent<FixTransform>().position; exitInfo.radius = cast.radius; exitInfo.isFacingRight = cast.isFacingRight;
+        ability.ExitAbility(exitInfo);
+    }
 }
 
 /// <summary>The "Magnet gun": the caster aims a magnet while the button is held.</summary>
@@ -191,12 +196,19 @@ public class MagnetGun : HeldAbility
     public override void OnEnterAbility() { base.OnEnterAbility(); AudioManager.Get()?.Play("magnetEnter"); }
 }
 
-public class BowTransform : MonoUpdatable
+/// <summary>The "Bow": aims while held and looses an arrow along the aim on release.</summary>
+public class BowTransform : HeldAbility
 {
     public Fix maxSlowMoSpeed = (Fix)5L;
-    void Awake() { Updater.RegisterUpdatable(this); }
-    public override void Init() { }
-    public override void UpdateSim(Fix simDeltaTime) { }
+    public BoplBody ArrowPrefab;
+    public Fix arrowSpeed = (Fix)40L;
+    protected override void Released()
+    {
+        Vec2 aim = Vec2.NormalizedSafe(PlayerHandler.Get().GetPlayer(cast.playerId).AimVector());
+        BoplBody arrow = FixTransform.InstantiateFixed(ArrowPrefab, GetComponent<FixTransform>().position + aim * (Fix)1.5m);
+        arrow.StartVelocity = aim * arrowSpeed;
+        arrow.GetComponent<Projectile>().PlayerOwnerId = cast.playerId;
+    }
 }
 
 /// <summary>The "Grenade" throw: charges while held and throws its item along the aim on release.</summary>
@@ -252,77 +264,136 @@ public class Drill : HeldAbility
     public override void UpdateSim(Fix SimDeltaTime) { base.UpdateSim(SimDeltaTime); }
 }
 
-/// <summary>The "Engine" pickup places a RocketEngine on a platform.</summary>
-public class PlaceRocketEngine : MonoUpdatable
+/// <summary>The "Engine": plants a rocket engine on the platform under the caster.</summary>
+public class PlaceRocketEngine : HeldAbility
 {
     [SerializeField] GameObject plantablePrefab;
-    void Awake() { Updater.RegisterUpdatable(this); }
-    public override void Init() { }
-    public override void UpdateSim(Fix simDeltaTime) { }
+    public override void OnEnterAbility()
+    {
+        base.OnEnterAbility();
+        if (plantablePrefab == null || cast.currentlyAttachedGround == null) return;
+        FixTransform.InstantiateFixed(plantablePrefab, cast.position).GetComponent<RocketEngine>().AttachToPlatform(cast.currentlyAttachedGround, cast.groundedLocalPosition);
+    }
 }
 
+/// <summary>A rocket engine planted on a platform: it pushes the platform away from the side it sits on.</summary>
 public class RocketEngine : MonoUpdatable, IPlatformAttachable
 {
     public LayerMask smokeOnlyLayerMask;
+    public Fix thrust = (Fix)20L;
     [SerializeField] DPhysicsBox hitbox;
     [SerializeField] StickyRoundedRectangle srr;
     public Fix LocalPlatformPosition { get; set; }
     public Fix SurfaceOffset => (Fix)0.5m;
     void Awake() { Updater.RegisterUpdatable(this); hitbox = GetComponent<DPhysicsBox>(); }
     public override void Init() { }
+    public void AttachToPlatform(StickyRoundedRectangle platform, Fix localPosition) { srr = platform; LocalPlatformPosition = localPosition; RepositionOnParent(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void UpdateSim(Fix simDeltaTime) { RepositionOnParent(); }
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        RepositionOnParent();
+        BoplBody platform = srr == null ? null : srr.GetGroundBody();
+        if (platform != null && platform.HasBeenInitialized) platform.velocity -= srr.currentNormal(hitbox.position) * thrust * simDeltaTime;
+    }
+    /// <summary>Stands on the surface at its position, its up along the surface normal.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RepositionOnParent()
     {
         if (srr == null || hitbox == null) return;
-        hitbox.position = srr.PositionFromLocalPlayerPos(LocalPlatformPosition, SurfaceOffset);
+        srr.UpdateBounds();
+        Vec2 at = srr.PositionFromLocalPlayerPos(LocalPlatformPosition, SurfaceOffset);
+        hitbox.right = -Vec2.MulByI(srr.currentNormal(at));
+        hitbox.position = at;
     }
 }
 
-/// <summary>The "Spike" ability plants a SpikeAttack in the ground under the caster.</summary>
+/// <summary>The "Spike" ability: while held, its spike juts out of the far side of the platform under the caster.</summary>
 public class Spike : HeldAbility
 {
     public SpikeAttack spikePrefab;
     [SerializeField] SpikeAttack currentSpike;
     [SerializeField] PlayerPhysics playerPhysics;
-    public override void OnEnterAbility() { base.OnEnterAbility(); playerPhysics = GetComponent<PlayerPhysics>(); CastSpike(); }
+    bool spiked;
+    public override void OnEnterAbility()
+    {
+        base.OnEnterAbility();
+        playerPhysics = GetComponent<PlayerPhysics>();
+        playerPhysics.SyncPhysicsTo(cast);
+        spiked = false;
+        if (currentSpike == null && spikePrefab != null) currentSpike = FixTransform.InstantiateFixed(spikePrefab, cast.position);
+    }
+    /// <summary>The spike juts out once the level has taken in its body, and sinks back on release.</summary>
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        BoplBody body = currentSpike == null ? null : currentSpike.GetComponent<BoplBody>();
+        if (!spiked && (body == null || body.HasBeenInitialized)) { spiked = true; CastSpike(); }
+        base.UpdateSim(simDeltaTime);
+    }
+    protected override void Released() { if (currentSpike != null) currentSpike.Retract(); }
+    /// <summary>Moves the spike to where the caster's platform ends below the caster, or makes a new one.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     void CastSpike()
     {
-        if (spikePrefab == null || cast.currentlyAttachedGround == null) return;
-        currentSpike = FixTransform.InstantiateFixed(spikePrefab, cast.position);
-        currentSpike.Initialize(cast.position, cast.currentlyAttachedGround);
+        StickyRoundedRectangle ground = playerPhysics.getAttachedGround();
+        if (spikePrefab == null || ground == null) return;
+        if (currentSpike == null) currentSpike = FixTransform.InstantiateFixed(spikePrefab, cast.position);
+        ground.UpdateBounds();
+        Vec2 up = ground.currentNormal(cast.position);
+        Fix near = Fix.Zero, far = Fix.Zero;
+        Raycast.RayCastRoundedRect(cast.position, -up, ground.rr.GetRoundedRect(), ref near, ref far);
+        currentSpike.GetComponent<FixTransform>().up = up;
+        currentSpike.Initialize(cast.position - up * far, ground);
     }
 }
 
+/// <summary>A spike standing out of a platform, pointing away from it; a player it pierces dies.</summary>
 public class SpikeAttack : MonoUpdatable, ICollisionCallback, IPlatformAttachable
 {
     [SerializeField] DPhysicsBox hitbox;
     [SerializeField] StickyRoundedRectangle attachedGround;
+    bool retracted;
     public Fix LocalPlatformPosition { get; set; }
     public Fix SurfaceOffset => Fix.Zero;
-    void Awake() { Updater.RegisterUpdatable(this); hitbox = GetComponent<DPhysicsBox>(); }
+    void Awake() { Updater.RegisterUpdatable(this); hitbox = GetComponent<DPhysicsBox>(); hitbox.RegisterCollisionCallback(this); }
     public override void Init() { }
     public DPhysicsBox GetHitbox() => hitbox;
+    /// <summary>Stands the spike out of the platform at the surface point.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Initialize(Vec2 surfacePosition, StickyRoundedRectangle attachedGround)
     {
         this.attachedGround = attachedGround;
+        attachedGround.UpdateBounds();
         LocalPlatformPosition = attachedGround.LocalPlayerPosFromPos(surfacePosition, Fix.Zero);
+        retracted = false;
+        UpdatePosition();
     }
+    public void Retract() { retracted = true; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UpdateSim(Fix simDeltaTime) { UpdatePosition(); }
+    /// <summary>Out where it stands, or sunk back into its platform and switched off.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void UpdatePosition() { RepositionOnParent(); }
+    void UpdatePosition()
+    {
+        hitbox.enabled = GetComponent<SpriteRenderer>().enabled = !retracted && attachedGround != null;
+        if (hitbox.enabled) RepositionOnParent();
+    }
+    /// <summary>Its base on the surface, its up into the platform.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RepositionOnParent()
     {
         if (attachedGround == null || hitbox == null) return;
-        hitbox.position = attachedGround.PositionFromLocalPlayerPos(LocalPlatformPosition, SurfaceOffset);
+        attachedGround.UpdateBounds();
+        Vec2 surface = attachedGround.PositionFromLocalPlayerPos(LocalPlatformPosition, SurfaceOffset);
+        Vec2 normal = attachedGround.currentNormal(surface);
+        hitbox.right = Vec2.MulByI(normal);
+        hitbox.position = surface + normal * hitbox.CalcExtents().y;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCollide(CollisionInformation collision) { }
+    public void OnCollide(CollisionInformation collision)
+    {
+        PlayerCollision player = collision.colliderPP.fixTrans == null ? null : collision.colliderPP.fixTrans.GetComponent<PlayerCollision>();
+        if (player != null) player.killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID);
+    }
 }
 
 /// <summary>A node of the lightning ability, planted on a platform.</summary>
@@ -391,10 +462,11 @@ public class BounceBall : MonoUpdatable
     public void AttachRope(RopeBody rope, RopeAttachment attachment) { if (attachment != null) attachment.ropeBody = rope; }
 }
 
-/// <summary>The drawn part of a beam.</summary>
+/// <summary>The drawn and deadly part of a beam: a box along it (a trigger) that kills the players it touches.</summary>
 public class BeamObject : MonoUpdatable
 {
     public int beamId;
+    public int PlayerOwnerId;
     public Fix baseWidth01 = (Fix)0.5m;
     public Fix extraLength = (Fix)0.5m;
     public Vec2 basePosition, direction;
@@ -402,21 +474,44 @@ public class BeamObject : MonoUpdatable
     void Awake() { Updater.RegisterUpdatable(this); }
     public override void Init() { }
     public override void UpdateSim(Fix simDeltaTime) { }
+    /// <summary>Lays the beam from its base along its direction: its length is the distance plus the extra end length.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetDimensions(int beamId, Vec2 basePos, Vec2 direction, Fix distance, Fix width)
     {
         this.beamId = beamId; basePosition = basePos; this.direction = direction; length = distance + extraLength; this.width = width;
+        FixTransform t = GetComponent<FixTransform>();
+        t.position = basePos + direction * (length / 2); t.right = direction;
+        GetComponent<DPhysicsBox>().SetExtents(new Vec2(length / 2, width * baseWidth01));
     }
 }
 
-/// <summary>The beam ability: its aim turns toward the stick at a speed that follows a curve.</summary>
-public class Beam : MonoUpdatable
+/// <summary>
+/// The beam ability: while held it fires a beam from the caster, one beam body a tick that the
+/// physics casts to what it meets; its aim turns toward the stick by a step a tick that follows a curve.
+/// </summary>
+public class Beam : HeldAbility
 {
-    public Fix angularAimSpeed = (Fix)3L;
+    public Fix angularAimSpeed = (Fix)0.05m;
     public AnimationCurveFixed angularAimSpeedAnim01 = new AnimationCurveFixed(new Vec2(Fix.Zero, Fix.One));
-    void Awake() { Updater.RegisterUpdatable(this); }
-    public override void Init() { }
-    public override void UpdateSim(Fix simDeltaTime) { }
+    Vec2 aim;
+    Fix timePassed;
+    int beamId;
+    public override void OnEnterAbility()
+    {
+        base.OnEnterAbility();
+        aim = Vec2.NormalizedSafe(PlayerHandler.Get().GetPlayer(cast.playerId).AimVector());
+        timePassed = Fix.Zero; beamId = DetPhysics.NewId();
+    }
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        Player player = PlayerHandler.Get().GetPlayer(cast.playerId);
+        if (player == null) return;
+        if (Vec2.Magnitude(player.AimVector()) > Constants.DEADZONE)
+            aim = Vec2.ApproachNormalizedVector(aim, Vec2.NormalizedSafe(player.AimVector()), angularAimSpeed * angularAimSpeedAnim01.Evaluate(timePassed));
+        DetPhysics.Get().AddBeamBody(new BeamBody { id = beamId, ownerId = cast.playerId, position = GetComponent<FixTransform>().position, direction = aim, scale = player.Scale, timePassed = timePassed });
+        timePassed += simDeltaTime;
+        base.UpdateSim(simDeltaTime);
+    }
 }
 
 public class QuantumTunnel : MonoUpdatable
@@ -465,22 +560,23 @@ public class ScaleChanger : MonoUpdatable
 /// <summary>A gun that fires a ray from a fire point.</summary>
 public interface IGun { void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater); }
 
-public abstract class RayGun : MonoUpdatable, IGun
+/// <summary>A gun the caster aims while its button is held; it fires one ray along the aim as the button comes up.</summary>
+public abstract class RayGun : HeldAbility, IGun
 {
     [SerializeField] protected Fix maxDistance = (Fix)60L;
     public LayerMask collisionMask = ~0;
     [SerializeField] protected LayerMask collisionMaskNoWater = ~0;
     public readonly List<(Vector2 from, Vector2 direction, float distance)> Rays = new List<(Vector2, Vector2, float)>();
-    void Awake() { Updater.RegisterUpdatable(this); }
-    public override void Init() { }
-    public override void UpdateSim(Fix simDeltaTime) { }
-    /// <summary>Casts the ray and draws it to what it meets; returns that hit.</summary>
-    protected RaycastInformation Cast(Vec2 firepointFIX, Vec2 directionFIX, bool alreadyHitWater)
+    protected override void Released()
     {
-        RaycastInformation hit = DetPhysics.Get().RaycastToClosest(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask);
-        Rays.Add(((Vector2)firepointFIX, (Vector2)directionFIX, (float)(hit ? hit.nearDist : maxDistance)));
-        return hit;
+        bool hasFired = false;
+        Shoot(GetComponent<FixTransform>().position, Vec2.NormalizedSafe(PlayerHandler.Get().GetPlayer(cast.playerId).AimVector()), ref hasFired, cast.playerId, false);
     }
+    /// <summary>Casts the ray: what it meets first within reach.</summary>
+    protected RaycastInformation Cast(Vec2 firepointFIX, Vec2 directionFIX, bool alreadyHitWater)
+        => DetPhysics.Get().RaycastToClosest(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask);
+    /// <summary>How far a ray with this hit is drawn.</summary>
+    protected float Reach(RaycastInformation hit) => (float)(hit ? hit.nearDist : maxDistance);
     public abstract void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater);
 }
 
@@ -492,25 +588,29 @@ public class ShootScaleChange : RayGun
     public override void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater)
     {
         RaycastInformation hit = Cast(firepointFIX, directionFIX, alreadyHitWater);
+        spawnRayCastEffect((Vector2)firepointFIX, (Vector2)directionFIX, Reach(hit), hit, !hasFired);
         hasFired = true;
         IPhysicsCollider target = hit && hit.pp.fixTrans != null ? hit.pp.fixTrans.GetComponent<IPhysicsCollider>() : null;
         if (target != null && ScaleChangerPrefab != null) target.Scale *= ScaleChangerPrefab.multiplier;
     }
+    /// <summary>Draws a ray.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool hitSomething, bool isFirstRay) => Rays.Add((start, dir, dist));
 }
 
 /// <summary>The duplicator ray: copies what it hits.</summary>
 public class ShootDuplicator : RayGun
 {
-    public Fix tripleRaycastRadius = (Fix)0.5m;
+    public Fix tripleRaycastRadius = (Fix)0.25m;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater)
     {
         RaycastInformation hit = DetPhysics.Get().RaycastToClosestTriple(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask, tripleRaycastRadius);
-        Rays.Add(((Vector2)firepointFIX, (Vector2)directionFIX, (float)(hit ? hit.nearDist : maxDistance)));
+        spawnRayCastEffect((Vector2)firepointFIX, (Vector2)directionFIX, Reach(hit), hit, !hasFired);
         hasFired = true;
         if (hit && hit.pp.fixTrans != null) ApplyDuplicationEffect(hit.pp.fixTrans.gameObject, false);
     }
+    /// <summary>Draws a ray.</summary>
     public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool hitSomething, bool isFirstRay) => Rays.Add((start, dir, dist));
 
     /// <summary>A copy of the object where it is, with the live mass and motion of its body; the copy of a platform wakes as a Boulder.</summary>
@@ -545,15 +645,18 @@ public class ShootDuplicator : RayGun
     }
 }
 
-/// <summary>The quantum ray: its player passes to where it hits.</summary>
+/// <summary>The quantum ray: its player passes to where it hits, and leaves the gun there.</summary>
 public class ShootQuantum : RayGun
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater)
     {
-        Cast(firepointFIX, directionFIX, alreadyHitWater);
+        RaycastInformation hit = Cast(firepointFIX, directionFIX, alreadyHitWater);
+        spawnRayCastEffect((Vector2)firepointFIX, (Vector2)directionFIX, Reach(hit), hit, -directionFIX, !hasFired);
         hasFired = true;
+        if (hit) GetComponent<FixTransform>().position = hit.nearPos - directionFIX * cast.radius;
     }
+    /// <summary>Draws a ray.</summary>
     public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool hitSomething, Vec2 normal, bool isFirstRay) => Rays.Add((start, dir, dist));
 }
 

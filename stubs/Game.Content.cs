@@ -16,6 +16,7 @@ public static class GameContent
     public const string LevelScene = "Level1";
     static NamedSpriteList abilityIcons;
     static LocalizationTable localization;
+    static BeamObject beamObject;
     static readonly Dictionary<string, Sprite> sprites = new Dictionary<string, Sprite>();
 
     public static NamedSpriteList AbilityIcons => abilityIcons;
@@ -107,7 +108,8 @@ public static class GameContent
         transform.platformPrefab = PlatformPrefab("Transformed platform", new Vec2((Fix)2L, (Fix)0.5m), (Fix)0.5m, Fix.Zero);
         list.sprites.Add(new NamedSprite("Platform", Blank("Platform icon", 128, 128, 128), platform, false));
 
-        GameObject magnet = MovingAbility("Magnet gun", typeof(MagnetGun), hierarchy++);
+        GameObject magnet = MovingAbility("Magnet gun", typeof(MagnetGun), hierarchy);
+        magnet.AddComponent<PlayerCollision>().HierarchyNumber = hierarchy++;
         var magnetChild = new GameObject("Magnet beam"); magnetChild.transform.SetParent(magnet.transform, false);
         magnetChild.AddComponent<SpriteRenderer>().sprite = Blank("Magnet beam");
         list.sprites.Add(new NamedSprite("Magnet gun", Blank("Magnet gun icon"), magnet, false));
@@ -123,7 +125,11 @@ public static class GameContent
         mine.GetComponent<Mine>().Explosion = explosion.GetComponent<Explosion>();
         list.sprites.Add(new NamedSprite("Mine", Blank("Mine icon"), mine, false));
 
+        GameObject arrow = Prefab("Arrow", typeof(DPhysicsCircle), typeof(BoplBody), typeof(Projectile), typeof(Arrow));
+        arrow.layer = LayerMask.NameToLayer("Projectile");
+        arrow.GetComponent<DPhysicsCircle>().radius = (Fix)0.2m;
         GameObject bow = Prefab("Bow", typeof(Ability), typeof(BowTransform));
+        bow.GetComponent<BowTransform>().ArrowPrefab = arrow.GetComponent<BoplBody>();
         list.sprites.Add(new NamedSprite("Bow", Blank("Bow icon"), bow, false));
 
         GameObject grenadeItem = Prefab("Grenade item", typeof(DPhysicsCircle), typeof(BoplBody), typeof(Item), typeof(Grenade));
@@ -158,12 +164,16 @@ public static class GameContent
         flame.AddComponent<SpriteRenderer>().sprite = Blank("Flame");
         var smoke = new GameObject("Smoke"); smoke.transform.SetParent(engine.transform, false);
         smoke.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Sprites/Default"));
-        GameObject placeEngine = Prefab("Engine", typeof(Ability));
-        var planter = new GameObject("Planter"); planter.transform.SetParent(placeEngine.transform, false);
-        SetPrivate(planter.AddComponent<PlaceRocketEngine>(), "plantablePrefab", engine);
+        engine.GetComponent<RocketEngine>().HierarchyNumber = 5;
+        GameObject placeEngine = Prefab("Engine", typeof(Ability), typeof(PlaceRocketEngine));
+        placeEngine.GetComponent<Ability>().OnlyCastableOnGround = true;
+        SetPrivate(placeEngine.GetComponent<PlaceRocketEngine>(), "plantablePrefab", engine);
         list.sprites.Add(new NamedSprite("Engine", Blank("Engine icon"), placeEngine, false));
 
         GameObject beam = Prefab("Beam", typeof(Ability), typeof(Beam));
+        beamObject = Prefab("Beam object", typeof(DPhysicsBox), typeof(BeamObject)).GetComponent<BeamObject>();
+        beamObject.gameObject.layer = LayerMask.NameToLayer("weapon");
+        beamObject.GetComponent<DPhysicsBox>().isTrigger = true;
         list.sprites.Add(new NamedSprite("Beam", Blank("Beam icon"), beam, false));
 
         GameObject scaleChanger = Prefab("Grow effect", typeof(ScaleChanger));
@@ -180,7 +190,16 @@ public static class GameContent
         list.sprites.Add(new NamedSprite("Duplicator", Blank("Duplicator icon"), Prefab("Duplicator", typeof(Ability), typeof(ShootDuplicator)), false));
         list.sprites.Add(new NamedSprite("Blink gun", Blank("Blink icon"), Prefab("Blink gun", typeof(Ability), typeof(ShootQuantum)), false));
         list.sprites.Add(new NamedSprite("Rock", Blank("Rock icon"), MovingAbility("Rock", typeof(MachoThrow2), hierarchy++), false));
-        list.sprites.Add(new NamedSprite("Spike", Blank("Spike icon"), MovingAbility("Spike", typeof(Spike), hierarchy++), false));
+        GameObject spikeAttack = Prefab("Spike attack", typeof(SpriteRenderer), typeof(DPhysicsBox), typeof(BoplBody), typeof(SpikeAttack));
+        spikeAttack.layer = LayerMask.NameToLayer("LethalTerrain");
+        spikeAttack.GetComponent<SpriteRenderer>().sprite = Blank("Spike");
+        spikeAttack.GetComponent<DPhysicsBox>().SetExtents(new Vec2((Fix)0.4m, (Fix)1.5m));
+        SetPrivate(spikeAttack.GetComponent<BoplBody>(), "mass", Fix.Zero);
+        spikeAttack.GetComponent<SpikeAttack>().HierarchyNumber = 5;
+        GameObject spike = MovingAbility("Spike", typeof(Spike), hierarchy++);
+        spike.GetComponent<Spike>().spikePrefab = spikeAttack.GetComponent<SpikeAttack>();
+        spike.GetComponent<Ability>().OnlyCastableOnGround = true;
+        list.sprites.Add(new NamedSprite("Spike", Blank("Spike icon"), spike, false));
 
         Blank("AbilitySelector_Components_0");
         Blank("IceBlock");
@@ -270,7 +289,7 @@ public static class GameContent
         GameSession.inMenus = false;
         Updater.PreLevelLoad();
         Updater.ReInit();
-        new GameObject("Physics").AddComponent<DetPhysics>();
+        new GameObject("Physics").AddComponent<DetPhysics>().beamObjectPrefab = beamObject;
         new GameObject("Updater").AddComponent<Updater>();
         Constants.isSpaceLevel = false;
         SceneBounds.WaterHeight = (Fix)(-11L);
@@ -297,8 +316,9 @@ public static class GameContent
         go.AddComponent<PlayerPhysics>().HierarchyNumber = slime.HierarchyNumber + 1;
         go.AddComponent<PlayerBody>().HierarchyNumber = slime.HierarchyNumber + 2;
         DPhysicsCircle circle = go.AddComponent<DPhysicsCircle>();
-        circle.radius = (Fix)0.5m; circle.isTrigger = true; circle.HierarchyNumber = slime.HierarchyNumber + 3;
+        circle.radius = (Fix)0.9m; circle.isTrigger = true; circle.HierarchyNumber = slime.HierarchyNumber + 3;
         go.AddComponent<PlayerCollision>().HierarchyNumber = slime.HierarchyNumber + 4;
+        go.AddComponent<SlimeTrailHandler>();
         var player = new Player(seat.id, seat.team) { Color = sprite.material, slime = slime };
         PlayerHandler.Get().AddPlayer(player);
         go.SetActive(true);

@@ -236,7 +236,7 @@ public class CompositeBody
 
 public struct BeamBody
 {
-    public int id;
+    public int id, ownerId;
     public Vec2 position, direction;
     public Fix distance, scale, timePassed;
     public StickyRoundedRectangle ground;
@@ -261,11 +261,13 @@ public class DetPhysics : MonoBehaviour
     public Fix beamWidth = (Fix)1L;
     public AnimationCurveFixed beamWidthAnim = new AnimationCurveFixed(new Vec2(Fix.Zero, Fix.One));
     [SerializeField] int beamsThisFrame;
-    [SerializeField] LayerMask beamHitMask = ~0;
+    // Beams pass through the weapon layer: explosions and the beam objects themselves.
+    [SerializeField] LayerMask beamHitMask = ~LayerMask.GetMask("weapon");
     [SerializeField] Fix maxBeamDistance = (Fix)100L;
     [SerializeField] bool[] beamIsReflected = new bool[64];
     [SerializeField] Fix[] beamReflectionDistance = new Fix[64];
     [SerializeField] FixTransform[] beamRaycastHitRRs = new FixTransform[64];
+    readonly List<BeamObject> beamObjects = new List<BeamObject>();
     /// <summary>Bodies integrated this step; Simulate resets it first.</summary>
     [SerializeField] int bbCount;
 
@@ -284,9 +286,10 @@ public class DetPhysics : MonoBehaviour
         {
             if (composite.IsDestroyed) { composites.Remove(composite); continue; }
             ref PhysicsBody b = ref composite.combinedBody;
-            if (b.inverseMass > Fix.Zero) b.velocity += new Vec2(Fix.Zero, gravityAccel * b.gravityScale) * deltaTime;
+            if (b.inverseMass > Fix.Zero) b.velocity = (b.velocity + new Vec2(Fix.Zero, gravityAccel * b.gravityScale) * deltaTime) * b.airDrag;
             composite.position += b.velocity * deltaTime;
             b.orientation += b.angularVelocity * deltaTime;
+            b.angularVelocity *= b.rotationalDrag;
             SynCompositeToFixTransAndRelativeValues(composite);
         }
         Collide();
@@ -355,8 +358,17 @@ public class DetPhysics : MonoBehaviour
         if (e.kind == 1) return ref boxes.physicsBodies[e.index];
         return ref roundedRects.physicsBodies[e.index];
     }
+    /// <summary>The body that answers a collision: a composite's member answers with the whole composite.</summary>
+    ref PhysicsBody SolidOf(Entry e)
+    {
+        ref PhysicsBody b = ref BodyOf(e);
+        if (b.IsComposite()) return ref b.compositeParent.combinedBody;
+        return ref b;
+    }
     void Move(Entry e, Vec2 by)
     {
+        CompositeBody parent = BodyOf(e).compositeParent;
+        if (parent != null) { parent.position += by; SynCompositeToFixTransAndRelativeValues(parent); return; }
         if (e.kind == 0) circles.colliders[e.index].center += by;
         else if (e.kind == 1) boxes.colliders[e.index].center += by;
         else roundedRects.colliders[e.index].box.center += by;
@@ -370,11 +382,11 @@ public class DetPhysics : MonoBehaviour
             for (int j = i + 1; j < all.Length; j++)
             {
                 Entry a = all[i], b = all[j];
-                if (a.pp.instanceId == b.pp.instanceId) continue;
+                if (a.pp.instanceId == b.pp.instanceId || BodyOf(a).SameCompositeAs(BodyOf(b))) continue;
                 if (!Geometry.Overlap(a.box, a.radius, b.box, b.radius, out Vec2 normal, out Fix depth)) continue;
                 if (!PrepareCollisionCallBacks(a.pp, b.pp)) continue;
-                ref PhysicsBody ba = ref BodyOf(a);
-                ref PhysicsBody bb = ref BodyOf(b);
+                ref PhysicsBody ba = ref SolidOf(a);
+                ref PhysicsBody bb = ref SolidOf(b);
                 Fix total = ba.inverseMass + bb.inverseMass;
                 if (total > Fix.Zero && a.owner.IsSolid && b.owner.IsSolid)
                 {
@@ -520,11 +532,20 @@ public class DetPhysics : MonoBehaviour
         beamBodies[beamsThisFrame] = body;
         return beamsThisFrame++;
     }
-    /// <summary>Casts every beam body of this frame against the beam hit mask and then clears the list.</summary>
+    /// <summary>Casts every beam body of this frame against the beam hit mask, lays a beam object along each (the rest of the pool goes inactive) and then clears the list.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateBeams()
     {
         for (int i = 0; i < beamsThisFrame; i++) RaycastBeam(i);
+        for (int i = 0; i < Math.Max(beamsThisFrame, beamObjects.Count); i++)
+        {
+            if (i == beamObjects.Count) beamObjects.Add(FixTransform.InstantiateFixed(beamObjectPrefab, beamBodies[i].position));
+            beamObjects[i].gameObject.SetActive(i < beamsThisFrame);
+            if (i >= beamsThisFrame) continue;
+            BeamBody body = beamBodies[i];
+            beamObjects[i].PlayerOwnerId = body.ownerId;
+            beamObjects[i].SetDimensions(body.id, body.position, body.direction, body.distance, beamWidth * body.scale * beamWidthAnim.Evaluate(body.timePassed));
+        }
         beamsThisFrame = 0;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -719,6 +740,7 @@ public class DPhysicsRoundedRect : DPhysicsShape
     public Fix radius = (Fix)0.5m;
     [SerializeField] Vec2 extents = new Vec2(Fix.One, Fix.One / 2);
     public override Shape shape => Shape.RoundedRect;
+    public override void OnDestroyUpdatable() { if (initHasBeenCalled) DetPhysics.Get()?.DestroyRoundedRect(pp); }
     public Vec2 CalcExtents() => extents * Scale;
     public void SetExtents(Vec2 halfExtents) { extents = halfExtents; if (initHasBeenCalled) UpdateShape(); }
     public RoundedRect GetRoundedRect() => initHasBeenCalled && Index() >= 0 ? DetPhysics.Get().roundedRects.colliders[Index()]
