@@ -17,7 +17,32 @@ namespace BoplArsenal.Tests
             player.slime.abilities[0].GetComponent<ShootDuplicator>().Shoot(from, direction, ref fired, player.Id, false);
         }
 
+        /// <summary>Player 2 aims its Duplicator, presses and lets go: the ray fires on release.</summary>
+        internal static void Duplicate(Vec2 aim)
+        {
+            Player player = ExampleHost.Player(2);
+            player.Aim = aim;
+            player.AbilityButtons[0] = true; ExampleHost.Run(2); player.AbilityButtons[0] = false;
+            ExampleHost.Run(1);
+        }
+
         static Vec2 Above(Vec2 at) => at + new Vec2(Fix.Zero, (Fix)5L);
+
+        /// <summary>A loose item of mass one.</summary>
+        static BoplBody LooseItem(Vec2 at)
+        {
+            var go = new GameObject("Loose item");
+            go.SetActive(false);
+            go.layer = LayerMask.NameToLayer("item");
+            go.AddComponent<FixTransform>().position = at;
+            go.AddComponent<DPhysicsCircle>().radius = (Fix)0.3m;
+            BoplBody body = go.AddComponent<BoplBody>();
+            go.AddComponent<Item>();
+            go.SetActive(true);
+            return body;
+        }
+
+        static BoplBody CopyOf(BoplBody body) => Updater.updatables.OfType<BoplBody>().Single(x => x.name == body.name + "(Clone)");
 
         /// <summary>Player 1 presses its button once where it stands, then walks off to the left.</summary>
         static void CastAndStepAway(string ability, Vec2 aim = default)
@@ -36,7 +61,7 @@ namespace BoplArsenal.Tests
             CastAndStepAway("Trip Mine");
             PlacedGadget mine = Updater.updatables.OfType<PlacedGadget>().Single();
             ExampleHost.Run(30);
-            Shoot(ExampleHost.Player(2), Above(mine.Center), Vec2.down);
+            Duplicate(Vec2.left);
             PlacedGadget[] mines = Updater.updatables.OfType<PlacedGadget>().ToArray();
             Assert.Equal(4, mines.Length);
             Assert.All(mines, x => Assert.Equal(ExpansionKind.Mine, x.Kind));
@@ -55,9 +80,9 @@ namespace BoplArsenal.Tests
         {
             CastAndStepAway("Turbo Fan");
             PlacedGadget fan = Updater.updatables.OfType<PlacedGadget>().Single();
-            Shoot(ExampleHost.Player(2), Above(fan.Center), Vec2.down);
+            Duplicate(Vec2.left);
             Assert.Equal(2, Updater.updatables.OfType<PlacedGadget>().Count());
-            Shoot(ExampleHost.Player(2), Above(fan.Center), Vec2.down);
+            ShootDuplicator.ApplyDuplicationEffect(fan.gameObject, false);
             Assert.Equal(2, Updater.updatables.OfType<PlacedGadget>().Count());
         }
 
@@ -66,6 +91,7 @@ namespace BoplArsenal.Tests
         {
             CastAndStepAway("Balloons");
             BalloonAttachment balloon = Updater.updatables.OfType<BalloonAttachment>().Single();
+            // Player 2 wears it; its own cast would hide the balloon with its body, so the ray comes from above.
             Shoot(ExampleHost.Player(2), Above(balloon.GetComponent<BoplBody>().position), Vec2.down);
             BalloonAttachment[] balloons = Updater.updatables.OfType<BalloonAttachment>().ToArray();
             Assert.Equal(4, balloons.Length);
@@ -83,19 +109,11 @@ namespace BoplArsenal.Tests
             Fix[] offsets = GlueBlob.Active.Where(x => x != blob).Select(x => x.Center.x - blob.Center.x).OrderBy(x => x).ToArray();
             Assert.All(new[] { -(Fix)0.75m, -(Fix)0.75m, (Fix)1.5m }.Zip(offsets), x => Assert.True(Fix.Abs(x.First - x.Second) < (Fix)0.01m));
 
-            var loose = new GameObject("Loose item");
-            loose.SetActive(false);
-            loose.layer = LayerMask.NameToLayer("item");
-            loose.AddComponent<FixTransform>().position = blob.Center + Vec2.up;
-            loose.AddComponent<DPhysicsCircle>().radius = (Fix)0.3m;
-            BoplBody body = loose.AddComponent<BoplBody>();
-            loose.AddComponent<Item>();
-            loose.SetActive(true);
+            BoplBody body = LooseItem(blob.Center + Vec2.up);
             ExampleHost.Run(30);
             Assert.True(GlueHold.Held(body));
             Shoot(ExampleHost.Player(2), Above(body.position), Vec2.down);
-            BoplBody copy = Updater.updatables.OfType<BoplBody>().Single(x => x.name == "Loose item(Clone)");
-            Assert.Equal(Fix.One, copy.StartingMass);
+            Assert.Equal(Fix.One, CopyOf(body).StartingMass);
             Assert.Equal(Fix.Zero, body.InverseMass);
         }
 
@@ -118,7 +136,26 @@ namespace BoplArsenal.Tests
         }
 
         [Fact]
-        public void AFrostedPlatformsBoulderKeepsTheFrosting()
+        public void ALivingPlatformsBoulderLivesAsLong()
+        {
+            ExampleHost.StartMatch("Awakening Shot", "Duplicator");
+            ExampleHost.Run(60);
+            Player caster = ExampleHost.Player(1);
+            caster.Aim = new Vec2((Fix)(-7L), (Fix)5.5m);
+            caster.AbilityButtons[0] = true; ExampleHost.Run(15); caster.AbilityButtons[0] = false;
+            ExampleHost.Run(60);
+            StickyRoundedRectangle platform = Updater.updatables.OfType<StickyRoundedRectangle>().First(x => x.name.StartsWith("Left platform"));
+            LivingStatus living = platform.GetComponent<LivingStatus>();
+            Assert.True(living.LifeRemaining > Fix.Zero);
+            // The platform wanders; the ray comes down on it.
+            Shoot(ExampleHost.Player(2), Above(platform.GetGroundBody().position), Vec2.down);
+            ExampleHost.Run(1);
+            LivingStatus copy = Updater.updatables.OfType<Boulder>().Single().GetComponent<LivingStatus>();
+            Assert.True(Fix.Abs(living.LifeRemaining - copy.LifeRemaining) < (Fix)0.05m, "the copy lives as long");
+        }
+
+        [Fact]
+        public void AFrostedPlatformsBoulderKeepsTheFrostingAndACarriedItemIsCopiedWithItsRealMass()
         {
             ExampleHost.StartMatch("Cake Toss", "Duplicator");
             ExampleHost.Run(60);
@@ -129,10 +166,20 @@ namespace BoplArsenal.Tests
             StickyRoundedRectangle platform = Updater.updatables.OfType<StickyRoundedRectangle>().First(x => x.name.StartsWith("Left platform"));
             int patches = CakeSurface.Capture(platform.gameObject).Count;
             Assert.True(patches > 0);
-            Shoot(ExampleHost.Player(2), platform.GetGroundBody().position + new Vec2(Fix.Zero, (Fix)8L), Vec2.down);
+            Duplicate(platform.GetGroundBody().position - ExampleHost.Player(2).slime.GetComponent<PlayerBody>().position);
             ExampleHost.Run(2);
             Boulder copy = Updater.updatables.OfType<Boulder>().Single();
             Assert.Equal(patches, CakeSurface.Capture(copy.gameObject).Count);
+
+            // An item a cake carries is pinned, and its copy gets the item's real mass.
+            CakeProjectile.Fire(1, new Vec2(Fix.Zero, (Fix)20L), Vec2.zero, Fix.One);
+            BoplBody item = LooseItem(new Vec2(Fix.Zero, (Fix)30L));
+            ExampleHost.Run(1);
+            Object.FindObjectOfType<CakeProjectile>().Hit(item.gameObject);
+            Assert.True(CakeProjectile.Held(item));
+            ShootDuplicator.ApplyDuplicationEffect(item.gameObject, false);
+            Assert.Equal(Fix.One, CopyOf(item).StartingMass);
+            Assert.Equal(Fix.Zero, item.InverseMass);
         }
     }
 }

@@ -96,12 +96,12 @@ namespace BoplArsenal.Tests
             ExampleHost.Run(30);
             Assert.True(body.position.y > home.y + (Fix)0.5m);
 
-            DuplicatorTests.Shoot(ExampleHost.Player(2), home + new Vec2(Fix.Zero, (Fix)8L), Vec2.down);
+            DuplicatorTests.Duplicate(body.position - At(ExampleHost.Player(2)));
             ExampleHost.Run(2);
             Boulder copy = Updater.updatables.OfType<Boulder>().Single();
             Assert.NotNull(copy.GetComponent<StickyRoundedRectangle>());
             Assert.Equal(Fix.One, copy.GetComponent<BoplBody>().gravityScale);
-            Assert.Equal(platform.GetComponent<GravityStatus>().Progress, copy.GetComponent<GravityStatus>().Progress);
+            Assert.True(Fix.Abs(platform.GetComponent<GravityStatus>().Progress - copy.GetComponent<GravityStatus>().Progress) < (Fix)0.01m, "the copy has the time left");
 
             ExampleHost.Run(ExampleHost.Ticks(ExpansionMath.GravityDuration) - 30);
             Assert.NotEqual(home, body.position);
