@@ -112,4 +112,23 @@ namespace BoplArsenal.Tests
             Assert.True(platform.GetComponent<AnimateVelocity>().enabled);
         }
     }
+
+    /// <summary>How the gravity ray meets the water and what lies behind it.</summary>
+    public class GravityRayRules
+    {
+        [Fact]
+        public void TheRayBouncesOffTheWaterOnlyOnItsWayDownInReachAndNotInSpace()
+        {
+            Vec2 from = new Vec2(Fix.Zero, (Fix)3L), down = new Vec2((Fix)0.5m, -(Fix)0.5m);
+            Assert.True(GravityRayMath.WaterHit(from, down, Fix.One, (Fix)10L, false, out Fix distance));
+            Assert.Equal((Fix)4L, distance);
+            Assert.Equal(new Vec2((Fix)0.5m, (Fix)0.5m), GravityRayMath.WaterDirection(down));
+            Assert.False(GravityRayMath.WaterHit(from, down, Fix.One, (Fix)3L, false, out _));
+            Assert.False(GravityRayMath.WaterHit(from, down, Fix.One, (Fix)10L, true, out _));
+            Assert.False(GravityRayMath.WaterHit(from, GravityRayMath.WaterDirection(down), Fix.One, (Fix)10L, false, out _));
+            // A collider wholly behind the origin is no hit; one around it is hit at once.
+            Assert.False(GravityRayMath.ForwardHit(-(Fix)3L, -Fix.One, (Fix)10L, out _));
+            Assert.True(GravityRayMath.ForwardHit(-Fix.One, Fix.One, (Fix)10L, out distance) && distance == Fix.Zero);
+        }
+    }
 }
