@@ -234,6 +234,8 @@ public class Drill : HeldAbility
     public override void OnEnterAbility() { base.OnEnterAbility(); playerInfo = cast; body = GetComponent<PlayerBody>(); currentPlatform = cast.currentlyAttachedGround; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UpdateSim(Fix SimDeltaTime) { base.UpdateSim(SimDeltaTime); }
+    /// <summary>Underground while its body is inside a platform.</summary>
+    public override void LateUpdateSim(Fix simDeltaTime) { isUnderground = body != null && DetPhysics.Get() != null && DetPhysics.Get().PointCheckAllRoundedRects(body.position); }
 }
 
 /// <summary>The "Engine" pickup places a RocketEngine on a platform.</summary>

@@ -54,7 +54,7 @@ public static class GameContent
     /// <summary>The parts every ability that moves like a slime has.</summary>
     static GameObject MovingAbility(string name, System.Type action, int hierarchy)
     {
-        GameObject go = Prefab(name, typeof(SpriteRenderer), typeof(SpriteAnimator), typeof(PlayerBody), typeof(PlayerPhysics), typeof(DPhysicsBox), typeof(Ability), action);
+        GameObject go = Prefab(name, typeof(SpriteRenderer), typeof(SpriteAnimator), typeof(PlayerBody), typeof(PlayerPhysics), typeof(DPhysicsBox), typeof(Ability), typeof(PlayerCollision), action);
         go.GetComponent<SpriteRenderer>().sprite = Blank(name);
         go.GetComponent<SpriteRenderer>().sortingOrder = 5;
         go.GetComponent<DPhysicsBox>().isTrigger = true;
