@@ -154,6 +154,7 @@ public class SlimeController : MonoUpdatable
     public AbilityReadyIndicator[] AbilityReadyIndicators = new AbilityReadyIndicator[0];
     public AnimationData animData;
     public Sprite CloseToPlayerRopeIcon;
+    public Fix ropeReach = (Fix)5L;
     [SerializeField] Fix[] abilityCooldownTimers = new Fix[3];
     [SerializeField] int nextAbiltityToChangeOnPickup;
     [SerializeField] SpriteRenderer playerSprite;
@@ -183,7 +184,17 @@ public class SlimeController : MonoUpdatable
             if (player.AbilityButtonIsDown(slot) && TryCast(player, slot)) return;
         for (int slot = 0; slot < AbilityReadyIndicators.Length && slot < abilities.Count; slot++)
             if (AbilityReadyIndicators[slot] != null && abilities[slot] != null)
+            {
                 AbilityReadyIndicators[slot].SetReady(abilityCooldownTimers[slot] >= abilities[slot].GetCooldown());
+                AbilityReadyIndicators[slot].UpdateOverriden(CloseToPlayerRopeIcon, abilities[slot].IsRope && PlayerInRopeReach());
+            }
+    }
+
+    /// <summary>Whether another living player is within a rope's reach; a rope's slot then shows CloseToPlayerRopeIcon.</summary>
+    bool PlayerInRopeReach()
+    {
+        Vec2 at = GetComponent<PlayerBody>().position;
+        return PlayerHandler.Get().PlayerList().Any(p => p.Id != playerNumber && p.IsAlive && p.slime != null && Vec2.Distance(p.slime.GetComponent<PlayerBody>().position, at) <= ropeReach);
     }
 
     bool TryCast(Player player, int slot)
@@ -328,7 +339,7 @@ public class PlayerPhysics : MonoUpdatable
         PlayerBody b = GetPlayerBody();
         DetPhysics physics = DetPhysics.Get();
         Fix gravity = physics == null ? (Fix)(-40L) : physics.gravityAccel;
-        b.externalVelocity += new Vec2(Fix.Zero, gravity * gravity_modifier * Updater.standardFixedDeltaTime * GameTime.PlayerTimeScale);
+        b.selfImposedVelocity += new Vec2(Fix.Zero, gravity * gravity_modifier * Updater.standardFixedDeltaTime * GameTime.PlayerTimeScale);
     }
 
     /// <summary>Lands on the first platform that the step's travel meets.</summary>
@@ -446,7 +457,7 @@ public class PlayerCollision : MonoUpdatable, ICollisionCallback, IPlayerIdHolde
         PlayerBody body = GetComponent<PlayerBody>();
         if (body != null && SceneBounds.OutOfLevel(body.position)) killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID);
     }
-    public int GetPlayerId() => GetComponent<SlimeController>()?.playerNumber ?? -1;
+    public int GetPlayerId() => GetComponent<SlimeController>()?.playerNumber ?? GetComponent<Ability>()?.GetPlayerId() ?? -1;
     public void SetPlayerId(int id) { SlimeController slime = GetComponent<SlimeController>(); if (slime != null) slime.playerNumber = id; }
     public void OnCollide(CollisionInformation collision) => KillPlayerOnCollision(collision);
 
