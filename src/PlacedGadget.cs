@@ -381,7 +381,7 @@ public sealed class PlacedGadget : MonoUpdatable
 		if (Vec2.Magnitude(fireWind) > Fix.One) fireWind = Vec2.NormalizedSafe(fireWind);
 		// Burn glue, clean the cake and ignite smoke along the flames.
 		for (int i = 0; i < 5; i += 2) { Vec2 surface, normal; FirePoint(i, out surface, out normal); GlueBlob.BurnAt(ground, surface + normal * new Fix(0.18) * scale, new Fix(0.85) * scale); CakeSurface.CleanNear(surface, new Fix(0.85) * scale); ExpansionActors.IgniteSmoke(surface + normal * new Fix(0.66) * scale + fireWind * new Fix(0.5) * scale, new Fix(1.15) * scale); }
-		foreach (MonoUpdatable updatable in Updater.updatables)
+		foreach (MonoUpdatable updatable in Updater.updatables.ToArray())
 		{
 			// A melt can push age past 4 partway through the loop. The loop stops then, and
 			// removal follows on the next tick.
