@@ -73,6 +73,28 @@ namespace BoplArsenal.Tests
         }
 
         [Fact]
+        public void TripMineAlsoGoesOffForANearDrillAndATouchingSpike()
+        {
+            Match("Trip Mine", "Drill");
+            StickyRoundedRectangle ground = Platform("Ground");
+            PlacedGadget byDrill = PlacedGadget.Place(ExpansionKind.Mine, 1, ground, new Vec2(4, 0), Vec2.right, Fix.One, One.Color);
+            PlacedGadget bySpike = PlacedGadget.Place(ExpansionKind.Mine, 1, ground, new Vec2(-8, 0), Vec2.right, Fix.One, One.Color);
+            var spike = new GameObject("Spike attack");
+            spike.SetActive(false);
+            spike.AddComponent<FixTransform>().position = new Vec2(-8, -1);
+            spike.AddComponent<DPhysicsBox>(); spike.AddComponent<SpikeAttack>();
+            spike.SetActive(true);
+            ExampleHost.Run(ExampleHost.Ticks((Fix)1.5m));
+            Assert.True(bySpike.Detonating);
+            Assert.False(byDrill.Detonating);
+            Two.AbilityButtons[0] = true;
+            ExampleHost.Run(2);
+            Assert.True(byDrill.Detonating, "a drill 2 units away");
+            ExampleHost.Run(ExampleHost.Ticks((Fix)0.2m));
+            Assert.False(Two.IsAlive, "the blast kills the driller");
+        }
+
+        [Fact]
         public void TripMineRidesHidesAndGoesWithItsPlatform()
         {
             Match("Trip Mine");
@@ -164,7 +186,7 @@ namespace BoplArsenal.Tests
             ExampleHost.Run(70);
             PlacedGadget fire = Gadgets(ExpansionKind.Molotov).Single();
             Assert.True(Fix.Abs(fire.Center.y + (Fix)1.65m) < (Fix)0.001m, "on the ground");
-            Assert.True(fire.Center.x > Body(Two).position.x);
+            Assert.True(Fix.Abs(fire.Center.x - Body(Two).position.x) < 2, "round the opponent");
             Assert.False(Two.IsAlive);
             Assert.True(One.IsAlive);
             ExampleHost.Run(ExampleHost.Ticks((Fix)4L));
