@@ -56,7 +56,7 @@ public static class GameContent
     /// <summary>The parts every ability that moves like a slime has.</summary>
     static GameObject MovingAbility(string name, System.Type action, int hierarchy)
     {
-        GameObject go = Prefab(name, typeof(SpriteRenderer), typeof(SpriteAnimator), typeof(PlayerBody), typeof(PlayerPhysics), typeof(DPhysicsBox), typeof(Ability), action);
+        GameObject go = Prefab(name, typeof(SpriteRenderer), typeof(SpriteAnimator), typeof(PlayerBody), typeof(PlayerPhysics), typeof(DPhysicsBox), typeof(Ability), typeof(PlayerCollision), action);
         go.GetComponent<SpriteRenderer>().sprite = Blank(name);
         go.GetComponent<SpriteRenderer>().sortingOrder = 5;
         go.GetComponent<DPhysicsBox>().isTrigger = true;
@@ -108,8 +108,7 @@ public static class GameContent
         transform.platformPrefab = PlatformPrefab("Transformed platform", new Vec2((Fix)2L, (Fix)0.5m), (Fix)0.5m, Fix.Zero);
         list.sprites.Add(new NamedSprite("Platform", Blank("Platform icon", 128, 128, 128), platform, false));
 
-        GameObject magnet = MovingAbility("Magnet gun", typeof(MagnetGun), hierarchy);
-        magnet.AddComponent<PlayerCollision>().HierarchyNumber = hierarchy++;
+        GameObject magnet = MovingAbility("Magnet gun", typeof(MagnetGun), hierarchy++);
         var magnetChild = new GameObject("Magnet beam"); magnetChild.transform.SetParent(magnet.transform, false);
         magnetChild.AddComponent<SpriteRenderer>().sprite = Blank("Magnet beam");
         list.sprites.Add(new NamedSprite("Magnet gun", Blank("Magnet gun icon"), magnet, false));
