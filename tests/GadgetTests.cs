@@ -81,9 +81,10 @@ namespace BoplArsenal.Tests
             PlacedGadget bySpike = PlacedGadget.Place(ExpansionKind.Mine, 1, ground, new Vec2(-8, 0), Vec2.right, Fix.One, One.Color);
             var spike = new GameObject("Spike attack");
             spike.SetActive(false);
-            spike.AddComponent<FixTransform>().position = new Vec2(-8, -1);
-            spike.AddComponent<DPhysicsBox>(); spike.AddComponent<SpikeAttack>();
+            spike.AddComponent<FixTransform>();
+            spike.AddComponent<SpriteRenderer>(); spike.AddComponent<DPhysicsBox>(); spike.AddComponent<SpikeAttack>();
             spike.SetActive(true);
+            spike.GetComponent<SpikeAttack>().Initialize(new Vec2(-8, -2), ground);
             ExampleHost.Run(ExampleHost.Ticks((Fix)1.5m));
             Assert.True(bySpike.Detonating);
             Assert.False(byDrill.Detonating);
@@ -197,7 +198,7 @@ namespace BoplArsenal.Tests
         public void GroundFireKillsWithinItsFlamesOnly()
         {
             Match("Molotov Cocktail");
-            Stand(One, new Vec2((Fix)(-3.8m), 0));
+            Stand(One, new Vec2((Fix)(-4.4m), 0));
             Stand(Two, new Vec2((Fix)3.2m, 0));
             PlacedGadget.FireArea(2, new Vec2(0, 2), null, Fix.One);
             Assert.Empty(Gadgets(ExpansionKind.Molotov));
