@@ -625,12 +625,13 @@ public class ShootDuplicator : RayGun
         if (copy.GetComponent<StickyRoundedRectangle>() != null && copy.GetComponent<Boulder>() == null) copy.AddComponent<Boulder>();
         return copy;
     }
-    /// <summary>Copies what the ray hit: an item into its number of clones (one when forced), set out by its pattern and spacing; a player into an ability-less clone; anything else once, beside it.</summary>
+    /// <summary>Copies what the ray hit: an item into its number of clones (one when forced), set out by its pattern and spacing; a player, or a player's ability form, into an ability-less clone; anything else once, beside it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ApplyDuplicationEffect(GameObject obj, bool forceSingleClone)
     {
-        PlayerCollision player = obj.GetComponent<PlayerCollision>();
-        if (player != null) { player.SpawnAbilityLessClone(obj.GetComponent<SlimeController>()); return; }
+        Ability form = obj.GetComponent<Ability>();
+        SlimeController slime = form != null ? form.GetSlimeController() : obj.GetComponent<SlimeController>();
+        if (slime != null) { slime.GetComponent<PlayerCollision>().SpawnAbilityLessClone(slime); return; }
         Item item = obj.GetComponent<Item>();
         int count = item == null || forceSingleClone ? 1 : item.nrOfClonesWhenDuplicated;
         Fix spacing = item == null ? (Fix)2L : item.duplicate_spacing;
