@@ -290,6 +290,7 @@ public class RocketEngine : MonoUpdatable, IPlatformAttachable
     void Awake() { Updater.RegisterUpdatable(this); hitbox = GetComponent<DPhysicsBox>(); }
     public override void Init() { }
     public void AttachToPlatform(StickyRoundedRectangle platform, Fix localPosition) { srr = platform; LocalPlatformPosition = localPosition; RepositionOnParent(); }
+    public StickyRoundedRectangle GetPlatform() => srr;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UpdateSim(Fix simDeltaTime)
     {
@@ -637,21 +638,60 @@ public class ShootQuantum : RayGun
     public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool hitSomething, Vec2 normal, bool isFirstRay) => Rays.Add((start, dir, dist));
 }
 
-/// <summary>The "throw" ability: lifts the platform under the caster while held.</summary>
+/// <summary>The "throw" ability: lifts a stone out of the platform under the caster while held, with the
+/// attachables near the caster on it, and throws it along the aim on release.</summary>
 public class MachoThrow2 : HeldAbility
 {
     public Fix maxDistToPickupAttachable = (Fix)3L;
+    public Boulder boulderPrefab;
+    public Fix throwSpeed = (Fix)20L;
     [SerializeField] SpriteRenderer boulderDummy;
+    StickyRoundedRectangle source;
+    readonly List<RocketEngine> pickedUp = new List<RocketEngine>();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnEnterAbility()
     {
         base.OnEnterAbility();
+        GetComponent<PlayerPhysics>().SyncPhysicsTo(cast);
         if (cast.currentlyAttachedGround != null) pickUpNearbyAttachables(cast.currentlyAttachedGround);
     }
+    /// <summary>Holds up a stone of the platform's look, and lifts the engines within reach along its surface.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void pickUpNearbyAttachables(StickyRoundedRectangle srr) { }
+    void pickUpNearbyAttachables(StickyRoundedRectangle srr)
+    {
+        source = srr;
+        boulderDummy.sprite = srr.GetSpriteRenderer().sprite; boulderDummy.color = srr.GetSpriteRenderer().color; boulderDummy.enabled = true;
+        Fix at = GetComponent<PlayerPhysics>().LocalPlatformPos, around = srr.Circumference();
+        foreach (MonoUpdatable u in Updater.updatables)
+            if (u is RocketEngine engine && engine.isActiveAndEnabled && engine.GetPlatform() == srr
+                && Fix.Min(Fix.Abs(engine.LocalPlatformPosition - at), Fix.One - Fix.Abs(engine.LocalPlatformPosition - at)) * around < maxDistToPickupAttachable) pickedUp.Add(engine);
+        foreach (RocketEngine engine in pickedUp) engine.gameObject.SetActive(false);
+    }
+    /// <summary>The stone leaves from where the dummy is held, 2 above the caster, tinted as its platform is now.</summary>
+    protected override void Released()
+    {
+        if (source == null || source.IsDestroyed || boulderPrefab == null) return;
+        Boulder boulder = FixTransform.InstantiateFixed(boulderPrefab, GetComponent<FixTransform>().position + Vec2.up * (Fix)2L);
+        boulder.GetComponent<SpriteRenderer>().sprite = boulderDummy.sprite; boulder.GetComponent<SpriteRenderer>().color = boulderDummy.color;
+        BoplBody body = boulder.GetComponent<BoplBody>();
+        body.StartVelocity = Vec2.NormalizedSafe(PlayerHandler.Get().GetPlayer(cast.playerId).AimVector()) * throwSpeed;
+        body.Init();
+        boulder.Drop();
+        attachPickupedAttachableToBoulder(boulder.GetComponent<StickyRoundedRectangle>());
+    }
+    /// <summary>Plants the lifted engines on the stone at the same share of its surface.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void attachPickupedAttachableToBoulder(StickyRoundedRectangle boulderSrr) { }
+    void attachPickupedAttachableToBoulder(StickyRoundedRectangle boulderSrr)
+    {
+        foreach (RocketEngine engine in pickedUp) { engine.gameObject.SetActive(true); engine.AttachToPlatform(boulderSrr, engine.LocalPlatformPosition); }
+        pickedUp.Clear();
+    }
+    /// <summary>A throw that ends without a stone puts the lifted engines back.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void ExitAbility(AbilityExitInfo exitInfo) => base.ExitAbility(exitInfo);
+    public override void ExitAbility(AbilityExitInfo exitInfo)
+    {
+        foreach (RocketEngine engine in pickedUp) if (engine != null) engine.gameObject.SetActive(true);
+        pickedUp.Clear(); source = null; boulderDummy.enabled = false;
+        base.ExitAbility(exitInfo);
+    }
 }

@@ -188,7 +188,15 @@ public static class GameContent
 
         list.sprites.Add(new NamedSprite("Duplicator", Blank("Duplicator icon"), Prefab("Duplicator", typeof(Ability), typeof(ShootDuplicator)), false));
         list.sprites.Add(new NamedSprite("Blink gun", Blank("Blink icon"), Prefab("Blink gun", typeof(Ability), typeof(ShootQuantum)), false));
-        list.sprites.Add(new NamedSprite("Rock", Blank("Rock icon"), MovingAbility("Rock", typeof(MachoThrow2), hierarchy++), false));
+        GameObject rock = MovingAbility("Rock", typeof(MachoThrow2), hierarchy++);
+        var dummy = new GameObject("Boulder dummy"); dummy.transform.SetParent(rock.transform, false); dummy.transform.localPosition = new Vector3(0, 2, 0);
+        SpriteRenderer held = dummy.AddComponent<SpriteRenderer>(); held.enabled = false;
+        SetPrivate(rock.GetComponent<MachoThrow2>(), "boulderDummy", held);
+        GameObject boulder = Prefab("Boulder", typeof(SpriteRenderer), typeof(DPhysicsRoundedRect), typeof(BoplBody), typeof(StickyRoundedRectangle), typeof(Boulder));
+        boulder.layer = LayerMask.NameToLayer("wall");
+        boulder.GetComponent<DPhysicsRoundedRect>().SetExtents(new Vec2((Fix)0.5m, (Fix)0.5m));
+        rock.GetComponent<MachoThrow2>().boulderPrefab = boulder.GetComponent<Boulder>();
+        list.sprites.Add(new NamedSprite("Rock", Blank("Rock icon"), rock, false));
         GameObject spikeAttack = Prefab("Spike attack", typeof(SpriteRenderer), typeof(DPhysicsBox), typeof(BoplBody), typeof(SpikeAttack));
         spikeAttack.layer = LayerMask.NameToLayer("LethalTerrain");
         spikeAttack.GetComponent<SpriteRenderer>().sprite = Blank("Spike");
