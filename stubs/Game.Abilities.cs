@@ -667,7 +667,8 @@ public class MachoThrow2 : HeldAbility
                 && Fix.Min(Fix.Abs(engine.LocalPlatformPosition - at), Fix.One - Fix.Abs(engine.LocalPlatformPosition - at)) * around < maxDistToPickupAttachable) pickedUp.Add(engine);
         foreach (RocketEngine engine in pickedUp) engine.gameObject.SetActive(false);
     }
-    /// <summary>The stone leaves from where the dummy is held, 2 above the caster, tinted as its platform is now.</summary>
+    /// <summary>The stone leaves from where the dummy is held, 2 above the caster, with the dummy's look; its body
+    /// joins the physics at once, so what is attached to it finds it simulated.</summary>
     protected override void Released()
     {
         if (source == null || source.IsDestroyed || boulderPrefab == null) return;
