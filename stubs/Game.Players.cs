@@ -464,7 +464,7 @@ public class PlayerCollision : MonoUpdatable, ICollisionCallback, IPlayerIdHolde
     public void SetPlayerId(int id) { SlimeController slime = GetComponent<SlimeController>(); if (slime != null) slime.playerNumber = id; }
     public void OnCollide(CollisionInformation collision) => KillPlayerOnCollision(collision);
 
-    /// <summary>Explosions, and beams and deadly abilities of other players kill; returns whether this one did.</summary>
+    /// <summary>Explosions, and beams, projectiles and deadly abilities of other players kill (a projectile that can hurt its owner, its owner too); returns whether this one did.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool KillPlayerOnCollision(CollisionInformation collision)
     {
@@ -473,9 +473,11 @@ public class PlayerCollision : MonoUpdatable, ICollisionCallback, IPlayerIdHolde
         Explosion explosion = other.GetComponent<Explosion>();
         Ability ability = other.GetComponent<Ability>();
         BeamObject beam = other.GetComponent<BeamObject>();
+        Projectile projectile = other.GetComponent<Projectile>();
         int killer;
         if (explosion != null) killer = explosion.PlayerOwnerId;
         else if (beam != null && beam.PlayerOwnerId != GetPlayerId()) killer = beam.PlayerOwnerId;
+        else if (projectile != null && projectile.enabled && (projectile.canHurtOwner || projectile.PlayerOwnerId != GetPlayerId())) killer = projectile.PlayerOwnerId;
         else if (ability != null && ability.KillPlayersOnContact && ability.GetPlayerId() != GetPlayerId()) killer = ability.GetPlayerId();
         else return false;
         killPlayer(killer);

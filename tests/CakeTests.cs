@@ -111,6 +111,8 @@ namespace BoplArsenal.Tests
             ExampleHost.StartMatch("Spike");
             Player player = ExampleHost.Player(1);
             player.SetPosition(new Vec2(-9, 6), null);
+            Player below = ExampleHost.Player(2);
+            below.SetPosition(new Vec2(-9, 0), null);
             ExampleHost.Run(60);
             Assert.Same(Platform("Left platform"), player.slime.GetComponent<PlayerPhysics>().getAttachedGround());
             CakeSurface.Coat(new Vec2(-9, 2), Fix.One);
@@ -125,6 +127,7 @@ namespace BoplArsenal.Tests
             Assert.Equal(1, flying.GetComponent<Projectile>().PlayerOwnerId);
             ExampleHost.Run(5);
             Assert.True(flying == null, "it breaks on the ground below");
+            Assert.False(below.IsAlive, "it hurts the player in its way");
             player.AbilityButtons[0] = false;
             ExampleHost.Run(10);
             Assert.True(player.IsAlive && player.slime.gameObject.activeSelf);
