@@ -4,6 +4,7 @@ using BoplFixedMath;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static BoplArsenal.Tests.Match;
 
 namespace BoplArsenal.Tests
 {
@@ -12,10 +13,6 @@ namespace BoplArsenal.Tests
     public class CakeTests
     {
         public CakeTests(Host host) { }
-
-        static StickyRoundedRectangle Platform(string name) => Object.FindObjectsOfType<StickyRoundedRectangle>().First(x => x.name.StartsWith(name));
-
-        static Vec2 At(Player player) => player.slime.GetComponent<PlayerBody>().position;
 
         /// <summary>A loose weightless item.</summary>
         static BoplBody Item(Vec2 at)

@@ -2,6 +2,7 @@ using System.Linq;
 using BoplFixedMath;
 using UnityEngine;
 using Xunit;
+using static BoplArsenal.Tests.Match;
 
 namespace BoplArsenal.Tests
 {
@@ -11,11 +12,6 @@ namespace BoplArsenal.Tests
     {
         public GadgetTests(Host host) { }
 
-        static Player One => ExampleHost.Player(1);
-        static Player Two => ExampleHost.Player(2);
-        static PlayerBody Body(Player player) => player.slime.GetComponent<PlayerBody>();
-        static bool Grounded(Player player) => player.slime.GetComponent<PlayerPhysics>().IsGrounded();
-        static StickyRoundedRectangle Platform(string name) => Object.FindObjectsOfType<StickyRoundedRectangle>().First(x => x.name.StartsWith(name));
         static PlacedGadget[] Gadgets(ExpansionKind kind) => Object.FindObjectsOfType<PlacedGadget>().Where(x => x.Kind == kind).ToArray();
 
         /// <summary>The match with both players landed; player 1 holds the ability.</summary>

@@ -2,6 +2,7 @@ using System.Linq;
 using BoplFixedMath;
 using UnityEngine;
 using Xunit;
+using static BoplArsenal.Tests.Match;
 
 namespace BoplArsenal.Tests
 {
@@ -10,9 +11,6 @@ namespace BoplArsenal.Tests
     public class GravityTests
     {
         public GravityTests(Host host) { }
-
-        static Vec2 At(Player player) => player.slime.GetComponent<PlayerBody>().position;
-        static bool Grounded(Player player) => player.slime.GetComponent<PlayerPhysics>().IsGrounded();
 
         /// <summary>Player 1 holds its ability button for a quarter second and lets go; the ray fires as it is released.</summary>
         static void Cast()

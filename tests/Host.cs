@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Logging;
 using Xunit;
 
@@ -27,4 +28,15 @@ namespace BoplArsenal.Tests
 
     [CollectionDefinition("host")]
     public sealed class HostCollection : ICollectionFixture<Host> { }
+
+    /// <summary>What the match tests read of the example's match: its two players and its platforms.</summary>
+    public static class Match
+    {
+        public static Player One => ExampleHost.Player(1);
+        public static Player Two => ExampleHost.Player(2);
+        public static PlayerBody Body(Player player) => player.slime.GetComponent<PlayerBody>();
+        public static Vec2 At(Player player) => Body(player).position;
+        public static bool Grounded(Player player) => player.slime.GetComponent<PlayerPhysics>().IsGrounded();
+        public static StickyRoundedRectangle Platform(string name) => UnityEngine.Object.FindObjectsOfType<StickyRoundedRectangle>().First(x => x.name.StartsWith(name));
+    }
 }

@@ -2,6 +2,7 @@ using System.Linq;
 using BoplFixedMath;
 using UnityEngine;
 using Xunit;
+using static BoplArsenal.Tests.Match;
 
 namespace BoplArsenal.Tests
 {
@@ -25,8 +26,6 @@ namespace BoplArsenal.Tests
             go.SetActive(true);
             return go;
         }
-
-        static Vec2 At(Player player) => player.slime.GetComponent<PlayerBody>().position;
 
         /// <summary>Player 1 casts a gate where it lands, walks right, and casts the second once the cooldown is over.</summary>
         static (PortalGate older, PortalGate newer) TwoGates()

@@ -2,6 +2,7 @@ using System.Linq;
 using BoplFixedMath;
 using UnityEngine;
 using Xunit;
+using static BoplArsenal.Tests.Match;
 
 namespace BoplArsenal.Tests
 {
@@ -11,7 +12,6 @@ namespace BoplArsenal.Tests
     {
         public MirrorTests(Host host) { }
 
-        static Vec2 At(Player player) => player.slime.GetComponent<PlayerBody>().position;
         static BeamObject[] Beams() => Object.FindObjectsOfType<BeamObject>();
 
         /// <summary>Player 1 turns into a mirror aimed along aim, next to player 2 holding the opponent's ability.</summary>

@@ -4,6 +4,7 @@ using BoplFixedMath;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static BoplArsenal.Tests.Match;
 
 namespace BoplArsenal.Tests
 {
@@ -12,8 +13,6 @@ namespace BoplArsenal.Tests
     public class PhaseChameleonRouletteTests
     {
         public PhaseChameleonRouletteTests(Host host) { }
-
-        static Vec2 At(Player player) => player.slime.GetComponent<PlayerBody>().position;
 
         /// <summary>Player 1 stands on the ground (its top at -2, its underside at -8; water at -11) and taps its button.</summary>
         static Player Cast(string ability)

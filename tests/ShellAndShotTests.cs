@@ -2,6 +2,7 @@ using System.Linq;
 using BoplFixedMath;
 using UnityEngine;
 using Xunit;
+using static BoplArsenal.Tests.Match;
 
 namespace BoplArsenal.Tests
 {
@@ -11,9 +12,6 @@ namespace BoplArsenal.Tests
     {
         public ShellAndShotTests(Host host) { }
 
-        static Player One => ExampleHost.Player(1);
-        static Player Two => ExampleHost.Player(2);
-        static PlayerBody Body(Player player) => player.slime.GetComponent<PlayerBody>();
         static bool Near(Fix a, Fix b) => Fix.Abs(a - b) < (Fix)0.01m;
         static bool Near(Vec2 a, Vec2 b) => Vec2.Distance(a, b) < (Fix)0.01m;
 

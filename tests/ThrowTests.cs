@@ -2,6 +2,7 @@ using System.Linq;
 using BoplFixedMath;
 using UnityEngine;
 using Xunit;
+using static BoplArsenal.Tests.Match;
 
 namespace BoplArsenal.Tests
 {
@@ -11,8 +12,6 @@ namespace BoplArsenal.Tests
     {
         public ThrowTests(Host host) { }
 
-        static Player One => ExampleHost.Player(1);
-        static Player Two => ExampleHost.Player(2);
         static StickyRoundedRectangle Ground => Object.FindObjectsOfType<StickyRoundedRectangle>().First(x => x.name.StartsWith("Ground"));
         static StickyRoundedRectangle Stone() => Object.FindObjectOfType<Boulder>().GetComponent<StickyRoundedRectangle>();
         static SpriteRenderer[] Previews(string name) => Two.slime.abilities[0].GetComponentsInChildren<SpriteRenderer>().Where(x => x.name == name).ToArray();
