@@ -135,16 +135,22 @@ namespace BoplArsenal.Tests
             Assert.Equal(frozen.FreezeRemaining, clone.GetComponent<LivingStatus>().FreezeRemaining);
         }
 
-        [Fact]
-        public void ALivingPlatformsBoulderLivesAsLong()
+        /// <summary>Player 1 casts the ability at the left platform, next to player 2 holding the Duplicator.</summary>
+        static StickyRoundedRectangle ShotAtTheLeftPlatform(string ability)
         {
-            ExampleHost.StartMatch("Awakening Shot", "Duplicator");
+            ExampleHost.StartMatch(ability, "Duplicator");
             ExampleHost.Run(60);
             Player caster = ExampleHost.Player(1);
             caster.Aim = new Vec2((Fix)(-7L), (Fix)5.5m);
             caster.AbilityButtons[0] = true; ExampleHost.Run(15); caster.AbilityButtons[0] = false;
             ExampleHost.Run(60);
-            StickyRoundedRectangle platform = Updater.updatables.OfType<StickyRoundedRectangle>().First(x => x.name.StartsWith("Left platform"));
+            return Updater.updatables.OfType<StickyRoundedRectangle>().First(x => x.name.StartsWith("Left platform"));
+        }
+
+        [Fact]
+        public void ALivingPlatformsBoulderLivesAsLong()
+        {
+            StickyRoundedRectangle platform = ShotAtTheLeftPlatform("Awakening Shot");
             LivingStatus living = platform.GetComponent<LivingStatus>();
             Assert.True(living.LifeRemaining > Fix.Zero);
             // The platform wanders; the ray comes down on it.
@@ -157,13 +163,7 @@ namespace BoplArsenal.Tests
         [Fact]
         public void AFrostedPlatformsBoulderKeepsTheFrostingAndACarriedItemIsCopiedWithItsRealMass()
         {
-            ExampleHost.StartMatch("Cake Toss", "Duplicator");
-            ExampleHost.Run(60);
-            Player caster = ExampleHost.Player(1);
-            caster.Aim = new Vec2((Fix)(-7L), (Fix)5.5m);
-            caster.AbilityButtons[0] = true; ExampleHost.Run(15); caster.AbilityButtons[0] = false;
-            ExampleHost.Run(60);
-            StickyRoundedRectangle platform = Updater.updatables.OfType<StickyRoundedRectangle>().First(x => x.name.StartsWith("Left platform"));
+            StickyRoundedRectangle platform = ShotAtTheLeftPlatform("Cake Toss");
             int patches = CakeSurface.Capture(platform.gameObject).Count;
             Assert.True(patches > 0);
             Duplicate(platform.GetGroundBody().position - ExampleHost.Player(2).slime.GetComponent<PlayerBody>().position);
