@@ -37,7 +37,7 @@ public static class ExampleHost
         GameSessionHandler.lobby.Clear();
         GameSessionHandler.lobby.Add(new GameSessionHandler.Seat { id = 1, team = 1, shadowColor = new Color(0.9f, 0.2f, 0.2f), spawn = new Vec2((Fix)(-2L), Fix.Zero), abilities = new[] { Pick(ability) } });
         GameSessionHandler.lobby.Add(new GameSessionHandler.Seat { id = 2, team = 2, shadowColor = new Color(0.2f, 0.4f, 0.9f), spawn = new Vec2((Fix)2L, Fix.Zero), abilities = new[] { Pick(opponentAbility) } });
-        SceneManager.LoadScene(GameContent.LevelScene);
+        GameSessionHandler.LoadLevel();
     }
 
     public static Player Player(int id) => PlayerHandler.Get().GetPlayer(id);

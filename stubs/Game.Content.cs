@@ -294,7 +294,6 @@ public static class GameContent
     static void BuildLevel(Scene scene)
     {
         GameSession.inMenus = false;
-        Updater.PreLevelLoad();
         Updater.ReInit();
         new GameObject("Physics").AddComponent<DetPhysics>().beamObjectPrefab = beamObject;
         new GameObject("Updater").AddComponent<Updater>();

@@ -204,6 +204,13 @@ public class GameSessionHandler : MonoBehaviour
     /// <summary>The lobby that character select fills before a match.</summary>
     public static readonly List<Seat> lobby = new List<Seat>();
 
+    /// <summary>Starts a level: the updater hears of it while the old level is still there, then the level's scene replaces it.</summary>
+    public static void LoadLevel()
+    {
+        Updater.PreLevelLoad();
+        UnityEngine.SceneManagement.SceneManager.LoadScene(GameContent.LevelScene);
+    }
+
     /// <summary>Puts every seat of the lobby into the level as a slime holding its abilities; a "Random"
     /// slot gets a drawn ability each round, another than the slot before it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -190,5 +190,14 @@ namespace BoplArsenal.Tests
             ExampleHost.Run(1);
             Assert.Contains(bond, GlueBlob.Active);
         }
+
+        [Fact]
+        public void AWeldStillStandingWhenTheNextLevelLoadsGoesWithTheLevel()
+        {
+            Weld();
+            ExampleHost.StartMatch("Glue Gun");
+            Assert.Empty(GlueBlob.Active);
+            ExampleHost.Run(1);
+        }
     }
 }

@@ -74,7 +74,7 @@ namespace BoplArsenal.Tests
             GameSessionHandler.Seat seat = GameSessionHandler.lobby[0];
             seat.abilities = new[] { seat.abilities[0], bow };
             GameSessionHandler.lobby[0] = seat;
-            SceneManager.LoadScene(GameContent.LevelScene);
+            GameSessionHandler.LoadLevel();
             ExampleHost.Run(60);
             Player player = ExampleHost.Player(1), target = ExampleHost.Player(2);
             SlimeController slime = player.slime;
