@@ -68,6 +68,8 @@ internal sealed class CakeFrostingVisual : MonoBehaviour
 
     private void LateUpdate()
     {
+        // A copy made with its platform has no patch: it removes itself.
+        if (patch == null) { Destroy(gameObject); return; }
         bool visible = patch.Owner != null && GlueRigid.Valid(patch.Owner.Ground) && patch.Owner.Ground.gameObject.activeInHierarchy &&
                        patch.Owner.Ground.rr.enabled && patch.Time > Fix.Zero;
         renderer.enabled = visible;

@@ -146,10 +146,10 @@ public sealed class WaterIcePlatform : MonoUpdatable
         UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(
             instance.gameObject, UnityEngine.SceneManagement.SceneManager.GetActiveScene());
         instance.gameObject.SetActive(true);
-        // The list includes the new instance. With more than five, the oldest in creation order is
-        // destroyed, leaving five.
+        // The list includes the new instance. With more than four, the oldest in creation order is
+        // destroyed, leaving four.
         var existing = active.Where(x => x != null && !x.IsDestroyed && x.Owner == owner).ToArray();
-        if (existing.Length > 5)
+        if (existing.Length > 4)
         {
             Updater.DestroyFix(existing[0].gameObject);
         }

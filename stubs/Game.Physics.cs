@@ -486,12 +486,12 @@ public class DetPhysics : MonoBehaviour
         return RaycastInformation.Empty();
     }
 
-    IEnumerable<RaycastInformation> Ray(Vec2 origin, Vec2 direction, Fix maxDistance, LayerMask? mask, bool roundedOnly, Fix thickness)
+    IEnumerable<RaycastInformation> Ray(Vec2 origin, Vec2 direction, Fix maxDistance, LayerMask? mask, bool roundedOnly)
     {
         for (int i = 0; i < roundedRects.Count; i++)
         {
             if (!Live(roundedRects.owners[i]) || mask.HasValue && !InMask(mask.Value, roundedRects.colliders[i].layer)) continue;
-            RoundedRect rr = roundedRects.colliders[i]; rr.radius += thickness;
+            RoundedRect rr = roundedRects.colliders[i];
             if (Geometry.RayRoundedRect(origin, direction, rr, out Fix near, out Fix far) && near <= maxDistance)
                 yield return RaycastInformation.Hit(roundedRects.physicsParents[i], origin, direction, Fix.Max(Fix.Zero, near), far, rr.layer);
         }
@@ -499,13 +499,13 @@ public class DetPhysics : MonoBehaviour
         for (int i = 0; i < circles.Count; i++)
         {
             if (!Live(circles.owners[i]) || mask.HasValue && !InMask(mask.Value, circles.colliders[i].layer)) continue;
-            if (Geometry.RayCircle(origin, direction, circles.colliders[i].center, circles.colliders[i].radius + thickness, out Fix near, out Fix far) && near <= maxDistance)
+            if (Geometry.RayCircle(origin, direction, circles.colliders[i].center, circles.colliders[i].radius, out Fix near, out Fix far) && near <= maxDistance)
                 yield return RaycastInformation.Hit(circles.physicsParents[i], origin, direction, Fix.Max(Fix.Zero, near), far, circles.colliders[i].layer);
         }
         for (int i = 0; i < boxes.Count; i++)
         {
             if (!Live(boxes.owners[i]) || mask.HasValue && !InMask(mask.Value, boxes.colliders[i].layer)) continue;
-            var rr = new RoundedRect { box = boxes.colliders[i], radius = thickness };
+            var rr = new RoundedRect { box = boxes.colliders[i] };
             if (Geometry.RayRoundedRect(origin, direction, rr, out Fix near, out Fix far) && near <= maxDistance)
                 yield return RaycastInformation.Hit(boxes.physicsParents[i], origin, direction, Fix.Max(Fix.Zero, near), far, boxes.colliders[i].layer);
         }
@@ -518,12 +518,16 @@ public class DetPhysics : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public RaycastInformation RaycastToClosest(Vec2 origin, Vec2 direction, Fix maxDistance, LayerMask mask) => Closest(Ray(origin, direction, maxDistance, mask, false, Fix.Zero));
-    /// <summary>A ray with thickness: what the band of the given half width meets first.</summary>
-    public RaycastInformation RaycastToClosestTriple(Vec2 origin, Vec2 direction, Fix maxDistance, LayerMask mask, Fix radius) => Closest(Ray(origin, direction, maxDistance, mask, false, radius));
-    public RaycastInformation RaycastToClosestRoundedRect(Vec2 origin, Vec2 direction, Fix maxDistance) => Closest(Ray(origin, direction, maxDistance, null, true, Fix.Zero));
+    public RaycastInformation RaycastToClosest(Vec2 origin, Vec2 direction, Fix maxDistance, LayerMask mask) => Closest(Ray(origin, direction, maxDistance, mask, false));
+    /// <summary>Three parallel rays, the centre one and one on each side at the radius: what the first of them meets.</summary>
+    public RaycastInformation RaycastToClosestTriple(Vec2 origin, Vec2 direction, Fix maxDistance, LayerMask mask, Fix radius)
+    {
+        Vec2 side = Vec2.NormalizedSafe(new Vec2(-direction.y, direction.x)) * radius;
+        return Closest(new[] { origin, origin + side, origin - side }.SelectMany(o => Ray(o, direction, maxDistance, mask, false)));
+    }
+    public RaycastInformation RaycastToClosestRoundedRect(Vec2 origin, Vec2 direction, Fix maxDistance) => Closest(Ray(origin, direction, maxDistance, null, true));
     public void RaycastAll(Vec2 origin, Vec2 direction, Fix maxDistance, LayerMask mask, List<RaycastInformation> hits)
-        => hits.AddRange(Ray(origin, direction, maxDistance, mask, false, Fix.Zero).OrderBy(h => h.nearDist));
+        => hits.AddRange(Ray(origin, direction, maxDistance, mask, false).OrderBy(h => h.nearDist));
 
     // --- beams ---
     public int AddBeamBody(BeamBody body)

@@ -293,6 +293,7 @@ public class PlayerPhysics : MonoUpdatable
     [SerializeField] Fix maxFallSpeed = (Fix)15L;
     [SerializeField] Fix PlatformSlipperyness01 = (Fix)0.8m;
     [SerializeField] Fix IcePlatformSlipperyness01 = (Fix)0.98m;
+    [SerializeField] Fix AirSlipperyness01 = (Fix)0.9m;
     [SerializeField] StickyRoundedRectangle attachedGround;
     [SerializeField] Fix localPlatformPos;
     PlayerBody body;
@@ -326,11 +327,13 @@ public class PlayerPhysics : MonoUpdatable
         VelocityBasedRaycasts(true, dt);
     }
 
+    /// <summary>Steers the horizontal speed toward the stick's, so that momentum carries and dies down.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AirealMovement(Fix inputHorz)
     {
         PlayerBody b = GetPlayerBody();
-        b.selfImposedVelocity = new Vec2(inputHorz * Speed, b.selfImposedVelocity.y);
+        Fix x = b.selfImposedVelocity.x * AirSlipperyness01 + inputHorz * Speed * (Fix.One - AirSlipperyness01);
+        b.selfImposedVelocity = new Vec2(x, b.selfImposedVelocity.y);
     }
 
     /// <summary>A step of gravity on the body's own vertical velocity, which falls no faster than maxFallSpeed.</summary>

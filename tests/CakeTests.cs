@@ -60,6 +60,9 @@ namespace BoplArsenal.Tests
             ExampleHost.Run(ExampleHost.Ticks((Fix)0.65m) - 20);
             PlayerBody body = target.slime.GetComponent<PlayerBody>();
             Assert.True(Fix.Abs(body.Velocity.y - cake.velocity.y) < (Fix)2L, "let go at the cake's speed");
+            Fix x = At(target).x;
+            ExampleHost.Run(10);
+            Assert.True(At(target).x - x > Fix.One, "player 2 moves on sideways");
             ExampleHost.Run(10);
             Assert.True(Vec2.Distance(At(target), cake.position) > (Fix)4L, "player 2 is free");
         }
@@ -71,7 +74,7 @@ namespace BoplArsenal.Tests
             ExampleHost.Run(60);
             Player target = ExampleHost.Player(2);
             Throw(Vec2.right, 2);
-            ExampleHost.Run(5);
+            ExampleHost.Run(10);
             Assert.Null(Object.FindObjectOfType<CakeProjectile>());
             StickyRoundedRectangle ground = Platform("Ground");
             Assert.True(CakeSurface.Covers(ground, At(target), target.slime.GetComponent<PlayerPhysics>().radius), "the ground is frosted under player 2");

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using BoplFixedMath;
 using UnityEngine;
@@ -170,6 +171,12 @@ namespace BoplArsenal.Tests
             ExampleHost.Run(2);
             Boulder copy = Updater.updatables.OfType<Boulder>().Single();
             Assert.Equal(patches, CakeSurface.Capture(copy.gameObject).Count);
+            var exceptions = new List<string>();
+            System.Action<string> logged = line => { if (line.StartsWith("[Exception]")) exceptions.Add(line); };
+            Debug.Logged += logged;
+            try { ExampleHost.Run(60); }
+            finally { Debug.Logged -= logged; }
+            Assert.Empty(exceptions);
 
             // An item a cake carries is pinned, and its copy gets the item's real mass.
             CakeProjectile.Fire(1, new Vec2(Fix.Zero, (Fix)20L), Vec2.zero, Fix.One);

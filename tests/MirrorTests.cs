@@ -14,12 +14,13 @@ namespace BoplArsenal.Tests
 
         static BeamObject[] Beams() => Object.FindObjectsOfType<BeamObject>();
 
-        /// <summary>Player 1 turns into a mirror aimed along aim, next to player 2 holding the opponent's ability.</summary>
-        static MirrorAbility CastMirror(string opponent, Vec2 aim)
+        /// <summary>Player 1 turns into a mirror aimed along aim, in the air after a jump where asked, next to player 2 holding the opponent's ability.</summary>
+        static MirrorAbility CastMirror(string opponent, Vec2 aim, bool jump = false)
         {
             ExampleHost.StartMatch("Mirror", opponent);
             ExampleHost.Run(60);
             Player player = ExampleHost.Player(1);
+            if (jump) { player.slime.GetComponent<PlayerPhysics>().Jump(); ExampleHost.Run(15); }
             player.Aim = aim;
             player.AbilityButtons[0] = true;
             ExampleHost.Run(ExampleHost.Ticks((Fix)0.3m));
@@ -110,6 +111,20 @@ namespace BoplArsenal.Tests
             Assert.Equal((Vector2)mirror.AimDirection, gun.Rays[1].direction);
             Assert.Equal((Fix)1.5m, target.rr.Scale);
             Assert.True(shooter.slime.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void ADuplicatorRayIsFiredOnFromAHoveringMirrorAndCopiesWhatItMeets()
+        {
+            MirrorAbility mirror = CastMirror("Duplicator", Vec2.zero, true);
+            ExampleHost.Player(1).Aim = Vec2.NormalizedSafe(Platform("Right platform").GetGroundBody().position - mirror.Center);
+            ExampleHost.Run(1);
+            Player shooter = ExampleHost.Player(2);
+            DuplicatorTests.Duplicate(Vec2.NormalizedSafe(mirror.Center - At(shooter)));
+            var gun = shooter.slime.abilities[0].GetComponent<ShootDuplicator>();
+            Assert.Equal(2, gun.Rays.Count);
+            Assert.Equal((Vector2)mirror.AimDirection, gun.Rays[1].direction);
+            Assert.StartsWith("Right platform", Updater.updatables.OfType<Boulder>().Single().name);
         }
 
         [Fact]

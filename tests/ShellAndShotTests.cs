@@ -250,14 +250,14 @@ namespace BoplArsenal.Tests
         }
 
         [Fact]
-        public void IceRaftsAreCappedAtFivePerPlayer()
+        public void IceRaftsAreCappedAtFourPerPlayer()
         {
             Match("Ice Shot");
-            for (int i = 0; i < 6; i++) WaterIcePlatform.Create(new Vec2((Fix)(long)(i * 6 - 40), SceneBounds.WaterHeight), Fix.One, 1);
+            for (int i = 0; i < 5; i++) WaterIcePlatform.Create(new Vec2((Fix)(long)(i * 6 - 40), SceneBounds.WaterHeight), Fix.One, 1);
             WaterIcePlatform.Create(new Vec2((Fix)40L, SceneBounds.WaterHeight), Fix.One, 2);
             ExampleHost.Run(1);
             WaterIcePlatform[] rafts = Object.FindObjectsOfType<WaterIcePlatform>();
-            Assert.Equal(5, rafts.Count(x => x.Owner == 1));
+            Assert.Equal(4, rafts.Count(x => x.Owner == 1));
             Assert.DoesNotContain(rafts, x => x.GetComponent<FixTransform>().position.x == (Fix)(-40L));
             Assert.Single(rafts, x => x.Owner == 2);
         }
