@@ -265,7 +265,7 @@ public sealed class BalloonAttachment : MonoUpdatable, ICollisionCallback
         body.velocity = velocity;
         // Rotation is brought into a range around zero so the righting torque turns the short way;
         // spin is held to ±3.
-        var turn = (body.rotation + Fix.Pi) % Fix.PiTimes2 - Fix.Pi;
+        var turn = ((body.rotation + Fix.Pi) % Fix.PiTimes2 + Fix.PiTimes2) % Fix.PiTimes2 - Fix.Pi;
         body.angularVelocity = Fix.Clamp(body.angularVelocity
             + (-velocity.x * .3m - turn * 2L) * delta, -3L, 3L);
     }

@@ -28,11 +28,11 @@ internal sealed class CakeSurface : MonoBehaviour
             return null;
         // Patches queued but not yet applied are copied too, so capturing before the next tick
         // loses nothing. Returns null when the object has no surface.
-        if (cake.pending != null)
-            return new List<CopyPatch>(cake.pending);
         List<CopyPatch> copy = new List<CopyPatch>();
         foreach (Patch patch in cake.patches)
             copy.Add(new CopyPatch { Local = patch.Local, Width = patch.Width, Scale = patch.Scale, Time = patch.Time });
+        if (cake.pending != null)
+            copy.AddRange(cake.pending);
         return copy;
     }
 

@@ -581,7 +581,7 @@ namespace BoplArsenal
             if (traversal != null && traversal.Active) { traversal.Abort(); if (!traversal.Safe) exitInfo.isDead = true; }
             visual.transform.localRotation = Quaternion.identity;
             body.rotation = Fix.Zero;
-            physics.UnGround(true, false); physics.gravity_modifier = normalGravity;
+            AbilityAirControl.PrepareExit(physics, body); physics.gravity_modifier = normalGravity;
             exitInfo.groundedSpeed = physics.groundedSpeed; exitInfo.isGrounded = physics.IsGrounded();
             exitInfo.position = body.position; exitInfo.selfImposedVelocity = body.selfImposedVelocity;
             exitInfo.externalVelocity = body.externalVelocity; exitInfo.currentlyAttachedGround = physics.getAttachedGround();

@@ -34,7 +34,7 @@ internal sealed class ExpansionArt
         Color32 key = color;
         if (tinted.TryGetValue(key, out cached)) return cached;
 
-        cached = new Sprite[BodyFrameCount];
+        cached = (Sprite[])Frames.Clone();
         for (int frame = 0; frame < BodyFrameCount; frame++)
         {
             Rect rect = Frames[frame].rect;

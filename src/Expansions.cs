@@ -144,7 +144,7 @@ sealed class ExpansionArt {
         if(FixedMaterial)return Frames;
         Color shadow=player.GetColor("_ShadowColor");Color32 key=shadow;Sprite[] recolored;
         if(tinted.TryGetValue(key,out recolored))return recolored;
-        recolored=new Sprite[4];
+        recolored=(Sprite[])Frames.Clone();
         for(int i=0;i<4;i++){
             Rect rect=Frames[i].rect;Color[] pixels=Sheet.GetPixels((int)rect.x,(int)rect.y,(int)rect.width,(int)rect.height);
             for(int p=0;p<pixels.Length;p++){Color pixel=pixels[p];

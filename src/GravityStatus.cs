@@ -21,7 +21,8 @@ namespace BoplArsenal
 
         /// <summary>
         /// Carries an effect between objects. Original, Drag, Motion and Animation are used only
-        /// when the snapshot comes from Queue, not from a deferred Apply.
+        /// when the snapshot comes from Queue and is not a deferred Apply's Request, whose
+        /// baseline was never read.
         /// </summary>
         internal sealed class Snapshot
         {
@@ -31,6 +32,7 @@ namespace BoplArsenal
             internal Fix Drag;
             internal bool Motion;
             internal bool Animation;
+            internal bool Request;
         }
 
         private BoplBody body;
@@ -175,7 +177,7 @@ namespace BoplArsenal
             {
                 // pendingRequest marks this as a fresh request. Step then takes only Flip and Time
                 // and keeps the baseline that Initialize reads.
-                status.pending = new Snapshot { Flip = invert, Time = duration };
+                status.pending = new Snapshot { Flip = invert, Time = duration, Request = true };
                 status.pendingRequest = true;
                 return;
             }
@@ -463,9 +465,9 @@ namespace BoplArsenal
             if (copy == null || target == null) return;
             GravityStatus status = target.GetComponent<GravityStatus>();
             if (status == null) status = target.AddComponent<GravityStatus>();
-            // pendingRequest is left unset, so Step takes the baseline from the snapshot rather
-            // than the new object.
-            status.Bind(); status.pending = copy;
+            // Unless the snapshot is a request that has not started, Step takes the baseline from
+            // the snapshot rather than the new object.
+            status.Bind(); status.pending = copy; status.pendingRequest = copy.Request;
         }
 
         internal static void Copy(GameObject source, GameObject target)

@@ -411,7 +411,7 @@ namespace BoplArsenal
         public void ExitAbility(AbilityExitInfo exitInfo)
         {
             // Removed first so that no beam reflects off a mirror that is exiting.
-            Active.Remove(this); body.rotation = Fix.Zero; physics.UnGround(true, false);
+            Active.Remove(this); body.rotation = Fix.Zero; AbilityAirControl.PrepareExit(physics, body);
             physics.gravity_modifier = Fix.One; physics.radius = normalRadius * player.Scale;
             exitInfo.groundedSpeed = physics.groundedSpeed; exitInfo.isGrounded = physics.IsGrounded();
             exitInfo.isFacingRight = direction.x >= Fix.Zero; exitInfo.position = body.position;

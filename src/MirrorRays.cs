@@ -96,7 +96,7 @@ namespace BoplArsenal
       depth++;
       try
       {
-        ((IGun)__instance).Shoot(nextOrigin, nextDirection, ref hasFired, playerId, !portaled || alreadyHitWater);
+        ((IGun)__instance).Shoot(nextOrigin, nextDirection, ref hasFired, playerId, alreadyHitWater);
       }
       finally
       {

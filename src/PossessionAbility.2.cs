@@ -597,7 +597,8 @@ public sealed class PossessionAbility : AbilityMonoBehaviour, IPlayerIdHolder
             // entering counts toward the same six seconds.
             if (session.Advance(scaled, (Fix)6L, player.AbilityButtonIsDown(info.AbilityButtonUsedIndex012))) BeginExit();
 
-            UpdatePosition();
+            // BeginExit with no free exit finishes the possession and lets go of the terrain.
+            if (active) UpdatePosition();
 
             return;
 

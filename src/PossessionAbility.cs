@@ -193,7 +193,8 @@ namespace BoplArsenal
         // at once.
         if (this.session.Advance(delta, (Fix)6m, player.AbilityButtonIsDown(this.info.AbilityButtonUsedIndex012)))
           this.BeginExit();
-        this.UpdatePosition();
+        // BeginExit with no free exit finishes the possession and lets go of the terrain.
+        if (this.active) this.UpdatePosition();
       }
       else if (this.phase == Phase.Holding)
       {

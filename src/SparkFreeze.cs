@@ -96,6 +96,7 @@ namespace BoplArsenal
 				// Only layer and animation return to their originals here. The line stays hidden
 				// and the entry is kept.
 				node.gameObject.layer = state.Layer;
+				node.GetComponent<DPhysicsCircle>().UpdateLayer();
 				if (node.OrbAnimation) node.OrbAnimation.enabled = state.AnimationEnabled;
 			}
 		}

@@ -82,10 +82,10 @@ public sealed class WaterIcePlatform : MonoUpdatable
             // The sprite uses a centre pivot and 64 pixels per unit.
             return Sprite.Create(texture, new Rect(0, 0, 406, 544), new Vector2(0.5f, 0.5f), 64f);
         }
-        catch (IOException ex)
+        catch (System.Exception ex) when (ex is IOException || ex is InvalidDataException)
         {
-            // On an IOException, including EndOfStreamException, the first mod element sprite is
-            // used instead.
+            // On an IOException, including EndOfStreamException, or a digest that does not match,
+            // the first mod element sprite is used instead.
             Plugin.Log.LogWarning("Native ice artwork unavailable; using the mod ice artwork: " + ex.Message);
             return ExpansionCatalog.Elements[0];
         }

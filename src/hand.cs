@@ -257,7 +257,7 @@ namespace BoplArsenal {
       exited = true;
       body.rotation = BoplFixedMath.Fix.Zero;
       physics.gravity_modifier = BoplFixedMath.Fix.One;
-      physics.UnGround(true, false);
+      AbilityAirControl.PrepareExit(physics, body);
       physics.radius = normalRadius * player.Scale;
       exitInfo.groundedSpeed = physics.groundedSpeed;
       exitInfo.isGrounded = physics.IsGrounded();

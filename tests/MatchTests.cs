@@ -131,14 +131,16 @@ namespace BoplArsenal.Tests
             Assert.True(player.slime.gameObject.activeSelf);
         }
 
-        [Fact]
-        public void PossessionWithNoFreeExitKills()
+        [Theory]
+        [InlineData(30)]
+        [InlineData(2)]
+        public void PossessionWithNoFreeExitKills(int heldTicks)
         {
             ExampleHost.StartMatch("Possession");
             ExampleHost.Run(60);
             Player player = ExampleHost.Player(1);
             player.AbilityButtons[0] = true;
-            ExampleHost.Run(30);
+            ExampleHost.Run(heldTicks);
             Assert.NotEmpty(PossessionAbility.Owners);
             Fix bottom = SceneBounds.Camera_YMin;
             SceneBounds.Camera_YMin = (Fix)50L;

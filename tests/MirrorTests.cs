@@ -49,10 +49,10 @@ namespace BoplArsenal.Tests
             player.AbilityButtons[0] = false;
             ExampleHost.Run(ExampleHost.Ticks((Fix)0.2m));
             Assert.Contains(mirror, MirrorAbility.Active);
-            ExampleHost.Run(ExampleHost.Ticks((Fix)0.05m));
+            for (int tick = 0; tick < ExampleHost.Ticks((Fix)0.05m) && MirrorAbility.Active.Count > 0; tick++) ExampleHost.Run(1);
             Assert.Empty(MirrorAbility.Active);
             Assert.True(player.IsAlive && player.slime.gameObject.activeSelf);
-            Assert.True(player.slime.GetComponent<PlayerPhysics>().IsGrounded());
+            Assert.True(player.slime.GetComponent<PlayerPhysics>().IsGrounded(), "the player comes back on the ground it stood on");
         }
 
         [Fact]

@@ -250,6 +250,33 @@ namespace BoplArsenal.Tests
         }
 
         [Fact]
+        public void IceRaftsTakeTheModArtWhenTheGamesIceAssetIsFromAnotherVersion()
+        {
+            Match("Ice Shot");
+            System.Reflection.FieldInfo prefab = HarmonyLib.AccessTools.Field(typeof(WaterIcePlatform), "prefab");
+            object kept = prefab.GetValue(null);
+            string dataPath = Application.dataPath, folder = System.IO.Directory.CreateTempSubdirectory().FullName;
+            Sprite native = Resources.FindObjectsOfTypeAll<Sprite>().Single(x => x.name == "IceBlock");
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(folder, "sharedassets27.assets.resS"), new byte[5000000]);
+            try
+            {
+                native.name = "IceBlock of the menu";
+                Application.dataPath = folder;
+                prefab.SetValue(null, null);
+                WaterIcePlatform.Create(new Vec2((Fix)(-20L), SceneBounds.WaterHeight), Fix.One, 1);
+                Assert.Same(ExpansionCatalog.Elements[0], Object.FindObjectsOfType<WaterIcePlatform>().Single().GetComponent<SpriteRenderer>().sprite);
+            }
+            finally
+            {
+                if (prefab.GetValue(null) is GameObject made && made != (GameObject)kept) Object.DestroyImmediate(made);
+                prefab.SetValue(null, kept);
+                Application.dataPath = dataPath;
+                native.name = "IceBlock";
+                System.IO.Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void IceRaftsAreCappedAtFourPerPlayer()
         {
             Match("Ice Shot");
