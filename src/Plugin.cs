@@ -1,330 +1,485 @@
-using BepInEx;
-using HarmonyLib;
 using System;
-using System.Collections.Generic;
+using System.IO;
 using System.Linq;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using System.Timers;
-using TMPro;
+using System.Reflection;
+using System.Text;
+using System.Security.Cryptography;
+using BepInEx;
+using BepInEx.Logging;
+using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.InputSystem;
-using Steamworks;
-using Steamworks.Data;
-using BoplFixedMath;
-using Object = UnityEngine.Object;
+using UnityEngine.SceneManagement;
 
+namespace BoplArsenal
+{
+    /// <summary>
+    /// The GUID string also names the Harmony instance in Awake, so keep the two identical if
+    /// either changes.
+    /// </summary>
+    [BepInPlugin("local.boplarsenal.possession", "Bopl Possession", Version)]
+    public sealed class Plugin : BaseUnityPlugin
+    {
+        /// <summary>
+        /// Version is part of the lobby version tag, so players only match when this value matches
+        /// too.
+        /// </summary>
+        public const string Version = "1.0.0";
+        internal const string AbilityName = "Possession";
+        internal const string MirrorName = "Mirror";
+        internal const string HandName = "Snatch";
+        internal const string PortalName = "Linked Portals";
+        internal static ManualLogSource Log;
+        /// <summary>
+        /// These prefabs and icons are static and built once, then reused for every AbilityIcons
+        /// list found in later scenes.
+        /// </summary>
+        static GameObject prefab; static Sprite icon;
+        static GameObject mirrorPrefab; static Sprite mirrorIcon;
+        static GameObject handPrefab; static Sprite handIcon;
+        static GameObject portalPrefab; static Sprite portalIcon;
+        internal static Sprite FrameSprite;
+        static string directory;
 
-namespace BoplArsenal;
+        void Awake()
+        {
+            Log = Logger;
+            directory = Path.GetDirectoryName(Info.Location);
+            AbilityAudio.Load(directory);
+            // Patches are applied before the first scene callback, so the grid and version patches
+            // are already in place when those objects wake.
+            new Harmony("local.boplarsenal.possession").PatchAll(typeof(Plugin).Assembly);
+            RandomLobbySettings.Initialize(Config);
+            gameObject.AddComponent<RandomLobbySettings>();
+            SceneManager.sceneLoaded += OnSceneLoaded;
+            Logger.LogInfo("Bopl Possession " + Version + " loaded. Online validation pending.");
+        }
+        static void OnSceneLoaded(Scene scene, LoadSceneMode mode) { InjectAll(); }
 
-internal static class GlueHold {
-	// one entry per body that currently rides a blob: remembered so they can
-	// be pulled off and so each frame can move them with the blob
-    private sealed class Binding {
-        internal BoplBody Item;
-        internal StickyRoundedRectangle Ground;
-        internal Vec2 Offset; // position relative to the ground, in its frame
-        internal Fix Angle;
-        internal Fix Mass;
-        internal Fix Scale; // collider scale seen at the last check
+        [HarmonyPatch(typeof(SteamManager), "Awake")]
+        static class SteamReady
+        {
+            [HarmonyPriority(Priority.Last)]
+            static void Postfix() { InjectAll(); }
+        }
+
+        /// <summary>
+        /// Called on every scene load and from several Awake patches, so every step below must be
+        /// safe to repeat.
+        /// </summary>
+        internal static void InjectAll()
+        {
+            // The frame sprite is looked up by name only until it is found; a null result is
+            // retried on the next call.
+            if (FrameSprite == null)
+                FrameSprite = Resources.FindObjectsOfTypeAll<Sprite>()
+                    .FirstOrDefault(x => x.name == "AbilitySelector_Components_0");
+            foreach (var list in Resources.FindObjectsOfTypeAll<NamedSpriteList>()) Inject(list);
+        }
+
+        internal static void Inject(NamedSpriteList list)
+        {
+            if (list == null || list.name != "AbilityIcons" || list.sprites == null) return;
+            // Possession is added first, so its presence means this list was handled before. The
+            // other three are still checked because each one can return early without registering.
+            if (list.IndexOf(AbilityName) >= 0) { InjectMirror(list); InjectHand(list); InjectPortals(list); ExpansionCatalog.Register(list, icon); return; }
+
+            if (prefab == null)
+            {
+                // The first icon whose object has a PlatformTransform supplies the reference
+                // sprite and the face animation data for Possession.
+                PlatformTransform platform = null; Sprite reference = null;
+                foreach (var sprite in list.sprites)
+                {
+                    if (sprite.associatedGameObject == null) continue;
+                    platform = sprite.associatedGameObject.GetComponent<PlatformTransform>();
+                    if (platform != null) { reference = sprite.sprite; break; }
+                }
+                // If no platform ability exists yet, nothing is registered, and a later InjectAll
+                // retries.
+                if (platform == null) return;
+                icon = AbilityIconArt.Get(0, reference);
+
+                prefab = new GameObject("Bopl Possession ability");
+                // Templates stay inactive so their behaviours never run on the template itself.
+                // DontDestroyOnLoad keeps them alive across scene changes, and DontSave keeps them
+                // out of saved scenes.
+                prefab.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(prefab);
+                prefab.hideFlags = HideFlags.DontSave;
+                prefab.AddComponent<FixTransform>();
+                var ability = prefab.AddComponent<PossessionAbility>();
+                ability.HierarchyNumber = 1;
+                ability.OnlyCastableOnGround = true;
+                var clips = platform.animData.GetAnimation("WidthLoop");
+                // This fails loudly rather than registering a Possession that has no face
+                // animation.
+                if (clips == null || clips.Length == 0)
+                    throw new InvalidOperationException("Platform transformation face animation not found.");
+                ability.FaceAnimations = platform.animData;
+                ability.EjectionCurve = platform.EjectionCurve01;
+                ability.EjectionDuration = platform.TimeInExit;
+            }
+
+            // Abilities are appended in a fixed order: Possession, Mirror, Snatch, Linked Portals.
+            // The lobby hash depends on this order.
+            AddCatalogAbility(list, AbilityName, icon, prefab);
+            Log.LogInfo("Possession added to ability selection at index " + (list.sprites.Count - 1));
+            InjectMirror(list);
+            InjectHand(list);
+            InjectPortals(list);
+            ExpansionCatalog.Register(list, icon);
+        }
+
+        static void InjectPortals(NamedSpriteList list)
+        {
+            if (list.IndexOf(PortalName) >= 0) return;
+            if (portalPrefab == null)
+            {
+                var magnet = list.sprites[list.IndexOf("Magnet gun")];
+                var renderer = magnet.associatedGameObject.GetComponent<SpriteRenderer>();
+                var opening = LoadPortalSprite("portal-opening.png");
+                var loop = LoadPortalSprite("portal-loop.png");
+                var transfer = LoadPortalSprite("portal-transfer.png");
+                var spark = LoadTexture("portal-spark.png");
+                // The gate prefab is shared through PortalNetwork rather than kept on the ability
+                // template.
+                PortalNetwork.GatePrefab = PortalGate.CreatePrefab(opening, loop, transfer, spark, renderer);
+                portalIcon = AbilityIconArt.Get(3, icon);
+                portalPrefab = new GameObject("Bopl linked portals ability");
+                portalPrefab.SetActive(false);
+                portalPrefab.AddComponent<FixTransform>();
+                var ability = portalPrefab.AddComponent<PortalAbility>();
+                ability.HierarchyNumber = 1;
+                UnityEngine.Object.DontDestroyOnLoad(portalPrefab);
+                portalPrefab.hideFlags = HideFlags.DontSave;
+            }
+            AddCatalogAbility(list, PortalName, portalIcon, portalPrefab);
+            Log.LogInfo("Linked Portals added to ability selection at index " + (list.sprites.Count - 1));
+        }
+
+        static Sprite LoadPortalSprite(string filename)
+        {
+            var texture = LoadTexture(filename);
+            // Pixels per unit is a quarter of the width divided by 4.5, so every portal frame is
+            // 4.5 units wide. For example, a 900 px wide image gives 200 px per unit.
+            return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(.5f, .5f), texture.width / 4.5f);
+        }
+
+        static void InjectHand(NamedSpriteList list)
+        {
+            if (list.IndexOf(HandName) >= 0) return;
+            if (handPrefab == null)
+            {
+                var magnet = list.sprites.Where(x => x.associatedGameObject != null).Select(x => x.associatedGameObject.GetComponent<MagnetGun>()).FirstOrDefault(x => x != null);
+                var platform = list.sprites.Where(x => x.associatedGameObject != null).Select(x => x.associatedGameObject.GetComponent<PlatformTransform>()).FirstOrDefault(x => x != null);
+                // Snatch needs both the magnet and the platform assets; without either it is
+                // skipped until a later call.
+                if (magnet == null || platform == null) return;
+                var open = LoadHandSprite("hand-open.png");
+                var reach = LoadHandSprite("hand-reach.png");
+                var curl = LoadHandSprite("hand-curl.png");
+                var grip = LoadHandSprite("hand-grip.png");
+                handIcon = AbilityIconArt.Get(2, icon);
+                handPrefab = HandAbility.CreatePrefab(magnet, open, reach, curl, grip, platform.animData);
+                // The empty slot object stands in for an ability that has been taken. It gets the
+                // same inactive, persistent template setup as the others.
+                AbilityTheft.EmptyIcon = list.sprites[list.IndexOf("NullAbility")].sprite;
+                var empty = new GameObject("Empty stolen ability slot");
+                empty.SetActive(false); empty.hideFlags = HideFlags.DontSave;
+                UnityEngine.Object.DontDestroyOnLoad(empty);
+                empty.AddComponent<FixTransform>();
+                var emptyAbility = empty.AddComponent<EmptyAbility>();
+                emptyAbility.HierarchyNumber = 1;
+                AbilityTheft.EmptyPrefab = empty;
+            }
+            AddCatalogAbility(list, HandName, handIcon, handPrefab);
+            Log.LogInfo("Snatch added to ability selection at index " + (list.sprites.Count - 1));
+        }
+
+        static Sprite LoadHandSprite(string filename)
+        {
+            var texture = LoadHandTexture(filename, false);
+            // Hand sprites are always 6 units wide whatever the image size, for example a 600 px
+            // image gives 100 px per unit.
+            return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(.5f, .5f), texture.width / 6f);
+        }
+
+        static Texture2D LoadHandTexture(string filename, bool hasFace)
+        {
+            var texture = LoadTexture(filename);
+            var pixels = texture.GetPixels32();
+            for (int i = 0; i < pixels.Length; i++)
+            {
+                var c = pixels[i];
+                // Pixels with alpha under 220 only lose their alpha. Opaque pixels are snapped to
+                // pure green when green is over 100, otherwise to pure black. With hasFace false
+                // the white and red branches never apply.
+                if (c.a < 220) c.a = 0;
+                else if (hasFace && c.r > 180 && c.g > 180 && c.b > 180) c = new Color32(255, 255, 255, 255);
+                else if (hasFace && c.r > 120 && c.g < 80) c = new Color32(255, 0, 0, 255);
+                else c = c.g > 100 ? new Color32(0, 255, 0, 255) : new Color32(0, 0, 0, 255);
+                pixels[i] = c;
+            }
+            texture.SetPixels32(pixels); texture.Apply(); return texture;
+        }
+
+        static void InjectMirror(NamedSpriteList list)
+        {
+            if (list.IndexOf(MirrorName) >= 0) return;
+            if (mirrorPrefab == null)
+            {
+                var magnet = list.sprites.Where(x => x.associatedGameObject != null)
+                    .Select(x => x.associatedGameObject.GetComponent<MagnetGun>()).FirstOrDefault(x => x != null);
+                var platform = list.sprites.Where(x => x.associatedGameObject != null)
+                    .Select(x => x.associatedGameObject.GetComponent<PlatformTransform>()).FirstOrDefault(x => x != null);
+                var beam = list.sprites.Where(x => x.associatedGameObject != null)
+                    .Select(x => x.associatedGameObject.GetComponent<Beam>()).FirstOrDefault(x => x != null);
+                // The Mirror is skipped until the magnet, platform and beam assets are all
+                // present.
+                if (magnet == null || platform == null || beam == null) return;
+                var idle = LoadTexture("mirror.png");
+                var broken = LoadTexture("mirror-broken.png");
+                var idleSprite = Sprite.Create(idle, new Rect(0, 0, idle.width, idle.height),
+                    new Vector2(.5f, .5f), idle.height / 4.2f);
+                var brokenSprite = Sprite.Create(broken, new Rect(0, 0, broken.width, broken.height),
+                    new Vector2(.5f, .5f), broken.height / 4.2f);
+                mirrorIcon = AbilityIconArt.Get(1, icon);
+                mirrorPrefab = MirrorAbility.CreatePrefab(magnet, idleSprite, brokenSprite, platform.animData, beam);
+            }
+            AddCatalogAbility(list, MirrorName, mirrorIcon, mirrorPrefab);
+            Log.LogInfo("Mirror added to ability selection at index " + (list.sprites.Count - 1));
+        }
+
+        internal static void AddCatalogAbility(NamedSpriteList list, string name, Sprite sprite, GameObject template)
+        {
+            template.name = name;
+            // The new entry goes at the end of the list. Its index is the count minus one, which
+            // the log lines above rely on.
+            list.sprites.Add(new NamedSprite(name, sprite, template, false));
+        }
+        internal static Texture2D LoadTexture(string filename)
+        {
+            // The 2x2 size is a placeholder; LoadImage replaces it with the decoded image size.
+            var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+            if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(Path.Combine(directory, filename))))
+                throw new InvalidDataException("Unable to decode " + filename);
+            texture.filterMode = FilterMode.Bilinear; return texture;
+        }
+
+        internal static Sprite CreateIcon(Texture2D source, Sprite reference, float contentScale = 1f)
+        {
+            // The icon texture matches the whole reference texture but is filled with transparent
+            // white. Only the reference rect is drawn, so the sprite can reuse that rect. White
+            // under zero alpha avoids dark edges when the icon is filtered bilinearly.
+            var texture = new Texture2D(reference.texture.width, reference.texture.height, TextureFormat.RGBA32, false);
+            var clear = new Color32[texture.width * texture.height];
+            for (int i = 0; i < clear.Length; i++) clear[i] = new Color32(255, 255, 255, 0);
+            texture.SetPixels32(clear);
+            var rect = reference.rect;
+            int width = (int)rect.width, height = (int)rect.height;
+            var pixels = new Color[width * height];
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                {
+                    // Dividing by contentScale shrinks the art around the centre. With 0.8 and a
+                    // 100 px rect, pixel 0 maps to u ≈ -0.12 and stays clear, so the art fills the
+                    // middle 80%.
+                    float u = ((x + .5f) / width - .5f) / contentScale + .5f;
+                    float v = ((y + .5f) / height - .5f) / contentScale + .5f;
+                    var c = u < 0 || u > 1 || v < 0 || v > 1 ? Color.clear : source.GetPixelBilinear(u, v);
+                    pixels[y * width + x] = c.a == 0 ? new Color(1, 1, 1, 0) : c;
+                }
+            texture.SetPixels((int)rect.x, (int)rect.y, width, height, pixels);
+            // The second argument makes the texture no longer readable from the CPU, so do not
+            // read its pixels after this call.
+            texture.Apply(false, true);
+            texture.filterMode = FilterMode.Bilinear;
+            return Sprite.Create(texture, rect, new Vector2(.5f, .5f), reference.pixelsPerUnit, 0, SpriteMeshType.FullRect);
+        }
+
+        [HarmonyPatch(typeof(AbilityGrid), "Awake")]
+        static class BeforeGrid
+        {
+            [HarmonyPriority(Priority.Last)]
+            static void Prefix(AbilityGrid __instance) { Inject(__instance.abilityIcons); }
+            [HarmonyPriority(Priority.Last)]
+            static void Postfix(AbilityGrid __instance, AbilityGridEntry[] ___grid, ref float ___entrySize, ref int ___rows)
+            {
+                // The layout is only changed when Possession is in the list and the grid has a
+                // real area.
+                if (___grid == null || __instance.abilityIcons.IndexOf(AbilityName) < 0) return;
+                var area = __instance.GetComponent<RectTransform>().rect;
+                if (area.width <= 0 || area.height <= 0) return;
+                // Fitting uses the larger of the two scales, so a selected entry still fits in its
+                // cell.
+                var layout = IconLayout.Fit(___grid.Length, __instance.columns, area.width, area.height, Mathf.Max(__instance.nonSelectedScale, __instance.selectedScale));
+                var oldSize = ___entrySize;
+                ___entrySize = layout.EntrySize; ___rows = layout.Rows;
+                for (int i = 0; i < ___grid.Length; i++)
+                {
+                    var rect = ___grid[i].rectTrans;
+                    rect.anchorMin = rect.anchorMax = new Vector2(.5f, .5f);
+                    // Entries are laid out row by row from the top left. Centre anchors make the
+                    // positions relative to the grid's middle.
+                    rect.anchoredPosition = new Vector2(layout.Left + (i % __instance.columns + .5f) * layout.Cell, layout.Top - (i / __instance.columns + .5f) * layout.Cell);
+                    // Scaling by EntrySize over the rect size makes every entry the same size
+                    // whatever its authored rect.
+                    rect.localScale = __instance.nonSelectedScale * new Vector3(layout.EntrySize / rect.rect.width, layout.EntrySize / rect.rect.height, 1);
+                }
+                if (oldSize > 0 && __instance.selectionCircle != null)
+                    __instance.selectionCircle.localScale *= layout.EntrySize / oldSize;
+                Log.LogInfo("Ability grid fitted: " + ___grid.Length + " entries, " + __instance.columns + " columns, " + layout.Rows + " rows.");
+                AbilityPager.Install(__instance, ___grid);
+            }
+        }
+
+        [HarmonyPatch(typeof(printText), "Awake")]
+        static class VersionTag
+        {
+            [HarmonyPriority(Priority.Last)]
+            static void Postfix()
+            {
+                InjectAll();
+                // The tag check stops the suffix from being appended twice when this Awake runs
+                // again.
+                if (Constants.version == null || Constants.version.Contains("+Possession")) return;
+                var selector = Resources.FindObjectsOfTypeAll<NamedSpriteList>().FirstOrDefault(x => x.name == "AbilityIcons");
+                // This throws instead of advertising a version whose catalog does not contain all
+                // four abilities.
+                if (selector == null || selector.IndexOf(AbilityName) < 0 || selector.IndexOf(MirrorName) < 0 || selector.IndexOf(HandName) < 0 || selector.IndexOf(PortalName) < 0)
+                    throw new InvalidOperationException("Possession registration failed; cannot advertise a compatible lobby.");
+                // The hash covers every name in list order, so a different order or extra entries
+                // give a different lobby version.
+                string order = string.Join("|", selector.sprites.Select(x => x.name).ToArray());
+                string catalog, assembly;
+                using (var sha = SHA256.Create()) {
+                    // The catalog hash is the first 8 hex characters of a SHA-256 digest, and the
+                    // assembly hash is the first 16 hex characters of the plugin file's digest.
+                    catalog = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(order))).Replace("-", "").Substring(0, 8);
+                    assembly = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(typeof(Plugin).Assembly.Location))).Replace("-", "").Substring(0, 16);
+                }
+                Constants.version += "+Possession" + Version + "-" + catalog + "-" + assembly;
+                Log.LogInfo("Lobby version: " + Constants.version);
+            }
+        }
+
+        [HarmonyPatch(typeof(LocalizationTable), "GetText")]
+        static class TranslateName
+        {
+            /// <summary>
+            /// Matching ignores case. Returning false skips the original lookup; returning true
+            /// leaves all other texts to the game.
+            /// </summary>
+            static bool Prefix(string enText, Language lang, ref string __result)
+            {
+                for (int i = 0; i < ExpansionCatalog.Names.Length; i++)
+                    if (string.Equals(enText, ExpansionCatalog.Names[i], StringComparison.OrdinalIgnoreCase)) {
+                        __result = lang == Language.Portuguese ? ExpansionCatalog.Portuguese[i] : ExpansionCatalog.Names[i]; return false;
+                    }
+                if (string.Equals(enText, PortalName, StringComparison.OrdinalIgnoreCase)) {
+                    __result = lang == Language.Portuguese ? "Portais" : PortalName; return false;
+                }
+                if (string.Equals(enText, HandName, StringComparison.OrdinalIgnoreCase)) {
+                    __result = lang == Language.Portuguese ? "Mão Ladra" : HandName; return false;
+                }
+                if (string.Equals(enText, MirrorName, StringComparison.OrdinalIgnoreCase)) {
+                    __result = lang == Language.Portuguese ? "Espelho" : MirrorName; return false;
+                }
+                if (!string.Equals(enText, AbilityName, StringComparison.OrdinalIgnoreCase)) return true;
+                __result = lang == Language.Portuguese ? "Possessão" : AbilityName; return false;
+            }
+        }
+
+        [HarmonyPatch(typeof(AbilityReadyIndicator), "SetSprite")]
+        static class WorldFrame
+        {
+            static void Postfix(AbilityReadyIndicator __instance, Sprite sprite)
+            {
+                var frame = __instance.GetComponent<WorldIconFrame>();
+                // Only this plugin's icons get a frame. An indicator that later shows any other
+                // sprite has its frame hidden, because indicators are reused.
+                if (sprite == icon || sprite == mirrorIcon || sprite == handIcon || sprite == portalIcon || sprite == ExpansionCatalog.BalloonTargetIcon || ExpansionCatalog.IsIcon(sprite)) {
+                    if (frame == null) frame = __instance.gameObject.AddComponent<WorldIconFrame>();
+                    frame.Show(__instance.GetSpriteRen());
+                } else if (frame != null) frame.Hide();
+            }
+        }
+
+        [HarmonyPatch(typeof(SlimeController), "AddAdditionalAbility")]
+        static class FillStolenSlotOnPickup
+        {
+            /// <summary>
+            /// When the pickup fills an emptied stolen slot, the game's own add is skipped.
+            /// </summary>
+            static bool Prefix(SlimeController __instance, AbilityMonoBehaviour ability, Sprite indicatorSprite)
+            { return !AbilityTheft.FillEmptySlot(__instance, ability, indicatorSprite); }
+        }
+
+        [HarmonyPatch(typeof(Updater), "PreLevelLoad")]
+        static class ResetLevel
+        {
+            /// <summary>
+            /// State is cleared both before a level loads and when the simulation reinitialises,
+            /// since either can start a fresh round.
+            /// </summary>
+            static void Prefix() { ResetPossessions(); }
+        }
+
+        [HarmonyPatch(typeof(Updater), "ReInit")]
+        static class ResetSimulation
+        {
+            static void Prefix() { ResetPossessions(); }
+        }
+
+        internal static void ResetPossessions()
+        {
+            ExpansionCatalog.Reset();
+            PortalNetwork.Clear();
+            ThrowPossessionTransfer.Clear();
+            // The loop runs over a copy, so aborting cannot disturb the enumeration; the
+            // dictionary is cleared afterwards.
+            foreach (var ability in PossessionAbility.Owners.Values.ToArray())
+                if (ability != null) ability.AbortForLevelReset();
+            PossessionAbility.Owners.Clear();
+            MirrorAbility.ResetForLevel();
+            MirrorBeams.Clear();
+        }
     }
 
-	private static readonly List<Binding> bindings = new();
-
-	internal static bool Held(BoplBody item) => bindings.Exists(x => x.Item == item);
-
-	// starts the hold
-	internal static void Attach(BoplBody item, StickyRoundedRectangle surface) {
-		if (item == null || Held(item) || !item.HasBeenInitialized
-			|| !GlueRigid.Valid(surface) || item.IsBeingHeld()) return;
-		var collider = item.GetComponent<IPhysicsCollider>();
-		// frozen or immovable bodies stay out of the glue
-		var status = item.GetComponent<LivingStatus>();
-		if (collider == null || collider.IsComposite() || item.InverseMass <= Fix.Zero
-			|| status != null && status.FreezeRemaining > Fix.Zero) return;
-		var ground = surface.GetGroundBody();
-		// binds the body to the ground body of the blob
-		bindings.Add(new Binding {
-			Item = item,
-			Ground = surface,
-			Offset = Vec2.ComplexMul(item.position - ground.position,
-				new Vec2(-ground.rotation)),
-			Angle = item.rotation - ground.rotation,
-			Mass = item.InverseMass,
-			Scale = collider.Scale
-		});
-		// Zero inverse mass makes the physics treat the body as immovable; the real value is kept
-		// in Mass and put back only by Release.
-		item.InverseMass = Fix.Zero;
-		item.velocity = Vec2.zero;
-		item.angularVelocity = Fix.Zero;
-	}
-
-	private static void Release(Binding binding) {
-		var item = binding.Item;
-		if (item != null && !item.IsDestroyed && item.HasBeenInitialized) {
-			var status = item.GetComponent<LivingStatus>();
-			// A frozen body gets its mass back through its status instead of directly.
-			if (status != null && status.FreezeRemaining > Fix.Zero)
-				status.ReleaseGlueMass(binding.Mass);
-			else
-				item.InverseMass = binding.Mass;
-		}
-		bindings.Remove(binding);
-	}
-
-	internal static void Detach(BoplBody item) {
-		var binding = bindings.Find(x => x.Item == item);
-		if (binding != null) Release(binding);
-	}
-
-	internal static void Reset() {
-		// Iterates over a copy because Release removes from the list.
-		foreach (var binding in bindings.ToArray()) Release(binding);
-	}
-
-	[HarmonyPatch(typeof(DetPhysics), nameof(DetPhysics.Simulate))]
-	private static class Follow {
-		// runs before each physics step
-		private static void Prefix() {
-			// Walks backwards because Release removes the current entry, so the lower indices
-			// still to visit stay valid.
-			for (var k = bindings.Count - 1; k >= 0; k--) {
-				var binding = bindings[k];
-				var item = binding.Item;
-				if (item == null || item.IsDestroyed
-					|| !item.gameObject.activeInHierarchy
-					|| !GlueRigid.Valid(binding.Ground)
-					|| !binding.Ground.gameObject.activeInHierarchy
-					|| !binding.Ground.rr.enabled || item.IsBeingHeld()) {
-					Release(binding);
-					continue;
-				}
-				var collider = item.GetComponent<IPhysicsCollider>();
-				var scale = collider.Scale;
-				// keeps the stored mass in step with any change in size
-				binding.Mass = ExpansionMath.RescaleMass(binding.Mass, binding.Scale, scale);
-				binding.Scale = scale;
-
-				var ground = binding.Ground.GetGroundBody();
-				// Example: ground turned a quarter turn, body one unit above it gives a stored
-				// offset of (1,0), which comes back as (0,1) while the ground keeps that turn.
-				var position = ground.position + Vec2.ComplexMul(ground.right, binding.Offset);
-				// The hold ends once the blob no longer covers the body's next position.
-				if (!GlueBlob.Covers(binding.Ground, position, ExpansionActors.Radius(collider))) {
-					Release(binding);
-					continue;
-				}
-				item.InverseMass = Fix.Zero;
-				item.position = position;
-				item.rotation = ground.rotation + binding.Angle;
-				item.velocity = Vec2.zero;
-				item.angularVelocity = Fix.Zero;
-				// Position was set directly, so the collider must be refreshed to match.
-				collider.UpdatePhysicsPositions();
-			}
-		}
-	}
-
-	// the real mass is restored while a held body is copied, so the copy is not glued in place
-	[HarmonyPatch(typeof(ShootDuplicator), nameof(ShootDuplicator.DuplicateObject))]
-	private static class Duplicate {
-		/// <summary>
-		/// Runs before other prefixes so they and the copy see the real mass.
-		/// </summary>
-		[HarmonyPriority(Priority.First)]
-		private static void Prefix(GameObject obj, out BoplBody __state) {
-			__state = null;
-			var item = obj.GetComponent<BoplBody>();
-			var binding = bindings.Find(x => x.Item == item);
-			if (binding == null) return;
-			__state = item;
-			var status = item.GetComponent<LivingStatus>();
-			if (status != null && status.FreezeRemaining > Fix.Zero)
-				status.ReleaseGlueMass(binding.Mass);
-			item.InverseMass = binding.Mass;
-		}
-
-		/// <summary>
-		/// Runs even if duplication throws, so the held body is always zeroed again; the exception
-		/// is passed on unchanged.
-		/// </summary>
-		private static Exception Finalizer(BoplBody __state, Exception __exception) {
-			if (__state != null && !__state.IsDestroyed && __state.HasBeenInitialized)
-				__state.InverseMass = Fix.Zero;
-			return __exception;
-		}
-	}
-}
-
-internal static class GluePlayer {
-	// how long each player stays slowed
-	private static readonly Dictionary<int, Fix> remaining = new();
-	private static PhysicsParent[] exitHits = new PhysicsParent[16];
-
-	// tries the closest spot on the ground first, then alternately further each way
-	private static bool FindExit(StickyRoundedRectangle ground, Vec2 at, Fix radius,
-			out Vec2 exit) {
-		ground.UpdateBounds();
-		var around = ground.LocalPlayerPosFromPos(ground.GetClosestPoint(at), Fix.Zero);
-		// 17 tries: step 0, then +1/16, -1/16, +2/16 ... -8/16, which reaches halfway round in
-		// both directions.
-		for (var k = 0; k < 17; k++) {
-			var step = k == 0 ? Fix.Zero
-				: (Fix)((k + 1) / 2) / (Fix)16 * (k % 2 == 0 ? -Fix.One : Fix.One);
-			// Adding one before the modulo keeps negative steps in range, e.g. 0.03 - 0.125 gives
-			// 0.905.
-			var local = (around + step + Fix.One) % Fix.One;
-			// The spot sits the radius plus 0.12 off the surface so the circle does not touch it.
-			var position = ground.PositionFromLocalPlayerPos(local,
-				radius + (Fix)0.12m);
-			if (!SceneBounds.IsInSceneBounds(position)
-				|| !ExpansionMath.ClearsWater(position.y, radius,
-					SceneBounds.WaterHeight, Constants.isSpaceLevel)
-				|| DetPhysics.Get().circleCastRoundedRect(position, radius,
-					ref exitHits) != 0)
-				continue;
-			exit = position;
-			return true;
-		}
-		// On failure the caller gets the original point and false.
-		exit = at;
-		return false;
-	}
-
-	// slows the slime at once and starts its timer
-	internal static void Apply(SlimeController slime) {
-		remaining[slime.playerNumber] = (Fix)2;
-		var physics = slime.GetComponent<PlayerPhysics>();
-		physics.groundedSpeed = Fix.Zero;
-		var body = slime.GetComponent<PlayerBody>();
-		body.selfImposedVelocity = body.externalVelocity = Vec2.zero;
-	}
-
-	/// <summary>
-	/// Factor rises linearly from 0 when applied to 1 when the 2 time units run out, e.g. 1 left
-	/// gives 0.5.
-	/// </summary>
-	internal static Fix Factor(int player) =>
-		remaining.TryGetValue(player, out var time)
-			? Fix.Clamp01(Fix.One - time / (Fix)2) : Fix.One;
-
-	internal static void Reset() => remaining.Clear();
-
-	// runs the timers on the game's own clock
-	[HarmonyPatch(typeof(Updater), nameof(Updater.TickSimulation))]
-	private static class Clock {
-		private static readonly List<int> players = new();
-
-		private static void Postfix(Fix deltaTime) {
-			players.Clear();
-			// Keys are copied first because the loop removes and changes entries.
-			players.AddRange(remaining.Keys);
-			foreach (var player in players) {
-				var left = remaining[player]
-					- GameTime.FixedDeltaTime(player, deltaTime);
-				if (left <= Fix.Zero) remaining.Remove(player);
-				else remaining[player] = left;
-			}
-		}
-	}
-
-	// slows movement while the timer runs
-	[HarmonyPatch(typeof(PlayerPhysics), nameof(PlayerPhysics.Move))]
-	private static class Slow {
-		private static void Prefix(PlayerPhysics __instance,
-				ref Vec2 inputVector, out Fix __state) {
-			// Speed is restored by the finalizer, so the reduction lasts only this call;
-			// groundedSpeed and velocity changes stay.
-			__state = __instance.Speed;
-			// bodies without a player id are left alone
-			var holder = __instance.GetComponent<IPlayerIdHolder>();
-			if (holder == null) return;
-			var factor = Factor(holder.GetPlayerId());
-			// and slows further while standing in a blob
-			if (__instance.IsGrounded() && GlueBlob.Covers(
-					__instance.getAttachedGround(),
-					__instance.GetComponent<PlayerBody>().position, __instance.radius))
-				factor = Fix.Min(factor, (Fix)0.4m);
-			// The blob cap of 0.4 only lowers the factor, never raises it.
-			if (factor == Fix.One) return;
-
-			__instance.Speed *= factor;
-			__instance.groundedSpeed = Fix.Clamp(
-				__instance.groundedSpeed, -__instance.Speed, __instance.Speed);
-			inputVector = inputVector * factor;
-			var body = __instance.GetComponent<PlayerBody>();
-			body.selfImposedVelocity = new Vec2(
-				Fix.Clamp(body.selfImposedVelocity.x, -__instance.Speed,
-					__instance.Speed),
-				body.selfImposedVelocity.y);
-		}
-
-		private static Exception Finalizer(PlayerPhysics __instance, Fix __state,
-				Exception __exception) {
-			__instance.Speed = __state;
-			return __exception;
-		}
-	}
-
-	// while standing in the blob, the jump is weaker
-	[HarmonyPatch(typeof(PlayerPhysics), nameof(PlayerPhysics.Jump))]
-	private static class StickyJump {
-		private static void Prefix(PlayerPhysics __instance, out Fix __state) {
-			// The finalizer puts the strength back, so the 0.35 cut affects only this jump.
-			__state = __instance.jumpStrength;
-			if (!__instance.IsGrounded() || !GlueBlob.Covers(
-					__instance.getAttachedGround(),
-					__instance.GetComponent<PlayerBody>().position, __instance.radius))
-				return;
-			__instance.jumpStrength *= (Fix)0.35m;
-		}
-
-		private static Exception Finalizer(PlayerPhysics __instance, Fix __state,
-				Exception __exception) {
-			__instance.jumpStrength = __state;
-			return __exception;
-		}
-	}
-
-	// drilling in the blob opens the way out toward a free spot
-	[HarmonyPatch(typeof(Drill), nameof(Drill.UpdateSim))]
-	private static class StickyDrill {
-		private static bool Prefix(Drill __instance, Fix SimDeltaTime,
-				StickyRoundedRectangle ___currentPlatform, Ability ___ability,
-				PlayerBody ___body, PlayerInfo ___playerInfo) {
-			// Returning true lets the drill's own update run; false skips it.
-			if (GlueBlob.Active.Count == 0 || ___ability == null || ___body == null) return true;
-			if (GameTime.FixedDeltaTime(___ability.GetPlayerId(), SimDeltaTime) <= Fix.Zero) return true;
-
-			var support = ___currentPlatform;
-			// Checks the drill's platform first, then the platform the player is attached to.
-			if (!GlueBlob.Covers(support, ___body.position, (Fix)1.5m)) {
-				support = ___playerInfo.currentlyAttachedGround;
-				if (!GlueBlob.Covers(support, ___body.position, (Fix)1.5m)) return true;
-			}
-			var slime = ___playerInfo.slimeController;
-			if (slime == null || slime.IsDestroyed) return true;
-			var physics = slime.GetComponent<PlayerPhysics>();
-			if (physics == null) return true;
-			var radius = physics.radius;
-			if (!FindExit(support, ___body.position, radius, out var exit)) return true;
-
-			__instance.ExitAbility(new AbilityExitInfo {
-				position = exit, isGrounded = false, radius = radius
-			});
-			// The ability has already exited, so the original update is skipped even when the
-			// slime cannot be moved.
-			if (!slime.gameObject.activeInHierarchy) return false;
-			var body = slime.GetComponent<PlayerBody>();
-			if (body == null) return false;
-			body.position = exit;
-			body.selfImposedVelocity = body.externalVelocity = Vec2.zero;
-			var movable = body.GetComponent<IPhysicsCollider>();
-			if (movable != null) movable.UpdatePhysicsPositions();
-			physics.AttachToGround(support, exit);
-			return false;
-		}
-	}
+    public sealed class PortalAbility : AbilityMonoBehaviour, IPlayerIdHolder
+    {
+        PlayerInfo info;
+        public override bool IsRope { get { return false; } }
+        public override bool CooldownStoppedDuringTimeStop { get { return true; } }
+        public override bool IgnoreNextCooldown { get { return false; } }
+        /// <summary>
+        /// The cooldown is 1.5 in the game's fixed-point time.
+        /// </summary>
+        public override BoplFixedMath.Fix GetCooldown() { return (BoplFixedMath.Fix)1.5m; }
+        public override bool IsInstant() { return true; }
+        public override bool IsCastable(Player player) { return player != null; }
+        public override void Init() { }
+        public override void UpdateSim(BoplFixedMath.Fix delta) { }
+        public override void UpdateCooldowns(PlayerBody body) { }
+        public override PlayerCollision GetPlayerCollision() { return null; }
+        public override SlimeController GetSlimeController() { return info.slimeController; }
+        public int GetPlayerId() { return info.playerId; }
+        public void SetPlayerId(int id) { info.playerId = id; }
+        public UnityEngine.Material GetPlayerMaterial() { return info.playerMaterial; }
+        /// <summary>
+        /// Registering with Updater is what makes the simulation callbacks run for this object.
+        /// </summary>
+        void Awake() { Updater.RegisterUpdatable(this); }
+        public override void EnterAbility(PlayerInfo playerInfo, Action<AbilityExitInfo> exit)
+        {
+            info = playerInfo;
+            // The ability button index is passed on, so portals can be paired per button.
+            PortalNetwork.Place(info.playerId, info.position, PlayerHandler.Get().GetPlayer(info.playerId).Scale,
+                info.playerMaterial.GetColor("_ShadowColor"), info.AbilityButtonUsedIndex012);
+            // Placement is the whole cast; the ability object turns itself off straight away, as
+            // expected of an instant ability.
+            gameObject.SetActive(false);
+        }
+        public override void ExitAbility(AbilityExitInfo exitInfo) { gameObject.SetActive(false); }
+    }
 }
