@@ -54,7 +54,7 @@ namespace BoplArsenal
             float entryWidth = (float)entrySize.GetValue(grid);
             if (grid.selectionCircle != null && entryWidth > 0)
                 pager.circleScalePerUnit = grid.selectionCircle.localScale / entryWidth;
-            grid.columns = 3;
+            grid.columns = AbilityPages.Columns;
             // Rows are rounded up: 20 icons in 3 columns need 7 rows.
             rows.SetValue(grid, (icons.Length + grid.columns - 1) / grid.columns);
             grid.nonSelectedScale = 1;
@@ -183,11 +183,11 @@ namespace BoplArsenal
                     if (!visible) continue;
                     RectTransform rect = entries[entry].rectTrans;
                     // Position within the 3x6 page: entry 22 is cell 4, which is column 1, row 1.
-                    int cell = entry % 18;
+                    int cell = entry % AbilityPages.Capacity;
                     rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 0.5f);
                     rect.anchoredPosition = new Vector2(
-                        layout.Left + (cell % 3 + 0.5f) * layout.Cell,
-                        layout.Top - (cell / 3 + 0.5f) * layout.RowSpacing);
+                        layout.Left + (cell % AbilityPages.Columns + 0.5f) * layout.Cell,
+                        layout.Top - (cell / AbilityPages.Columns + 0.5f) * layout.RowSpacing);
                     // Scales each entry to EntrySize whatever the prefab's own size.
                     rect.localScale = new Vector3(
                         layout.EntrySize / rect.rect.width,
