@@ -169,10 +169,10 @@ namespace BoplArsenal
             private static void Postfix(byte[] data)
             {
                 if (!EnsureCatalog() || data.Length < RandomPool.PacketSize) return;
-                var hostOrLocal = GameLobby.isPlayingAReplay || (GameLobby.isOnlineGame && !SteamManager.LocalPlayerIsLobbyOwner);
+                var clientOrReplay = GameLobby.isPlayingAReplay || (GameLobby.isOnlineGame && !SteamManager.LocalPlayerIsLobbyOwner);
                 // A client or replay re-encodes the pool it received instead of its own lobby
                 // copy.
-                var writing = hostOrLocal && roundPool != null ? roundPool : selected;
+                var writing = clientOrReplay && roundPool != null ? roundPool : selected;
                 var bytes = RandomPool.Encode(writing, hash);
                 Array.Copy(bytes, 0, data, RandomPool.Offset, bytes.Length);
                 // Snapshot after encoding so later toggles cannot change this round.
