@@ -21,14 +21,14 @@ namespace BoplArsenal
             if (sheet == null) sheet = Plugin.LoadTexture("ability-icons-sheet.png");
             // The sheet is a 4x4 grid numbered row by row from the top. GetPixels counts from the
             // bottom, so cell 6 is column 2, third row from the bottom.
-            int columns = sheet.width / 4;
-            int rows = sheet.height / 4;
-            Texture2D icon = new Texture2D(columns, rows, TextureFormat.RGBA32, false);
+            int width = sheet.width / 4;
+            int height = sheet.height / 4;
+            Texture2D icon = new Texture2D(width, height, TextureFormat.RGBA32, false);
             icon.SetPixels(sheet.GetPixels(
-                cell % 4 * columns,
-                (3 - cell / 4) * rows,
-                columns,
-                rows));
+                cell % 4 * width,
+                (3 - cell / 4) * height,
+                width,
+                height));
             icon.Apply();
             cached = Plugin.CreateIcon(icon, reference, 0.62f);
             Object.Destroy(icon);
