@@ -152,7 +152,7 @@ namespace BoplArsenal
                     }
             }
 
-            float masterVolume = Volume();
+            float volume = Volume();
             bool stopped = GameTime.IsTimeStopped() || Time.timeScale <= 0.001f;
             // Walks backwards so that RemoveAt does not skip the next voice.
             for (int voiceIndex = voices.Count - 1; voiceIndex >= 0; voiceIndex--)
@@ -172,7 +172,7 @@ namespace BoplArsenal
                             distanceGain,
                             Mathf.Clamp01((24f - Vector2.Distance(localPlayers[player], source.transform.position)) / 18f));
                 }
-                source.volume = voice.Gain * masterVolume * distanceGain;
+                source.volume = voice.Gain * volume * distanceGain;
                 // Pitch follows the player time scale, limited to 0.35..2.
                 source.pitch = voice.Pitch * Mathf.Clamp((float)GameTime.PlayerTimeScale, 0.35f, 2f);
                 if (!source.gameObject.activeInHierarchy || !voice.Enabled) { source.Stop(); voice.Paused = false; continue; }
