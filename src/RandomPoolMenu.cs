@@ -267,18 +267,18 @@ namespace BoplArsenal
 			page = Mathf.Clamp(page, 0, pageCount - 1);
 			for (int index = 0; index < PageSize; index++)
 			{
-				int sprite = 2 + page * PageSize + index;
+				int catalogIndex = 2 + page * PageSize + index;
 				// Slots past the catalog's end on the last page are hidden.
-				bool occupied = sprite < sprites.sprites.Count;
+				bool occupied = catalogIndex < sprites.sprites.Count;
 				choices[index].gameObject.SetActive(occupied);
 				if (!occupied) continue;
-				bool enabled = RandomLobbySettings.IsEnabled(sprite);
+				bool enabled = RandomLobbySettings.IsEnabled(catalogIndex);
 				choices[index].interactable = RandomLobbySettings.CanEdit;
-				icons[index].sprite = sprites.sprites[sprite].sprite;
+				icons[index].sprite = sprites.sprites[catalogIndex].sprite;
 				icons[index].color = new Color(1f, 1f, 1f, enabled ? 1f : 0.22f);
 				rings[index].color = enabled ? new Color(0f, 0.94f, 1f) : ink;
 				// The lower-cased catalog name serves as the localization key.
-				names[index].text = LocalizedText.localizationTable.GetText(sprites.sprites[sprite].name.ToLowerInvariant(), language);
+				names[index].text = LocalizedText.localizationTable.GetText(sprites.sprites[catalogIndex].name.ToLowerInvariant(), language);
 				names[index].color = enabled ? ink : new Color(0.14f, 0.36f, 0.46f, 0.55f);
 				states[index].text = enabled ? "+" : "-";
 				states[index].color = enabled ? new Color(1f, 1f, 0.3f) : ink;
