@@ -84,8 +84,8 @@ namespace BoplArsenal
                     frozenShape.velocity = restoreFrozen ? Vec2.zero : savedVelocity;
                     frozenShape.angularVelocity = restoreFrozen ? Fix.Zero : savedAngularVelocity;
                 }
-                foreach (KeyValuePair<MonoBehaviour, bool> item in paused)
-                    if (item.Key != null) item.Key.enabled = !restoreFrozen && item.Value;
+                foreach (KeyValuePair<MonoBehaviour, bool> pair in paused)
+                    if (pair.Key != null) pair.Key.enabled = !restoreFrozen && pair.Value;
                 SparkFreeze.PrepareClone(GetComponent<SimpleSparkNode>(), restoreFrozen);
             }
             if (alive > Fix.Zero && motion != null) motion.enabled = !restoreFrozen && motionEnabled;
@@ -115,18 +115,18 @@ namespace BoplArsenal
             if (state.Alive > Fix.Zero) { Awaken(gameObject, state.Alive, state.Owner); lifeAge = state.LifeAge; }
             if (state.Frozen > Fix.Zero)
             {
-                IPhysicsCollider expected = GetComponent<IPhysicsCollider>();
-                if (state.FrozenBody && item != null && !IsTerrain && expected != null && !expected.IsComposite())
+                IPhysicsCollider physical = GetComponent<IPhysicsCollider>();
+                if (state.FrozenBody && item != null && !IsTerrain && physical != null && !physical.IsComposite())
                 {
                     // Mass was saved at the source's scale and is converted to this object's
                     // current scale.
                     item.InverseMass = ExpansionMath.RescaleMass(state.InverseMass, state.NativeScale, (Fix)nativeScale.GetValue(item));
                     item.velocity = state.Velocity; item.angularVelocity = state.AngularVelocity;
                 }
-                else if (state.FrozenBody && item == null && slime == null && expected != null && !expected.IsComposite())
+                else if (state.FrozenBody && item == null && slime == null && physical != null && !physical.IsComposite())
                 {
-                    expected.inverseMass = ExpansionMath.RescaleMass(state.InverseMass, state.NativeScale, expected.Scale);
-                    expected.velocity = state.Velocity; expected.angularVelocity = state.AngularVelocity;
+                    physical.inverseMass = ExpansionMath.RescaleMass(state.InverseMass, state.NativeScale, physical.Scale);
+                    physical.velocity = state.Velocity; physical.angularVelocity = state.AngularVelocity;
                 }
                 // Runs after the source's real mass and velocity are written, so BeginIce stores
                 // those as the values to restore on thaw.
@@ -191,7 +191,7 @@ namespace BoplArsenal
                 AccessTools.Field(typeof(PlayerPhysics), "IcePlatformSlipperyness01").SetValue(physics, (Fix)0.999m);
                 // A grounded player is ungrounded and given its ground speed along the surface as
                 // external velocity, so it slides on instead of stopping dead.
-                if (physics.IsGrounded()) { PlayerBody body = slime.GetComponent<PlayerBody>(); StickyRoundedRectangle ground = physics.getAttachedGround(); Vec2 along = ground == null ? Vec2.right : ground.forwardsDirection(body); Vec2 motion = body.Velocity + along * physics.groundedSpeed; physics.UnGround(true, false); body.externalVelocity = motion; }
+                if (physics.IsGrounded()) { PlayerBody body = slime.GetComponent<PlayerBody>(); StickyRoundedRectangle ground = physics.getAttachedGround(); Vec2 along = ground == null ? Vec2.right : ground.forwardsDirection(body); Vec2 slide = body.Velocity + along * physics.groundedSpeed; physics.UnGround(true, false); body.externalVelocity = slide; }
             }
             frost = FrozenAppearance.Attach(gameObject, original, slime != null);
         }
@@ -209,7 +209,7 @@ namespace BoplArsenal
             frozeShape = false; frozenShape = null;
             // While the object is still alive, AnimateVelocity stays off because life drives the
             // velocity. EndLife re-enables it.
-            foreach (KeyValuePair<MonoBehaviour, bool> item in paused) if (item.Key != null) item.Key.enabled = (item.Key != motion || alive <= Fix.Zero) && item.Value; paused.Clear();
+            foreach (KeyValuePair<MonoBehaviour, bool> pair in paused) if (pair.Key != null) pair.Key.enabled = (pair.Key != motion || alive <= Fix.Zero) && pair.Value; paused.Clear();
             if (slime != null && !slime.IsDestroyed) { PlayerPhysics physics = slime.GetComponent<PlayerPhysics>();
                 AccessTools.Field(typeof(PlayerPhysics), "PlatformSlipperyness01").SetValue(physics, normalFriction);
                 AccessTools.Field(typeof(PlayerPhysics), "IcePlatformSlipperyness01").SetValue(physics, normalIceFriction);
@@ -295,14 +295,14 @@ namespace BoplArsenal
             // do not wander.
             if ((collider == null || collider.IsComposite() && collider.shape != Shape.Circle) ||
                 terrain != null && PossessionAbility.Owners.ContainsKey(terrain)) return;
-            // The heading changes every 0.65 time units. For example, lifeAge 1.40 gives index 2,
+            // The heading changes every 0.65 time units. For example, lifeAge 1.40 gives turn 2,
             // since 1.40 / 0.65 = 2.15, truncated.
-            int sign = (int)(long)(lifeAge / (Fix).65m);
+            int turn = (int)(long)(lifeAge / (Fix).65m);
             // Seeded by HierarchyNumber, so each object follows its own path.
-            Vec2 heading = ExpansionMath.LifeDirection(HierarchyNumber, sign);
-            PlacedGadget grounded = GetComponent<PlacedGadget>();
+            Vec2 heading = ExpansionMath.LifeDirection(HierarchyNumber, turn);
+            PlacedGadget gadget = GetComponent<PlacedGadget>();
             // Placed gadgets move themselves instead of taking a velocity.
-            if (grounded != null) { grounded.MoveLiving(heading, elapsed); return; }
+            if (gadget != null) { gadget.MoveLiving(heading, elapsed); return; }
             item.velocity = heading * (IsTerrain ? (Fix)10 : (Fix)40);
             item.angularVelocity = heading.x * (IsTerrain ? (Fix).8m : (Fix)4.5m);
             if (Updater.SimulationTicks % 16 == 0)
