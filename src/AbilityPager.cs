@@ -163,8 +163,7 @@ namespace BoplArsenal
         {
             owner.SelectedIcon = pages.ClampSelection(owner.SelectedIcon);
             int page = PageIndex;
-            Rect panelRect = panel.rect;
-            Vector2 size = panelRect.size;
+            Vector2 size = panel.rect.size;
             // Skips layout while the panel has no size yet.
             if (size.x <= 0 || size.y <= 0) return;
             // Rebuilds the layout only when forced, or when the page or panel size changed.

@@ -234,8 +234,7 @@ namespace BoplArsenal
 			// Building is attempted only in menus and repeats each frame until it succeeds.
 			if (canvas == null && (!GameSession.inMenus || !Build())) return;
 
-			Scene scene = SceneManager.GetActiveScene();
-			string sceneName = scene.name;
+			string sceneName = SceneManager.GetActiveScene().name;
 			bool visible = GameSession.inMenus && (sceneName == "CharacterSelect" || sceneName == "ChSelect_online");
 			canvas.gameObject.SetActive(visible);
 			if (!visible)
