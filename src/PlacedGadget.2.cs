@@ -83,9 +83,9 @@ namespace BoplArsenal
                 // degenerate stone cannot divide by zero. The % result can be negative, which the
                 // next line corrects. For example, localPosition 0.02 with sideways -0.5 on
                 // circumference 10 gives -0.03, which becomes 0.97.
-                Fix p = (localPosition + sideways / Fix.Max((Fix)0.001m, ground.Circumference())) % Fix.One;
-                if (p < Fix.Zero) p += Fix.One;
-                surface = ground.PositionFromLocalPlayerPos(p, Fix.Zero);
+                Fix offset = (localPosition + sideways / Fix.Max((Fix)0.001m, ground.Circumference())) % Fix.One;
+                if (offset < Fix.Zero) offset += Fix.One;
+                surface = ground.PositionFromLocalPlayerPos(offset, Fix.Zero);
                 normal = ground.currentNormal(surface);
                 return;
             }
@@ -183,8 +183,8 @@ namespace BoplArsenal
             if (kind == ExpansionKind.Molotov) gadget.fireVisual = MolotovFireVisual.Attach(gadget);
             if (kind == ExpansionKind.Fan)
             {
-                Color32 player = material.GetColor("_ShadowColor");
-                gadget.fanVisual = FanVisual.Attach(gadget.transform, gadget.image, player);
+                Color32 playerColor = material.GetColor("_ShadowColor");
+                gadget.fanVisual = FanVisual.Attach(gadget.transform, gadget.image, playerColor);
             }
             if (kind == ExpansionKind.Fan || kind == ExpansionKind.Molotov)
                 gadget.ambientSound = AbilityAudio.Loop(gadget.transform,
@@ -477,9 +477,9 @@ namespace BoplArsenal
                         ExpansionMath.InFan(body.position - Center, direction, scale) &&
                         ExpansionActors.ClearPath(Center, body.position, body.GetComponent<IPhysicsCollider>()))
                     {
-                        LivingStatus projectile = body.GetComponent<LivingStatus>();
+                        LivingStatus status = body.GetComponent<LivingStatus>();
                         // Frozen projectiles keep their velocity.
-                        if (projectile == null || !projectile.FrozenProjectile)
+                        if (status == null || !status.FrozenProjectile)
                             body.velocity = direction * (Fix)95L;
                     }
                 }

@@ -226,7 +226,7 @@ public sealed class PlacedGadget : MonoUpdatable
 			position.position += body.velocity * delta;
 			shape.UpdatePhysicsPositions();
 		}
-		if (Kind == ExpansionKind.Mine && start < (Fix)MineArmDelay && age >= (Fix)MineArmDelay) AudioManager.Get().Play("mineArmed");
+		if (Kind == ExpansionKind.Mine && start < MineArmDelay && age >= MineArmDelay) AudioManager.Get().Play("mineArmed");
 		if (Kind == ExpansionKind.Mine) UpdateMine(delta);
 		else if (Kind == ExpansionKind.Fan) UpdateFan(delta);
 		else if (Kind == ExpansionKind.Molotov) UpdateFire();
@@ -295,9 +295,9 @@ public sealed class PlacedGadget : MonoUpdatable
 		if (!string.IsNullOrEmpty(ExpansionCatalog.MineExplosionSound)) AudioManager.Get().Play(ExpansionCatalog.MineExplosionSound);
 		if (ExpansionCatalog.ExplosionPrefab != null)
 		{
-			Explosion e = FixTransform.InstantiateFixed(ExpansionCatalog.ExplosionPrefab, Center);
-			e.gameObject.SetActive(true); e.PlayerOwnerId = Owner;
-			e.GetComponent<IPhysicsCollider>().Scale = scale * new Fix(0.65);
+			Explosion blast = FixTransform.InstantiateFixed(ExpansionCatalog.ExplosionPrefab, Center);
+			blast.gameObject.SetActive(true); blast.PlayerOwnerId = Owner;
+			blast.GetComponent<IPhysicsCollider>().Scale = scale * new Fix(0.65);
 		}
 		else foreach (MonoUpdatable updatable in Updater.updatables) { PlayerCollision player = updatable as PlayerCollision; if (player != null && !player.IsDestroyed && player.gameObject.activeInHierarchy && Vec2.Distance(player.GetComponent<PlayerBody>().position, Center) < (Fix)3 * scale) player.killPlayer(Owner); }
 		ExpansionVfx.Burst(ExpansionKind.Mine, Center, 1.2f * (float)scale);
@@ -391,8 +391,8 @@ public sealed class PlacedGadget : MonoUpdatable
 			if (updatable == null || updatable.IsDestroyed || !updatable.gameObject.activeInHierarchy) continue;
 			if (status != null && status.FreezeRemaining > Fix.Zero)
 			{
-				IPhysicsCollider thicket = status.GetComponent<IPhysicsCollider>();
-				if (thicket != null && thicket.enabled && thicket.initHasBeenCalled && TouchesFire(thicket.position, ExpansionActors.Radius(thicket)) && status.Melt()) age += new Fix(0.75);
+				IPhysicsCollider collider = status.GetComponent<IPhysicsCollider>();
+				if (collider != null && collider.enabled && collider.initHasBeenCalled && TouchesFire(collider.position, ExpansionActors.Radius(collider)) && status.Melt()) age += new Fix(0.75);
 			}
 			if (player != null && player.enabled)
 			{
@@ -416,7 +416,7 @@ public sealed class PlacedGadget : MonoUpdatable
 	{
 		if (frames == null) return;
 		// The fire loop stops at 3.8, just before the fire ends at 4.
-		LivingStatus ownerFreeze = GetComponent<LivingStatus>(); if (ambientSound != null) ambientSound.Enabled = SurfaceVisible && (ownerFreeze == null || ownerFreeze.FreezeRemaining <= Fix.Zero) && (Kind == ExpansionKind.Fan || Kind == ExpansionKind.Molotov && age < new Fix(3.8));
+		LivingStatus status = GetComponent<LivingStatus>(); if (ambientSound != null) ambientSound.Enabled = SurfaceVisible && (status == null || status.FreezeRemaining <= Fix.Zero) && (Kind == ExpansionKind.Fan || Kind == ExpansionKind.Molotov && age < new Fix(3.8));
 		if (Kind == ExpansionKind.Molotov)
 		{
 			image.enabled = false; transform.localScale = Vector3.one * (0.6f * (float)shape.Scale);
@@ -466,8 +466,8 @@ public sealed class PlacedGadget : MonoUpdatable
 		{
 			// Offsets alternate sides. Index 0 gives +2.4 × scale, 1 gives -2.4 × scale, and 2
 			// gives +4.8 × scale.
-			Fix order = new Fix(index / 2 + 1) * new Fix(2.4) * shape.Scale; if (index % 2 != 0) order = -order;
-			PlacedGadget copy = Place(Kind, Owner, ground, Center + tangent * order, Direction, shape.Scale, owner.Color, false);
+			Fix offset = new Fix(index / 2 + 1) * new Fix(2.4) * shape.Scale; if (index % 2 != 0) offset = -offset;
+			PlacedGadget copy = Place(Kind, Owner, ground, Center + tangent * offset, Direction, shape.Scale, owner.Color, false);
 			if (copy == null) continue;
 			// Copies inherit timers, so an armed or detonating mine stays that way.
 			copy.age = age; copy.detonating = detonating; copy.warning = warning;
