@@ -37,24 +37,24 @@ public sealed class BalloonAttachment : MonoUpdatable, ICollisionCallback
         prefab.SetActive(false);
         prefab.layer = LayerMask.NameToLayer("item");
         prefab.AddComponent<FixTransform>();
-        var c = prefab.AddComponent<DPhysicsCircle>();
-        c.HierarchyNumber = 1;
-        c.radius = (Fix)0.9m;
-        var b = prefab.AddComponent<BoplBody>();
-        b.HierarchyNumber = 2;
+        var shape = prefab.AddComponent<DPhysicsCircle>();
+        shape.HierarchyNumber = 1;
+        shape.radius = (Fix)0.9m;
+        var body = prefab.AddComponent<BoplBody>();
+        body.HierarchyNumber = 2;
         // Negative gravity scale makes the body rise on its own.
-        b.gravityScale = (Fix)(-0.7m);
-        b.airFriction01 = (Fix)0.985m;
-        b.rotationalDrag01 = (Fix)0.94m;
-        b.bounciness = (Fix)0.35m;
-        b.friction = b.dynamicFriction = (Fix)0.1m;
-        b.momentOfInertia = (Fix)0.2m;
+        body.gravityScale = (Fix)(-0.7m);
+        body.airFriction01 = (Fix)0.985m;
+        body.rotationalDrag01 = (Fix)0.94m;
+        body.bounciness = (Fix)0.35m;
+        body.friction = body.dynamicFriction = (Fix)0.1m;
+        body.momentOfInertia = (Fix)0.2m;
         // Mass is set by field name through reflection.
-        AccessTools.Field(typeof(BoplBody), "mass").SetValue(b, (Fix)0.35m);
+        AccessTools.Field(typeof(BoplBody), "mass").SetValue(body, (Fix)0.35m);
         prefab.AddComponent<Item>();
         prefab.AddComponent<SpriteRenderer>();
-        var a = prefab.AddComponent<BalloonAttachment>();
-        a.HierarchyNumber = 3;
+        var balloon = prefab.AddComponent<BalloonAttachment>();
+        balloon.HierarchyNumber = 3;
         Object.DontDestroyOnLoad(prefab);
         prefab.hideFlags = HideFlags.DontSave;
     }
@@ -247,17 +247,17 @@ public sealed class BalloonAttachment : MonoUpdatable, ICollisionCallback
             var candidate = body.position + velocity * delta * step / substeps;
             if (DetPhysics.Get().circleCastRoundedRect(
                 candidate, shape.radius, ref terrainHits) == 0) continue;
-            var rope = terrainHits[0].fixTrans == null ? null
+            var surface = terrainHits[0].fixTrans == null ? null
                 : terrainHits[0].fixTrans.GetComponent<StickyRoundedRectangle>();
-            // Solid terrain stops the balloon; a sticky rope removes only the inward normal component.
-            if (rope == null) velocity = Vec2.zero;
+            // Solid terrain stops the balloon; a sticky surface removes only the inward normal component.
+            if (surface == null) velocity = Vec2.zero;
             else
             {
-                rope.UpdateBounds();
-                var normal = rope.currentNormal(body.position);
+                surface.UpdateBounds();
+                var normal = surface.currentNormal(body.position);
                 var inward = Vec2.Dot(velocity, normal);
                 // The factor 1.15 removes the inward motion plus a little extra, pushing off the
-                // rope.
+                // surface.
                 if (inward < Fix.Zero) velocity -= normal * inward * 1.15m;
             }
             break;
@@ -276,12 +276,12 @@ public sealed class BalloonAttachment : MonoUpdatable, ICollisionCallback
         image.enabled = cord.enabled = shape.enabled = visible;
         if (!visible) return;
         // The string ends at the balloon's lower edge, one scaled unit below its center.
-        Vector3 a = anchor, b = body.position - GetComponent<FixTransform>().up * shape.Scale;
+        Vector3 start = anchor, end = body.position - GetComponent<FixTransform>().up * shape.Scale;
         // Full sag when the balloon touches the anchor, none at distance 6 or more.
         var sag = Mathf.Clamp01(1f - (float)(Vec2.Distance(anchor, body.position) / 6L));
-        cord.SetPosition(0, a);
-        cord.SetPosition(1, (a + b) * .5f + Vector3.down * (sag * .4f));
-        cord.SetPosition(2, b);
+        cord.SetPosition(0, start);
+        cord.SetPosition(1, (start + end) * .5f + Vector3.down * (sag * .4f));
+        cord.SetPosition(2, end);
     }
 
     public override void UpdateSim(Fix delta)
