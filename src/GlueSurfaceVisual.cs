@@ -46,7 +46,7 @@ namespace BoplArsenal
             // the current vertex count.
             visual.mesh.vertices = visual.vertices; visual.mesh.triangles = indexes;
             if (!prepared) { Texture2D source = ExpansionCatalog.GlueEffects[2].texture; Color32[] pixels = source.GetPixels32();
-                for (int half = 0; half < 2; ++half) { Rect rectangle = ExpansionCatalog.GlueEffects[half+2].rect;
+                for (int frame = 0; frame < 2; ++frame) { Rect rectangle = ExpansionCatalog.GlueEffects[frame+2].rect;
                     // Segment i reads column round((width-1)*i/48), so segment 0 reads the first
                     // column and segment 48 the last. A row needs an opaque row above it, so a
                     // lone speck can't set the baseline; a column with no match keeps the rect's
@@ -54,7 +54,7 @@ namespace BoplArsenal
                     for (int i = 0; i <= Segments; ++i) { int x = (int)rectangle.x + Mathf.Clamp(Mathf.RoundToInt((rectangle.width-1f)*i/Segments), 0, (int)rectangle.width-1), low = (int)rectangle.y;
                         for (int y = low; y < rectangle.yMax-1f; ++y)
                             if (pixels[y*source.width+x].a > 64 && pixels[(y+1)*source.width+x].a > 64) { low = y; break; }
-                        baseline[half, i] = low + 0.5f;
+                        baseline[frame, i] = low + 0.5f;
                     } } prepared = true; }
             return visual;
         }
@@ -64,7 +64,7 @@ namespace BoplArsenal
             ribbon.enabled = visible; if (!visible) return;
             owner.Ground.UpdateBounds();
             // Frames alternate every third of a second: age 0.4 gives (int)1.2 % 2 = 1.
-            int half = (int)(age*3) % 2; Sprite sprite = ExpansionCatalog.GlueEffects[half+2]; Rect rect = sprite.rect;
+            int frame = (int)(age*3) % 2; Sprite sprite = ExpansionCatalog.GlueEffects[frame+2]; Rect rect = sprite.rect;
             // Height rises from zero to full over 0.18 s.
             float reveal = Mathf.Clamp01(age / 0.18f); float scale = (float)owner.EffectScale;
             for (int i = 0; i <= Segments; ++i) {
@@ -72,11 +72,11 @@ namespace BoplArsenal
                 Vector3 root = (Vector3)point - (Vector3)normal*(0.07f*scale);
                 // Only glue rows above this column's baseline count. A 32-row rect with its
                 // baseline 8.5 rows up gives 0.62*23/32 ≈ 0.45 at scale 1.
-                float height = 0.62f * scale * reveal * (rect.yMax-0.5f-baseline[half,i]) / rect.height;
+                float height = 0.62f * scale * reveal * (rect.yMax-0.5f-baseline[frame,i]) / rect.height;
                 vertices[i*2] = transform.InverseTransformPoint(root);
                 vertices[i*2+1] = transform.InverseTransformPoint(root + (Vector3)normal*height);
                 float x = (rect.x + 0.5f + (rect.width-1f)*i/Segments) / sprite.texture.width;
-                coordinates[i*2] = new Vector2(x, baseline[half,i]/sprite.texture.height);
+                coordinates[i*2] = new Vector2(x, baseline[frame,i]/sprite.texture.height);
                 coordinates[i*2+1] = new Vector2(x, (rect.yMax-0.5f)/sprite.texture.height);
             }
             // Setting vertices does not refresh bounds, so without this culling would use stale

@@ -172,9 +172,9 @@ namespace BoplArsenal
         Vector3 anchor = (Vector3)position - (Vector3)normal * (0.12f * scale);
         // Each column's height is its visible texel height divided by the sprite width, times
         // FireWidth × 0.65, so the flame keeps the sprite's proportions.
-        float height3d = (rect.yMax - 0.5f - baselines[frame, i]) / rect.width * (float)owner.FireWidth * 0.65f * rise;
+        float flameHeight = (rect.yMax - 0.5f - baselines[frame, i]) / rect.width * (float)owner.FireWidth * 0.65f * rise;
         vertices[i * 2] = transform.InverseTransformPoint(anchor);
-        vertices[i * 2 + 1] = transform.InverseTransformPoint(anchor + (Vector3)normal * height3d);
+        vertices[i * 2 + 1] = transform.InverseTransformPoint(anchor + (Vector3)normal * flameHeight);
         float u = (rect.x + 0.5f + (rect.width - 1f) * i / Segments) / width;
         uv[i * 2] = new Vector2(u, baselines[frame, i] / height);
         uv[i * 2 + 1] = new Vector2(u, (rect.yMax - 0.5f) / height);
@@ -226,10 +226,10 @@ namespace BoplArsenal
         return;
       }
       lastSmokeTick = tick;
-      owner.FirePoint(tick % 5, out Vec2 point, out Vec2 normal3);
+      owner.FirePoint(tick % 5, out Vec2 point, out Vec2 pointNormal);
       ParticleSystem.EmitParams emit = default;
-      emit.position = (Vector3)(point + normal3 * (BoplFixedMath.Fix)0.6m * owner.EffectScale);
-      emit.velocity = (Vector3)normal3 * (1.6f * scale);
+      emit.position = (Vector3)(point + pointNormal * (BoplFixedMath.Fix)0.6m * owner.EffectScale);
+      emit.velocity = (Vector3)pointNormal * (1.6f * scale);
       emit.startSize = (0.45f + tick % 3 * 0.1f) * scale;
       smoke.Emit(emit, 1);
     }
