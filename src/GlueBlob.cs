@@ -87,7 +87,7 @@ public sealed class GlueBlob:MonoUpdatable,ICollisionCallback
         if(prefab){return;}
         // The template stays inactive and survives scene loads. Instances clear its DontSave flag.
         prefab=new GameObject("Glue blob");prefab.SetActive(false);prefab.layer=LayerMask.NameToLayer("item");prefab.AddComponent<FixTransform>();
-        var c=prefab.AddComponent<DPhysicsCircle>();c.HierarchyNumber=1;c.radius=(Fix)0.22m;var body=prefab.AddComponent<BoplBody>();
+        var shape=prefab.AddComponent<DPhysicsCircle>();shape.HierarchyNumber=1;shape.radius=(Fix)0.22m;var body=prefab.AddComponent<BoplBody>();
         body.HierarchyNumber=2;body.gravityScale=Fix.Zero;body.airFriction01=Fix.One;
         // Mass is set through reflection rather than a property.
         AccessTools.Field(typeof(BoplBody),"mass").SetValue(body,Fix.One);var item=prefab.AddComponent<Item>();
@@ -171,13 +171,13 @@ public sealed class GlueBlob:MonoUpdatable,ICollisionCallback
         {
             var player=item as PlayerBody;var body=item as BoplBody;if(player==null&&body==null||item.IsDestroyed||!item.gameObject.activeInHierarchy||item.gameObject==gameObject||
                 item.GetComponent<GlueBlob>()||item.GetComponent<PortalGate>()){continue;}
-            var item1=item.GetComponent<IPhysicsCollider>();
-            if(item1==null||!item1.enabled||!item1.initHasBeenCalled){continue;}
+            var collider=item.GetComponent<IPhysicsCollider>();
+            if(collider==null||!collider.enabled||!collider.initHasBeenCalled){continue;}
             var slime=ExpansionActors.Slime(item.gameObject);if(slime&&slime.playerNumber==Owner){continue;}
             // Bodies that are surfaces themselves are left to the raycast.
             if(player==null&&body.GetComponent<StickyRoundedRectangle>()){continue;}
             var target=player==null?body.position:player.position;
-            Fix time;if(!PortalMath.Hit(Center,Vec2.NormalizedSafe(velocity),target,shape.radius+ExpansionActors.Radius(item1),travel,out time)||time>=nearest||
+            Fix time;if(!PortalMath.Hit(Center,Vec2.NormalizedSafe(velocity),target,shape.radius+ExpansionActors.Radius(collider),travel,out time)||time>=nearest||
                 PortalGate.Find(Center,Vec2.NormalizedSafe(velocity),time,shape.radius,null,out _,out _)){continue;}
             surface=item.gameObject;nearest=time;
         }
@@ -350,8 +350,7 @@ public sealed class GlueBlob:MonoUpdatable,ICollisionCallback
     {
         GlueRigid.Reset();
         // Iterates over a copy of the list.
-        var blobs=Active.ToArray();
-        foreach(var blob in blobs) {if(blob!=null){blob.gameObject.SetActive(false);UnityEngine.Object.Destroy(blob.gameObject);}}
+        foreach(var blob in Active.ToArray()) {if(blob!=null){blob.gameObject.SetActive(false);UnityEngine.Object.Destroy(blob.gameObject);}}
         // A tick of -1 forces the candidate list to be rebuilt on the next use.
         Active.Clear();GlueHold.Reset();candidates.Clear();candidateTick=candidateCount=-1;
     }

@@ -99,16 +99,16 @@ namespace BoplArsenal
             Fix angular = ExpansionMath.GlueMomentum(new Vec2(aRaw.angularVelocity, Fix.Zero),
                 aRaw.inverseMomentOfInertia, new Vec2(bRaw.angularVelocity, Fix.Zero),
                 bRaw.inverseMomentOfInertia).x;
-            BoplBody staticBody = b.GetGroundBody();
+            BoplBody bBody = b.GetGroundBody();
             // Only a movable part is shifted: b if it has mass, otherwise a. If both are
             // immovable, neither moves. Move goes through an existing composite so an already
             // glued part shifts with its whole body. Otherwise the body is moved directly and its
             // colliders are refreshed.
             if (bRaw.inverseMass > Fix.Zero)
             {
-                if (!Move(staticBody, gap))
+                if (!Move(bBody, gap))
                 {
-                    staticBody.position += gap;
+                    bBody.position += gap;
                     b.rr.UpdatePhysicsPositions();
                 }
             }
@@ -440,15 +440,15 @@ namespace BoplArsenal
                 foreach (StickyRoundedRectangle part in group.Parts)
                 {
                     if (!Valid(part)) continue;
-                    List<int> c = circles.Where(id => physics.circles.ContainsParent(id) &&
+                    List<int> partCircles = circles.Where(id => physics.circles.ContainsParent(id) &&
                         group.Owners.ContainsKey(id) && group.Owners[id] == part).ToList();
-                    List<int> b = boxes.Where(id => physics.boxes.ContainsParent(id) &&
+                    List<int> partBoxes = boxes.Where(id => physics.boxes.ContainsParent(id) &&
                         group.Owners.ContainsKey(id) && group.Owners[id] == part).ToList();
                     // A part carrying circles or boxes gets its own one-rectangle composite
                     // holding them. A bare part just takes the velocity. Every piece gets the
                     // composite's linear and angular velocity unchanged.
-                    if (c.Count + b.Count > 0)
-                        Build(new List<int> { part.rr.GetPhysicsParent().instanceId }, c, b, velocity, angular);
+                    if (partCircles.Count + partBoxes.Count > 0)
+                        Build(new List<int> { part.rr.GetPhysicsParent().instanceId }, partCircles, partBoxes, velocity, angular);
                     else
                     {
                         part.GetGroundBody().velocity = velocity; part.GetGroundBody().angularVelocity = angular;
@@ -649,7 +649,7 @@ namespace BoplArsenal
         }
 
         [HarmonyPatch(typeof(DetPhysics), "SynCompositeToFixTransAndRelativeValues")]
-        private static class SyncBefore
+        private static class SyncAfter
         {
             /// <summary>
             /// Re-imposes the group's own member placement after the game syncs a composite.
