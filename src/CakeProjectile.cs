@@ -313,8 +313,8 @@ public sealed class CakeProjectile : MonoUpdatable, ICollisionCallback
         }
         if (cargo.Count >= 24) return;
 
-        StickyRoundedRectangle? frost = target.GetComponent<StickyRoundedRectangle>();
-        if (frost != null)
+        StickyRoundedRectangle? surface = target.GetComponent<StickyRoundedRectangle>();
+        if (surface != null)
         {
             Break(true);
             return;

@@ -90,8 +90,7 @@ namespace BoplArsenal
          }
          hitbox.manuallyCallInit = false;
          spike.gameObject.layer = LayerMask.NameToLayer("Projectile");
-         int layer = spike.gameObject.layer;
-         physics.boxes.colliders[index].layer = layer;
+         physics.boxes.colliders[index].layer = spike.gameObject.layer;
          var projectile = spike.GetComponent<Projectile>();
          if (projectile == null) projectile = spike.gameObject.AddComponent<Projectile>();
          // The projectile's number sits right after the spike's.

@@ -149,9 +149,9 @@ internal sealed class CakeSurface : MonoBehaviour
             if (surface != null && GlueRigid.Valid(surface.ground))
             {
                 surface.ground.UpdateBounds();
-                Vec2 p = surface.ground.GetClosestPoint(at);
-                if (Vec2.Distance(p, at) <= radius)
-                    surface.Clean(surface.ground.LocalPlayerPosFromPos(p, Fix.Zero), radius);
+                Vec2 closest = surface.ground.GetClosestPoint(at);
+                if (Vec2.Distance(closest, at) <= radius)
+                    surface.Clean(surface.ground.LocalPlayerPosFromPos(closest, Fix.Zero), radius);
             }
     }
 
@@ -164,13 +164,13 @@ internal sealed class CakeSurface : MonoBehaviour
             // 1.5 keeps the operand of % positive. For example, parameter 0.05 and Local 0.95 give
             // (0.1 + 1.5) % 1 - 0.5 = 0.1, so the wrap across 0 is handled.
             Fix raw = (parameter - patch.Local + (Fix)1.5m) % Fix.One - (Fix)0.5m;
-            Fix start = raw * circumference, half = patch.Width / (Fix)2L;
-            if (Fix.Abs(start) > half + radius)
+            Fix offset = raw * circumference, half = patch.Width / (Fix)2L;
+            if (Fix.Abs(offset) > half + radius)
                 continue;
             // Cut out the cleaned span [left, right] and re-add what survives on each side. With
-            // half 4, start 1 and radius 1: left 0, right 2, a left piece of width 4 and a right
+            // half 4, offset 1 and radius 1: left 0, right 2, a left piece of width 4 and a right
             // piece of width 2.
-            Fix left = Fix.Max(-half, start - radius), right = Fix.Min(half, start + radius);
+            Fix left = Fix.Max(-half, offset - radius), right = Fix.Min(half, offset + radius);
             Remove(patch);
             Fix leftWidth = left + half, rightWidth = half - right;
             // Leftovers of 0.25 or narrower are dropped. Each new centre is the midpoint of its
@@ -314,10 +314,10 @@ internal sealed class CakeSurface : MonoBehaviour
             if (!__instance.IsGrounded() || !At(__instance.getAttachedGround(), __instance.LocalPlatformPos))
                 return;
             PlayerBody body = __instance.GetPlayerBody();
-            Vec2 toward = __instance.getAttachedGround().currentNormal(body.position);
+            Vec2 normal = __instance.getAttachedGround().currentNormal(body.position);
             // A frosted surface whose normal points more than 0.15 downward cannot hold the
             // player, so they are ungrounded.
-            if (toward.y < -(Fix)0.15m)
+            if (normal.y < -(Fix)0.15m)
             {
                 __instance.UnGround(true, false);
                 return;
@@ -330,7 +330,7 @@ internal sealed class CakeSurface : MonoBehaviour
             // Without a player id holder, dt is zero and no downhill push is applied.
             Fix dt = holder == null ? Fix.Zero : GameTime.FixedDeltaTime(holder.GetPlayerId(), simDeltaTime);
             // Gravity of 24 along the surface tangent pushes the grounded speed downhill.
-            __instance.groundedSpeed += Vec2.Dot(Vec2.down, new Vec2(toward.y, -toward.x)) * (Fix)24L * dt;
+            __instance.groundedSpeed += Vec2.Dot(Vec2.down, new Vec2(normal.y, -normal.x)) * (Fix)24L * dt;
             // Input is ignored while the player slides faster than their own walking speed.
             if (Fix.Abs(__instance.groundedSpeed) > __instance.Speed)
                 inputVector = Vec2.zero;
