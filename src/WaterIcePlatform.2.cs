@@ -102,7 +102,7 @@ namespace BoplArsenal
             var platform = prefab.AddComponent<StickyRoundedRectangle>();
             platform.HierarchyNumber = 3; platform.platformType = PlatformType.glass;
             prefab.AddComponent<ShakablePlatform>().HierarchyNumber = 4;
-            var age = prefab.AddComponent<WaterIcePlatform>(); age.HierarchyNumber = 5;
+            var ice = prefab.AddComponent<WaterIcePlatform>(); ice.HierarchyNumber = 5;
             // The template survives scene loads and is built once; DontSave is cleared on each
             // instance in Create.
             UnityEngine.Object.DontDestroyOnLoad(prefab); prefab.hideFlags = HideFlags.DontSave;

@@ -104,7 +104,7 @@ public sealed class WaterIcePlatform : MonoUpdatable
         var sprite = IceSprite();
         // Scaled so the sprite covers 5.7 by 1.3 units whatever its native size.
         prefab.transform.localScale = new Vector3(5.7f / sprite.bounds.size.x, 1.3f / sprite.bounds.size.y, 1f);
-        _ = prefab.AddComponent<FixTransform>();
+        prefab.AddComponent<FixTransform>();
         var image = prefab.AddComponent<SpriteRenderer>();
         image.sprite = sprite;
         image.sharedMaterial = ExpansionCatalog.SpriteMaterial;
@@ -126,8 +126,8 @@ public sealed class WaterIcePlatform : MonoUpdatable
         var platform = prefab.AddComponent<StickyRoundedRectangle>();
         platform.HierarchyNumber = 3;
         platform.platformType = PlatformType.SOLID;
-        _ = prefab.AddComponent<ShakablePlatform>().HierarchyNumber = 4;
-        _ = prefab.AddComponent<WaterIcePlatform>().HierarchyNumber = 5;
+        prefab.AddComponent<ShakablePlatform>().HierarchyNumber = 4;
+        prefab.AddComponent<WaterIcePlatform>().HierarchyNumber = 5;
         // The prefab survives scene loads. Each instance clears the flags and is moved into the
         // active scene so it unloads with the level.
         Object.DontDestroyOnLoad(prefab);
