@@ -144,13 +144,13 @@ namespace BoplArsenal {
                 throwMeter = new GameObject("Shift native throw strength");
                 throwMeter.transform.SetParent(transform, false);
                 throwMeter.transform.localPosition = meterSource.localPosition;
-                var mySprite = throwMeter.AddComponent<SpriteRenderer>();
-                mySprite.sprite = meterRenderer.sprite;
-                mySprite.sharedMaterial = meterRenderer.sharedMaterial;
-                mySprite.color = meterRenderer.color;
-                mySprite.sortingLayerID = meterRenderer.sortingLayerID;
-                mySprite.sortingOrder = meterRenderer.sortingOrder;
-                throwMeterSprites = new[] { mySprite };
+                var meterSprite = throwMeter.AddComponent<SpriteRenderer>();
+                meterSprite.sprite = meterRenderer.sprite;
+                meterSprite.sharedMaterial = meterRenderer.sharedMaterial;
+                meterSprite.color = meterRenderer.color;
+                meterSprite.sortingLayerID = meterRenderer.sortingLayerID;
+                meterSprite.sortingOrder = meterRenderer.sortingOrder;
+                throwMeterSprites = new[] { meterSprite };
                 throwMeter.SetActive(false);
             }
             if (Kind == ExpansionKind.Traverse) {
@@ -168,10 +168,10 @@ namespace BoplArsenal {
                     piece.transform.localRotation = Quaternion.Inverse(
                         ExpansionCatalog.DrillSource.transform.rotation) *
                         source.transform.rotation;
-                    var sq = ExpansionCatalog.DrillSource.transform.lossyScale;
-                    var sk = source.transform.lossyScale;
+                    var drillScale = ExpansionCatalog.DrillSource.transform.lossyScale;
+                    var trailScale = source.transform.lossyScale;
                     piece.transform.localScale = new Vector3(
-                        sk.x / sq.x, sk.y / sq.y, 1f);
+                        trailScale.x / drillScale.x, trailScale.y / drillScale.y, 1f);
                     var renderer = piece.AddComponent<SpriteRenderer>();
                     tunnelTrail[i] = renderer;
                     renderer.sprite = source.sprite;
@@ -588,12 +588,12 @@ namespace BoplArsenal {
                 var host = updatable.gameObject;
                 var pos = target != null ? target.position : stone.GetComponent<BoplBody>().position;
                 var identity = host.GetComponent<IPlayerIdHolder>();
-                var wearer = identity == null ? null :
+                var targetPlayer = identity == null ? null :
                     PlayerHandler.Get().GetPlayer(identity.GetPlayerId());
-                if (wearer == null || !wearer.IsAlive || wearer.Id == player.Id ||
-                    wearer.Team == player.Team) continue;
+                if (targetPlayer == null || !targetPlayer.IsAlive || targetPlayer.Id == player.Id ||
+                    targetPlayer.Team == player.Team) continue;
                 var local = pos - body.position;
-                var targetRadius = stone == null ? (Fix)0.9m * wearer.Scale :
+                var targetRadius = stone == null ? (Fix)0.9m * targetPlayer.Scale :
                     ExpansionActors.Radius(stone.GetComponent<IPhysicsCollider>());
                 if (HandReach.Hit(local, aim, targetRadius, (Fix)7L * player.Scale,
                     (Fix)2.3m * player.Scale, out Fix distance) &&
@@ -673,8 +673,8 @@ namespace BoplArsenal {
             if (!Parrying || parried.Contains(projectile) ||
                 !ExpansionActors.IsParryTarget(projectile)) return false;
             var collider = projectile.GetComponent<IPhysicsCollider>();
-            var injury = projectile.GetComponent<LivingStatus>();
-            if (injury != null && injury.FrozenProjectile) return false;
+            var status = projectile.GetComponent<LivingStatus>();
+            if (status != null && status.FrozenProjectile) return false;
             if (!HandReach.Hit(projectile.position - body.position, aim,
                     ExpansionActors.Radius(collider), (Fix)4.8m * player.Scale,
                     (Fix)1.5m * player.Scale, out _)) return false;
