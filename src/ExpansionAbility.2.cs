@@ -484,17 +484,17 @@ namespace BoplArsenal
             }
             ExpansionVfx.Emit(Kind, body.position + aim * (Fix)2.7m * player.Scale, 1f, (Fix)0.25m, aim * (Fix)3, -180f);
             if (target == null) return;
-            BounceBall bat = target.GetComponent<BounceBall>();
-                if (bat != null)
+            BounceBall ball = target.GetComponent<BounceBall>();
+                if (ball != null)
                 {
-                    BoplBody batBody = bat.GetComponent<BoplBody>();
+                    BoplBody ballBody = ball.GetComponent<BoplBody>();
                     // The stone is released from its rope before launch. It is also recorded so
                     // that DeflectsStone recognizes it until exit.
-                    bat.AttachRope(null, bat.topAttachment);
+                    ball.AttachRope(null, ball.topAttachment);
                     // Launch is 85 along the aim plus 12 upward. The spin's sign follows the
                     // horizontal aim.
-                    batBody.velocity = aim * (Fix)85 + Vec2.up * (Fix)12; batBody.angularVelocity = -(Fix)8 * aim.x; struckStone = bat;
-                    ExpansionVfx.Burst(Kind, batBody.position, 0.7f);
+                    ballBody.velocity = aim * (Fix)85 + Vec2.up * (Fix)12; ballBody.angularVelocity = -(Fix)8 * aim.x; struckStone = ball;
+                    ExpansionVfx.Burst(Kind, ballBody.position, 0.7f);
                     AbilityAudio.Play("bat-hit", 0.55f, 1f);
                 }
                 else
