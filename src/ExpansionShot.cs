@@ -32,16 +32,16 @@ namespace BoplArsenal
             prefab.SetActive(false);
             prefab.layer = LayerMask.NameToLayer("Projectile");
             prefab.AddComponent<FixTransform>();
-            var col = prefab.AddComponent<DPhysicsCircle>();
-            col.HierarchyNumber = 1;
-            col.radius = (Fix)0.28m;
-            var col2 = prefab.AddComponent<BoplBody>();
-            col2.HierarchyNumber = 2;
-            col2.gravityScale = Fix.Zero;
+            var circle = prefab.AddComponent<DPhysicsCircle>();
+            circle.HierarchyNumber = 1;
+            circle.radius = (Fix)0.28m;
+            var shotBody = prefab.AddComponent<BoplBody>();
+            shotBody.HierarchyNumber = 2;
+            shotBody.gravityScale = Fix.Zero;
             // Mass is written by field name through reflection, so renaming that field in BoplBody
             // fails only at runtime.
-            AccessTools.Field(typeof(BoplBody), "mass").SetValue(col2, Fix.One);
-            col2.airFriction01 = Fix.One;
+            AccessTools.Field(typeof(BoplBody), "mass").SetValue(shotBody, Fix.One);
+            shotBody.airFriction01 = Fix.One;
             Projectile projectile = prefab.AddComponent<Projectile>();
             projectile.HierarchyNumber = 3;
             projectile.IgnitesExplosives = false;
@@ -86,9 +86,9 @@ namespace BoplArsenal
             {
                 // Molotov copies gravity and air friction from the throwable item so it arcs like
                 // one. Other kinds keep the template's zero gravity.
-                BoplBody charged = ExpansionCatalog.ThrowSource.ItemPrefab;
-                instance.body.gravityScale = charged.gravityScale;
-                instance.body.airFriction01 = charged.airFriction01;
+                BoplBody itemPrefab = ExpansionCatalog.ThrowSource.ItemPrefab;
+                instance.body.gravityScale = itemPrefab.gravityScale;
+                instance.body.airFriction01 = itemPrefab.airFriction01;
                 instance.body.StartAngularVelocity = (Fix)4L;
             }
             instance.body.StartVelocity = velocity;
