@@ -250,11 +250,11 @@ internal static class ExpansionActors
                 || placed.IsBeingHeld()) return;
         }
         // Both positions are read before either body moves, so each lands where the other started.
-        Vec2 a = body.position, b = other != null ? other.position : placed.position;
-        if (other != null) Move(other, a); else Move(placed, a);
-        Move(body, b);
-        ExpansionVfx.Burst(ExpansionKind.Swap, a, 0.65f);
-        ExpansionVfx.Burst(ExpansionKind.Swap, b, 0.65f);
+        Vec2 firerPosition = body.position, targetPosition = other != null ? other.position : placed.position;
+        if (other != null) Move(other, firerPosition); else Move(placed, firerPosition);
+        Move(body, targetPosition);
+        ExpansionVfx.Burst(ExpansionKind.Swap, firerPosition, 0.65f);
+        ExpansionVfx.Burst(ExpansionKind.Swap, targetPosition, 0.65f);
         AudioManager.Get().Play("swap");
     }
 
