@@ -113,8 +113,8 @@ namespace BoplArsenal
                 return;
             }
 
-            Player disguisedPlayer = PlayerHandler.Get().GetPlayer(target.playerNumber);
-            if (disguisedPlayer == null || !disguisedPlayer.IsAlive)
+            Player targetPlayer = PlayerHandler.Get().GetPlayer(target.playerNumber);
+            if (targetPlayer == null || !targetPlayer.IsAlive)
             {
                 return;
             }
@@ -130,46 +130,46 @@ namespace BoplArsenal
             }
 
             GameObject holder = new GameObject("Bopl Shift temporary disguise");
-            ChameleonState state2 = holder.AddComponent<ChameleonState>();
-            state2.slime = source;
-            state2.castSlot = slot;
-            state2.TargetId = target.playerNumber;
-            state2.player = PlayerHandler.Get().GetPlayer(source.playerNumber);
-            state2.originalColor = state2.player.Color;
-            state2.originalSpriteMaterial = source.GetPlayerSprite().sharedMaterial;
+            ChameleonState disguise = holder.AddComponent<ChameleonState>();
+            disguise.slime = source;
+            disguise.castSlot = slot;
+            disguise.TargetId = target.playerNumber;
+            disguise.player = PlayerHandler.Get().GetPlayer(source.playerNumber);
+            disguise.originalColor = disguise.player.Color;
+            disguise.originalSpriteMaterial = source.GetPlayerSprite().sharedMaterial;
             int count = source.abilities.Count;
-            state2.originals = source.abilities.ToArray();
-            state2.copies = new AbilityMonoBehaviour[count];
-            state2.icons = new Sprite[count];
-            state2.timers = new Fix[count];
+            disguise.originals = source.abilities.ToArray();
+            disguise.copies = new AbilityMonoBehaviour[count];
+            disguise.icons = new Sprite[count];
+            disguise.timers = new Fix[count];
             // Icons and timers are captured before any slot is replaced, because Replace
             // overwrites what they are read from. Copies start inactive.
             for (int i = 0; i < count; i++)
             {
-                state2.icons[i] = source.AbilityReadyIndicators[i].GetPrimarySprite();
-                state2.timers[i] = AbilityTheft.Timer(source, i);
+                disguise.icons[i] = source.AbilityReadyIndicators[i].GetPrimarySprite();
+                disguise.timers[i] = AbilityTheft.Timer(source, i);
                 NamedSprite skill = AbilityTheft.FindSkill(target, i);
                 // An empty target slot gets the empty prefab, so the disguised player holds an
                 // ability that can't be cast.
                 GameObject prefab = skill.associatedGameObject == null
                     ? AbilityTheft.EmptyPrefab
                     : skill.associatedGameObject;
-                GameObject obj = FixTransform.InstantiateFixed(prefab, Vec2.zero);
-                obj.SetActive(false);
-                state2.copies[i] = obj.GetComponent<AbilityMonoBehaviour>();
+                GameObject copy = FixTransform.InstantiateFixed(prefab, Vec2.zero);
+                copy.SetActive(false);
+                disguise.copies[i] = copy.GetComponent<AbilityMonoBehaviour>();
             }
 
             // A separate pass so that every snapshot is taken before the first replacement.
             for (int j = 0; j < count; j++)
             {
                 NamedSprite skill = AbilityTheft.FindSkill(target, j);
-                AbilityTheft.Replace(source, j, state2.copies[j],
+                AbilityTheft.Replace(source, j, disguise.copies[j],
                     skill.associatedGameObject == null ? AbilityTheft.EmptyIcon : skill.sprite,
                     (Fix)100000L);
             }
 
             // Colour and material are swapped last, after the abilities are in place.
-            state2.player.Color = PlayerHandler.Get().GetPlayer(target.playerNumber).Color;
+            disguise.player.Color = PlayerHandler.Get().GetPlayer(target.playerNumber).Color;
             source.GetPlayerSprite().material = target.GetPlayerMaterial();
         }
 
