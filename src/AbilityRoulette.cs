@@ -53,10 +53,10 @@ namespace BoplArsenal
             // Does nothing unless the slot still holds the ability this roulette was given.
             if (current.associatedGameObject == null || slime == null || slime.IsDestroyed ||
                 slot < 0 || slot >= slime.abilities.Count || slime.abilities[slot] != original) return;
-            GameObject child = FixTransform.InstantiateFixed(current.associatedGameObject, Vec2.zero);
+            GameObject copy = FixTransform.InstantiateFixed(current.associatedGameObject, Vec2.zero);
             // The copy stays inactive while AbilityTheft puts it into the slot.
-            child.SetActive(false);
-            AbilityTheft.Replace(slime, slot, child.GetComponent<AbilityMonoBehaviour>(),
+            copy.SetActive(false);
+            AbilityTheft.Replace(slime, slot, copy.GetComponent<AbilityMonoBehaviour>(),
                 current.sprite, (BoplFixedMath.Fix)100000L);
             Updater.DestroyFix(original.gameObject);
             AudioManager.Get().Play("swap");

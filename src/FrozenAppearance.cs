@@ -15,12 +15,12 @@ namespace BoplArsenal
         private LivingStatus status;
         private SlimeController slime;
 
-        internal static FrozenAppearance Attach(GameObject target, SpriteRenderer original, bool player)
+        internal static FrozenAppearance Attach(GameObject target, SpriteRenderer original, bool isPlayer)
         {
-            GameObject g = new GameObject("Shift ice casing"); g.transform.SetParent(original == null ? target.transform : original.transform, false);
-            FrozenAppearance frost = g.AddComponent<FrozenAppearance>();
+            GameObject casingObject = new GameObject("Shift ice casing"); casingObject.transform.SetParent(original == null ? target.transform : original.transform, false);
+            FrozenAppearance frost = casingObject.AddComponent<FrozenAppearance>();
             frost.status = target.GetComponent<LivingStatus>(); frost.slime = target.GetComponent<SlimeController>();
-            SpriteRenderer casing = frost.casing = g.AddComponent<SpriteRenderer>(); casing.sharedMaterial = ExpansionCatalog.SpriteMaterial;
+            SpriteRenderer casing = frost.casing = casingObject.AddComponent<SpriteRenderer>(); casing.sharedMaterial = ExpansionCatalog.SpriteMaterial;
             casing.sprite = ExpansionCatalog.Elements[0];
             casing.sortingLayerID = original == null ? ExpansionCatalog.SortingLayer : original.sortingLayerID;
             casing.sortingOrder = (original == null ? ExpansionCatalog.SortingOrder : original.sortingOrder) + 2;
@@ -29,13 +29,13 @@ namespace BoplArsenal
             float width = original == null || original.sprite == null ? radius * 2 : Mathf.Max(original.sprite.bounds.size.x, original.sprite.bounds.size.y);
             // A player's casing scales to 1.2 times the sprite's larger side, with 0.65 of the
             // casing sprite's width counted as its visible part, and is never smaller than 0.7.
-            if (player) g.transform.localScale = Vector3.one * Mathf.Max(.7f, width*1.2f/(casing.sprite.bounds.size.x*.65f));
-            else { Vector3 parentScale = g.transform.parent.lossyScale;
+            if (isPlayer) casingObject.transform.localScale = Vector3.one * Mathf.Max(.7f, width*1.2f/(casing.sprite.bounds.size.x*.65f));
+            else { Vector3 parentScale = casingObject.transform.parent.lossyScale;
                 // Divides out the parent's world scale, clamped above 0.001, so the casing matches
                 // the collider radius whatever the parent is scaled to, without dividing by zero.
                 float parent = Mathf.Max(.001f, Mathf.Max(Mathf.Abs(parentScale.x), Mathf.Abs(parentScale.y)));
-                g.transform.localScale = Vector3.one * (radius*2.3f/(parent*casing.sprite.bounds.size.x*.65f)); }
-            if (original != null && original.sprite != null) g.transform.localPosition = original.sprite.bounds.center;
+                casingObject.transform.localScale = Vector3.one * (radius*2.3f/(parent*casing.sprite.bounds.size.x*.65f)); }
+            if (original != null && original.sprite != null) casingObject.transform.localPosition = original.sprite.bounds.center;
             active.Add(frost);
             return frost;
         }
