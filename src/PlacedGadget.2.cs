@@ -18,7 +18,7 @@ namespace BoplArsenal
 
         public ExpansionKind Kind;
         public int Owner;
-        public int QuarterTurns { get; private set; }
+        public int Turns { get; private set; }
         StickyRoundedRectangle ground;
         Fix localPosition;
         Fix scale, offset;
@@ -507,7 +507,7 @@ namespace BoplArsenal
                 // gives 9 % 8 = 1.
                 int advance = (current + Updater.RandomInt(1, 8) + 8) % 8;
                 localDirection = new Vec2((Fix.Pi / (Fix)4L) * (Fix)(long)advance);
-                QuarterTurns += 1;
+                Turns += 1;
                 lastTurn = age;
                 // Bump the player away from the fan.
                 player.externalVelocity += Normal * (Fix)10L;

@@ -12,7 +12,7 @@ public sealed class PlacedGadget : MonoUpdatable
 	private static readonly List<PlacedGadget> gadgets = new List<PlacedGadget>();
 	private static readonly Fix MineArmDelay = new Fix(1.5);
 	internal bool SurfaceVisible => !surfaceHidden && gameObject.activeInHierarchy && (ground == null || ground.gameObject.activeInHierarchy);
-	public int QuarterTurns { get; private set; }
+	public int Turns { get; private set; }
 	public ExpansionKind Kind;
 	public int Owner;
 	private StickyRoundedRectangle ground;
@@ -360,9 +360,9 @@ public sealed class PlacedGadget : MonoUpdatable
 				if (Vec2.Distance(player.position, Center + Normal * new Fix(0.7) * scale) <= new Fix(1.9) * scale
 					&& Vec2.Dot(side, Normal) >= Fix.Zero && Vec2.Dot(player.Velocity, Normal) < -(Fix)1)
 				{
-					int quarter = (int)Fix.Round(Fix.Atan2(localDirection.y, localDirection.x) / (Fix.Pi / (Fix)4));
-					int scattered = (quarter + Updater.RandomInt(1, 8) + 8) % 8;
-					localDirection = new Vec2(Fix.Pi / (Fix)4 * (Fix)scattered); QuarterTurns++; lastTurn = age; player.externalVelocity += Normal * (Fix)10;
+					int current = (int)Fix.Round(Fix.Atan2(localDirection.y, localDirection.x) / (Fix.Pi / (Fix)4));
+					int scattered = (current + Updater.RandomInt(1, 8) + 8) % 8;
+					localDirection = new Vec2(Fix.Pi / (Fix)4 * (Fix)scattered); Turns++; lastTurn = age; player.externalVelocity += Normal * (Fix)10;
 					ExpansionVfx.Burst(ExpansionKind.Fan, Center, 0.45f); AbilityAudio.Play("fan-place", 0.35f, 1.3f);
 				}
 			}

@@ -147,8 +147,8 @@ namespace BoplArsenal.Tests
             ExampleHost.Run(45);
             Two.SetPosition(fan.Center + new Vec2(0, 3), null);
             int ticks = 0;
-            while (fan.QuarterTurns == 0 && ticks++ < 60) ExampleHost.Run(1);
-            Assert.Equal(1, fan.QuarterTurns);
+            while (fan.Turns == 0 && ticks++ < 60) ExampleHost.Run(1);
+            Assert.Equal(1, fan.Turns);
             Assert.NotEqual(Vec2.right, fan.Direction);
             Fix octant = Fix.Atan2(fan.Direction.y, fan.Direction.x) / (Fix.Pi / 4);
             Assert.True(Fix.Abs(octant - Fix.Round(octant)) < (Fix)0.001m, "one of eight directions");
