@@ -133,7 +133,7 @@ internal static class ThrowGadgetTransfer
 
                 // at its placed size.
 
-                float mirror = Mathf.Max(0.01f, Mathf.Abs(
+                float abilityScale = Mathf.Max(0.01f, Mathf.Abs(
 
                     __instance.transform.localScale.y));
 
@@ -144,7 +144,7 @@ internal static class ThrowGadgetTransfer
                 // Example: a ThrowScale of 1 under an ability scale of 2 gives a local scale of
                 // 0.5, so the preview renders at scale 1; the 0.01 floor keeps a zero scale from
                 // dividing by zero.
-                handle.localScale = Vector3.one * ((float)gadget.ThrowScale / mirror);
+                handle.localScale = Vector3.one * ((float)gadget.ThrowScale / abilityScale);
 
                 SpriteRenderer renderer = carried.Preview.AddComponent<SpriteRenderer>();
 
