@@ -76,8 +76,8 @@ namespace BoplArsenal
         }
         private SpriteRenderer Child(string name, Transform parent, int order)
         {
-            GameObject g = new GameObject(name); g.transform.SetParent(parent, false);
-            SpriteRenderer renderer = g.AddComponent<SpriteRenderer>(); renderer.sortingLayerID = root.sortingLayerID; renderer.sortingOrder = order; return renderer;
+            GameObject child = new GameObject(name); child.transform.SetParent(parent, false);
+            SpriteRenderer renderer = child.AddComponent<SpriteRenderer>(); renderer.sortingLayerID = root.sortingLayerID; renderer.sortingOrder = order; return renderer;
         }
         public override void Init() { }
         public void OnScaleChanged(Fix multiplier) { }
@@ -184,10 +184,10 @@ namespace BoplArsenal
                 // for candidates nearer than the current best. Ties keep the earlier one.
                 if (!HandReach.Hit(offset, direction, radius, (Fix)6.2m * player.Scale, halfWidth, out distance)) continue;
                 if (distance >= bestDistance) continue;
-                Fix blocked = Vec2.Magnitude(offset);
+                Fix offsetLength = Vec2.Magnitude(offset);
                 // The ray is skipped when the offset is near zero, to avoid dividing by a tiny
                 // length.
-                if (blocked > (Fix)0.01m && (bool)DetPhysics.Get().RaycastToClosestRoundedRect(body.position, offset / blocked, blocked)) continue;
+                if (offsetLength > (Fix)0.01m && (bool)DetPhysics.Get().RaycastToClosestRoundedRect(body.position, offset / offsetLength, offsetLength)) continue;
                 best = target; bestDistance = distance;
             }
             return best;

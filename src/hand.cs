@@ -187,16 +187,16 @@ namespace BoplArsenal {
       t = Mathf.Clamp01(t);
       visual.sprite = t < 0.5f ? info.EntrySprite : OpenSprite;
       face.enabled = t >= 0.5f;
-      // Here f is 1 at both ends and 0 at t = 0.5. The sprite is squeezed thinnest at the swap,
+      // Here squeeze is 1 at both ends and 0 at t = 0.5. The sprite is squeezed thinnest at the swap,
       // for example x scale 0.35 at t = 0.5 and 1.0 at t = 0.
-      var f = Mathf.Abs(t * 2 - 1);
-      visual.transform.localScale = new Vector3(0.35f + 0.65f * f, 1.2f - 0.2f * f, 1);
+      var squeeze = Mathf.Abs(t * 2 - 1);
+      visual.transform.localScale = new Vector3(0.35f + 0.65f * squeeze, 1.2f - 0.2f * squeeze, 1);
     }
 
     void TryGrab() {
       AbilityAudio.Play("hand-grab", 0.5f, 1f);
       SlimeController best = null;
-      var bestT = BoplFixedMath.Fix.MaxValue;
+      var bestDistance = BoplFixedMath.Fix.MaxValue;
       // The search only considers live opponents on another team whose slot for this button holds
       // an ability. The nearest hit along the reach wins.
       foreach (MonoUpdatable updatable in Updater.updatables) {
@@ -219,13 +219,13 @@ namespace BoplArsenal {
         var offset = collider.position - body.position;
         var targetRadius = target.GetComponent<PlayerPhysics>().radius;
         if (!HandReach.Hit(offset, direction, targetRadius,
-            (BoplFixedMath.Fix)6.2m * player.Scale, (BoplFixedMath.Fix)1.6m * player.Scale, out var distance) || distance >= bestT) continue;
-        var m = Vec2.Magnitude(offset);
+            (BoplFixedMath.Fix)6.2m * player.Scale, (BoplFixedMath.Fix)1.6m * player.Scale, out var distance) || distance >= bestDistance) continue;
+        var offsetLength = Vec2.Magnitude(offset);
         // A rounded-rect hit between the two positions blocks the grab. Targets closer than 0.01
         // skip this check so there is no division by zero.
-        if (m > (BoplFixedMath.Fix)0.01m && DetPhysics.Get().RaycastToClosestRoundedRect(body.position, offset / m, m)) continue;
+        if (offsetLength > (BoplFixedMath.Fix)0.01m && DetPhysics.Get().RaycastToClosestRoundedRect(body.position, offset / offsetLength, offsetLength)) continue;
         best = target;
-        bestT = distance;
+        bestDistance = distance;
       }
       if (best == null) return;
       // The icon is read before Steal, since stealing may change the target's slot.
