@@ -271,10 +271,10 @@ namespace BoplArsenal
       this.exitPreview.enabled = this.previewSafe && (this.phase == Phase.Entering || this.phase == Phase.Holding);
       this.exitPreview.transform.position = (Vector3)this.previewPosition; this.exitPreview.transform.rotation = Quaternion.identity;
       float previewRadius = (float)this.info.slimeController.GetComponent<PlayerPhysics>().radius;
-      float sz = this.exitPreview.sprite == null ? 1f : this.exitPreview.sprite.bounds.size.x;
+      float spriteWidth = this.exitPreview.sprite == null ? 1f : this.exitPreview.sprite.bounds.size.x;
       // This scales the sprite to the player's diameter: radius 0.5 with sprite width 2 gives 0.5.
       // The next line divides out the parent's world scale.
-      float desiredX = previewRadius * 2f / Mathf.Max(0.01f, sz);
+      float desiredX = previewRadius * 2f / Mathf.Max(0.01f, spriteWidth);
       this.exitPreview.transform.localScale = new Vector3(desiredX / Mathf.Max(0.001f, Mathf.Abs(this.transform.lossyScale.x)), desiredX / Mathf.Max(0.001f, Mathf.Abs(this.transform.lossyScale.y)), 1f);
       this.exitPreview.color = new Color(1f, 1f, 1f, 0.45f);
       Invisibility.SetAlphaBasedOnPlayerInvisibiltyTime(PlayerHandler.Get().GetPlayer(this.info.playerId), this.exitPreview);
