@@ -22,10 +22,9 @@ internal static class PlatformPossessionHandoff
             // Only the transform whose stuck platform is the given target is ejected; the loop
             // stops after the first match.
             if ((StickyRoundedRectangle)terrain.GetValue(creator) != target) continue;
-            var s = (PlatformTransform.State)state.GetValue(creator);
             // A creator already leaving is skipped so its exit time and animation are not
             // restarted.
-            if (s == PlatformTransform.State.Leaving) continue;
+            if ((PlatformTransform.State)state.GetValue(creator) == PlatformTransform.State.Leaving) continue;
 
             state.SetValue(creator, PlatformTransform.State.Leaving);
             // Exit time is set to the current elapsed time, so leaving counts from now.
