@@ -44,12 +44,12 @@ namespace BoplArsenal
         /// </summary>
         static readonly Dictionary<Color32, Sprite[]> cache = new Dictionary<Color32, Sprite[]>();
         internal static Material Material;
-        internal static Sprite[] ForPlayer(Material player, Sprite intact, Sprite broken)
+        internal static Sprite[] ForPlayer(Material playerMaterial, Sprite intact, Sprite broken)
         {
             // Created lazily on first use. It is the plain sprite material that AnimateTransform
             // switches to once the mirror sprite shows.
             if (Material == null) Material = new Material(Shader.Find("Sprites/Default"));
-            var tint = player.GetColor("_ShadowColor");
+            var tint = playerMaterial.GetColor("_ShadowColor");
             var key = (Color32)tint;
             if (cache.TryGetValue(key, out var sprites)) return sprites;
             sprites = new[] { Recolor(intact, tint), Recolor(broken, tint) };
