@@ -50,36 +50,36 @@ namespace BoplArsenal
         static PhysicsParent[] terrainHits = new PhysicsParent[32];
         internal static GameObject CreatePrefab(Sprite opening, Sprite loop, Sprite transfer, Sprite interior, Texture2D spark, SpriteRenderer reference)
         {
-            GameObject go = new GameObject("Bopl linked portal gate");
+            GameObject gate = new GameObject("Bopl linked portal gate");
             // The object starts inactive, so Awake on the added components waits until an instance
             // is activated, after the sprite and texture fields are assigned.
-            go.SetActive(false);
-            go.layer = LayerMask.NameToLayer("weapon");
-            go.AddComponent<FixTransform>();
-            var c = go.AddComponent<DPhysicsCircle>();
-            c.HierarchyNumber = 1;
-            c.radius = 1.7;
-            var b = go.AddComponent<BoplBody>();
-            b.HierarchyNumber = 2;
+            gate.SetActive(false);
+            gate.layer = LayerMask.NameToLayer("weapon");
+            gate.AddComponent<FixTransform>();
+            var coreCircle = gate.AddComponent<DPhysicsCircle>();
+            coreCircle.HierarchyNumber = 1;
+            coreCircle.radius = 1.7;
+            var coreBody = gate.AddComponent<BoplBody>();
+            coreBody.HierarchyNumber = 2;
             // The mass field is not public, so it is written through reflection.
-            AccessTools.Field(typeof(BoplBody), "mass").SetValue(b, (Fix)(-1L));
-            b.gravityScale = Fix.Zero;
-            var r = go.AddComponent<SpriteRenderer>();
-            r.sprite = loop;
-            r.sortingLayerID = reference.sortingLayerID;
-            r.sortingOrder = reference.sortingOrder + 1;
-            var p = go.AddComponent<PortalGate>();
-            p.HierarchyNumber = 3;
-            p.Opening = opening; p.Loop = loop; p.Transfer = transfer; p.Core = interior; p.SparkTexture = spark;
+            AccessTools.Field(typeof(BoplBody), "mass").SetValue(coreBody, (Fix)(-1L));
+            coreBody.gravityScale = Fix.Zero;
+            var visual = gate.AddComponent<SpriteRenderer>();
+            visual.sprite = loop;
+            visual.sortingLayerID = reference.sortingLayerID;
+            visual.sortingOrder = reference.sortingOrder + 1;
+            var registered = gate.AddComponent<PortalGate>();
+            registered.HierarchyNumber = 3;
+            registered.Opening = opening; registered.Loop = loop; registered.Transfer = transfer; registered.Core = interior; registered.SparkTexture = spark;
             // The marker is built once from the first spark texture. Its pixels-per-unit makes it
             // 4.5 units wide before the 0.3 child scale, so 1.35 units on screen.
             if (markerSprite == null) markerSprite = Sprite.Create(spark, new Rect(0, 0, spark.width, spark.height), .5f * Vector2.one, spark.width / 4.5f);
             // Calling SetRole for both roles builds both tinted palettes once on the prefab, so
             // later instances reuse the cache. The prefab ends in the newest role.
-            p.SetRole(false); p.SetRole(true);
-            DontDestroyOnLoad(go);
-            go.hideFlags = HideFlags.DontSave;
-            return go;
+            registered.SetRole(false); registered.SetRole(true);
+            DontDestroyOnLoad(gate);
+            gate.hideFlags = HideFlags.DontSave;
+            return gate;
         }
         void Awake()
         {
@@ -401,10 +401,10 @@ namespace BoplArsenal
                 // The previous gate is excluded so a ray leaving through it cannot be caught by it
                 // again.
                 if (candidate == null || candidate.IsDestroyed || !candidate.gameObject.activeInHierarchy || !candidate.Ready || candidate == previous) continue;
-                if (!PortalMath.Hit(origin, direction, candidate.Center, candidate.Radius + padding, distance, out var d)) continue;
+                if (!PortalMath.Hit(origin, direction, candidate.Center, candidate.Radius + padding, distance, out var hit)) continue;
                 // A candidate at exactly the current best distance does not replace it, so ties go
                 // to the gate registered earlier in Active, the same one on every client.
-                if (gate == null || d != distance) { gate = candidate; distance = d; }
+                if (gate == null || hit != distance) { gate = candidate; distance = hit; }
             }
             return gate != null;
         }
