@@ -92,10 +92,10 @@ static class ThrowGadgetTransfer
                 preview.SetParent(___boulderDummy.transform, false);
                 // The absolute y scale is floored at 0.01 so it can never divide by zero. For
                 // example, a ThrowScale of 1 with a thrower scale of 2 gives 0.5.
-                float scale = Mathf.Max(0.01f, Mathf.Abs(__instance.transform.localScale.y));
+                float abilityScale = Mathf.Max(0.01f, Mathf.Abs(__instance.transform.localScale.y));
                 // Previews sit 0.3 apart along x and 2.5 up, pushed slightly toward the camera.
                 preview.localPosition = new Vector3((carried.Count - 1) * 0.3f, 2.5f, -0.01f);
-                preview.localScale = Vector3.one * ((float)held.ThrowScale / scale);
+                preview.localScale = Vector3.one * ((float)held.ThrowScale / abilityScale);
                 var image = state.Preview.AddComponent<SpriteRenderer>();
                 image.sprite = held.ThrowImage.sprite;
                 image.sharedMaterial = held.ThrowImage.sharedMaterial;
