@@ -164,9 +164,7 @@ internal static class ThrowGadgetTransfer
 
                 {
 
-                    FanVisual sourceVisual = gadget.GetComponent<FanVisual>();
-
-                    FanVisual.Attach(handle, renderer, sourceVisual.BladeColor)
+                    FanVisual.Attach(handle, renderer, gadget.GetComponent<FanVisual>().BladeColor)
 
                         .Render(carried.Direction, carried.Normal, 0f, true);
 
