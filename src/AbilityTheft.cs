@@ -36,8 +36,7 @@ namespace BoplArsenal
             if (skill.associatedGameObject == null || handOwner == null || handOwner.IsDestroyed ||
                 handOwner.abilities[slot] != hand.GetComponent<Ability>()) return false;
             var targetAbility = target.abilities[slot];
-            var targetTimers = (Fix[])Timers.GetValue(target);
-            var original = targetTimers[slot];
+            var original = ((Fix[])Timers.GetValue(target))[slot];
             var originalCooldown = targetAbility.GetCooldown();
             var stolenGo = FixTransform.InstantiateFixed(skill.associatedGameObject, Vec2.zero);
             stolenGo.SetActive(false);
