@@ -392,8 +392,7 @@ namespace BoplArsenal
         {
             // Also finds inactive instances and the template. The template never entered the
             // ability, so its cycle is null and it is kept.
-            var all = Resources.FindObjectsOfTypeAll<MirrorAbility>();
-            foreach (var mirror in all)
+            foreach (var mirror in Resources.FindObjectsOfTypeAll<MirrorAbility>())
             {
                 if (mirror == null || mirror.cycle == null) continue;
                 // Deactivate first so OnDisable drops the mirror from Active at once.
