@@ -26,11 +26,11 @@ internal sealed class ExpansionArt
     /// Only the first BodyFrameCount frames are tinted, so Frames must hold at least that many, and
     /// Sheet must be readable for GetPixels.
     /// </summary>
-    internal Sprite[] ForPlayer(Material player)
+    internal Sprite[] ForPlayer(Material playerMaterial)
     {
         if (FixedMaterial) return Frames;
         Sprite[] cached;
-        Color color = player.GetColor("_ShadowColor");
+        Color color = playerMaterial.GetColor("_ShadowColor");
         Color32 key = color;
         if (tinted.TryGetValue(key, out cached)) return cached;
 

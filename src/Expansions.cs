@@ -140,9 +140,9 @@ sealed class ExpansionArt {
     /// so colours that round to the same bytes share one set. Only the first four frames are
     /// recoloured.
     /// </summary>
-    internal Sprite[] ForPlayer(Material player){
+    internal Sprite[] ForPlayer(Material playerMaterial){
         if(FixedMaterial)return Frames;
-        Color shadow=player.GetColor("_ShadowColor");Color32 key=shadow;Sprite[] recolored;
+        Color shadow=playerMaterial.GetColor("_ShadowColor");Color32 key=shadow;Sprite[] recolored;
         if(tinted.TryGetValue(key,out recolored))return recolored;
         recolored=(Sprite[])Frames.Clone();
         for(int i=0;i<4;i++){
